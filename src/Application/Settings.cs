@@ -44,6 +44,7 @@ namespace MiniReader.Application
         private bool? _syncResults;
         private bool? _syncCompetitorDatabases;
         private bool? _useStagingEnvironment;
+        private string _sportidentCenterBaseUrl;
         private bool? _useManuallyEnteredSoapApiKey;
         private bool? _useStagingEnvironmentForSoap;
         private bool? _enableReadoutInBackground;
@@ -437,6 +438,23 @@ namespace MiniReader.Application
             {
                 _useStagingEnvironment = value;
                 StoreValue(nameof(UseStagingEnvironment), (bool)_useStagingEnvironment);
+            }
+        }
+
+        public string SportidentCenterBaseUrl
+        {
+            get
+            {
+                if (_sportidentCenterBaseUrl == null)
+                {
+                    _sportidentCenterBaseUrl = LoadValue(nameof(SportidentCenterBaseUrl), "https://stamps-center.example");
+                }
+                return _sportidentCenterBaseUrl;
+            }
+            set
+            {
+                _sportidentCenterBaseUrl = value;
+                StoreValue(nameof(SportidentCenterBaseUrl), _sportidentCenterBaseUrl);
             }
         }
 
