@@ -15,12 +15,12 @@ using System.Text;
 
 namespace MiniReader
 {
-    [Application(Icon = "@drawable/launcher_icon_orienteering")]
-    public class MiniReader : global::Android.App.Application
+    [global::Android.App.Application(Icon = "@drawable/launcher_icon_orienteering")]
+    public class MiniReaderApp : global::Android.App.Application
     {
         public new const string TAG = "MiniReader";
 
-        public MiniReader(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
+        public MiniReaderApp(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
         {
             // Wird nur von Xamarin/Mono benötigt
         }

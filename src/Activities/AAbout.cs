@@ -528,7 +528,7 @@ namespace MiniReader.Activities
         // a connected device adds nothing.
         default:
           // There is no error, thus check if no device is connected.
-          if (device.SetupState == CommunicationWrapper.SetupState.NotConnected)
+          if (device.SetupState == CommunicationWrapper.SetupState.Disconnected)
           {
             return "\nDevice disconnected.";
           }

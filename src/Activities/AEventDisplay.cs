@@ -124,7 +124,7 @@ namespace MiniReader.Activities
         {
             // menu - enable ocad import (if available)
             var menuItem = menu.FindItem(Resource.Id.aes_action_enableOcadImport);
-            menuItem.SetVisible(AppManager.Settings.EnableFeatureOcadImport || Center.OcadFileManager.IsMapAvailableForDisplay());
+            menuItem.SetVisible(AppManager.Settings.EnableFeatureOcadImport || MiniReader.Application.Center.OcadFileManager.IsMapAvailableForDisplay());
             return base.OnPrepareOptionsMenu(menu);
         }
 

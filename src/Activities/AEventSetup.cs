@@ -63,7 +63,7 @@ namespace MiniReader.Activities
             var menuItem = menu.FindItem(Resource.Id.aes_action_enableOcadImport);
             // The import item shows when the feature setting is on or when a map is already
             // available for display.
-            menuItem.SetVisible(AppManager.Settings.EnableFeatureOcadImport || Center.OcadFileManager.IsMapAvailableForDisplay());
+            menuItem.SetVisible(AppManager.Settings.EnableFeatureOcadImport || MiniReader.Application.Center.OcadFileManager.IsMapAvailableForDisplay());
             return base.OnPrepareOptionsMenu(menu);
         }
 

@@ -15,7 +15,7 @@ using MiniReader.Entities.Event;
 using MiniReader.Application.Event;
 using MiniReader.Adapters;
 using Android.Database.Sqlite;
-using MiniReader.Services.CommunicationWrapper;
+using static MiniReader.Services.CommunicationWrapper;
 using MiniReader.Services.Background;
 using MiniReader.Services;
 using System.Globalization;

@@ -1310,7 +1310,7 @@ namespace MiniReader.Activities
                         // The query result is thrown away. Reading the table is what matters here:
                         // if the file cannot be read as an event database, this throws, the catch
                         // below shows the error, and the current database is left untouched.
-                        TableQuery<EventRecord> res = conn.Table<EventRecord>().Select(r => r);
+                        var res = conn.Table<EventRecord>().Select(r => r);
                         List<EventRecord> eventRecords = res.ToList();
                     }
 

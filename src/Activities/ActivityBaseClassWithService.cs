@@ -2,7 +2,6 @@ using Android.Content;
 using Android.Support.V4.App;
 using MiniReader.Entities;
 using MiniReader.Services.Background;
-using MiniReader.Services.Timing;
 using Plugin.Permissions;
 using System;
 using System.Collections;
@@ -29,7 +28,7 @@ namespace MiniReader.Activities
         private Queue<Action> _afterValidConfigurationEstablishedActions;
         private Queue<Action> _afterConnectedActions;
         private Action _beforeUnboundAction;
-        private CommunicationExtension.CommunicationMode _acceptedMode = CommunicationExtension.CommunicationMode.NONE;
+        private CommunicationExtension.CommunicationMode _acceptedMode = CommunicationExtension.CommunicationMode.None;
 
         /// <summary>
         /// Should run before OnCreate or OnStart to take effect there. Null actions become a no-op
@@ -185,7 +184,7 @@ namespace MiniReader.Activities
         /// </summary>
         private bool ValidConfigurationEstablishedCondition()
         {
-            if (_acceptedMode == CommunicationMode.NONE)
+            if (_acceptedMode == CommunicationMode.None)
             {
                 return _backgroundServiceHelper.BackgroundService.CommunicationExtension.GetHasOneValidConfiguration();
             }

@@ -13,7 +13,7 @@ using MiniReader.Application;
 using MiniReader.Application.Center;
 using MiniReader.Application.Event;
 using MiniReader.Entities.Event;
-using MiniReader.Entities.XML.IofDefinitions;
+using CourseData = MiniReader.Entities.XML.IofDefinitions.CourseData;
 using Exception = System.Exception;
 using Snackbar = Android.Support.Design.Widget.Snackbar;
 
@@ -234,7 +234,7 @@ namespace MiniReader.Activities
         private void EventDatabase_DatabaseEventRecordChanged(object sender, EventDatabase.EventRecordChangedEventArgs e)
         {
             // Skall uppdatera TitleText och SubtitleText vid alla uppdateringar som påverkar dem
-            bool BaseDataChanged = e.UpdateType == EventDatabase.EventRecordUpdateType.All
+            bool BaseDataChanged = e.UpdateType == EventDatabase.EventRecordUpdateType.FullRecord
                 || e.UpdateType == EventDatabase.EventRecordUpdateType.BaseData
                 || e.UpdateType == EventDatabase.EventRecordUpdateType.Statistics
                 || e.UpdateType == EventDatabase.EventRecordUpdateType.ClassCourseData
@@ -249,7 +249,7 @@ namespace MiniReader.Activities
             }
 
             // Hantera listan med klasser separat, och uppdatera endast om klass- och bandata kan ha ändrats
-            if (e.UpdateType == EventDatabase.EventRecordUpdateType.All || e.UpdateType == EventDatabase.EventRecordUpdateType.ClassCourseData)
+            if (e.UpdateType == EventDatabase.EventRecordUpdateType.FullRecord || e.UpdateType == EventDatabase.EventRecordUpdateType.ClassCourseData)
             {
                 TryToRunOnUiThread(() =>
                 {
@@ -299,8 +299,8 @@ namespace MiniReader.Activities
             // The in-memory record is changed first, then stamped and persisted as
             // ClassCourseData. That update type is what makes the handler reload both the list and
             // the subtitle.
+            EventManager.EventRecord.ClassCourseData.Courses.Remove(EventManager.EventRecord.ClassCourseData.Classes[classId].CourseId);
             EventManager.EventRecord.ClassCourseData.Classes.Remove(classId);
-            EventManager.EventRecord.ClassCourseData.Courses.Remove(classId);
             EventManager.EventRecord.ClassCourseData.LastModification = DateTime.UtcNow;
             EventDatabase.UpdateEventRecord(EventManager.EventRecord, EventDatabase.EventRecordUpdateType.ClassCourseData);
             // Results for the class are removed after the record is saved.

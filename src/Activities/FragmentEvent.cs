@@ -8,12 +8,10 @@ using Android.Text;
 using Android.Text.Method;
 using Android.Views;
 using Android.Widget;
-using MiniReader.Activities.Utils;
 using MiniReader.Adapters;
 using MiniReader.Application;
 using MiniReader.Application.Event;
 using MiniReader.Entities.Event;
-using MiniReader.Entities.User;
 using MiniReader.Helpers;
 
 namespace MiniReader.Activities {

@@ -265,7 +265,7 @@ namespace MiniReader.Activities
         /// </summary>
         private void DisplayAllEntriesWithCardData()
         {
-            List<EntryRecord> records = EventDatabase.GetAllEntryRecords(Event.EventManager.EventId);
+            List<EntryRecord> records = EventDatabase.GetAllEntryRecords(EventManager.EventId);
             if (records == null) return;
 
             TryToRunOnUiThread(
@@ -299,10 +299,9 @@ namespace MiniReader.Activities
                 return null;
             }
 
-            // Any resolution other than whole minutes shows finer times. For example, with tenths
-            // enabled a split shows seconds instead of being cut to the minute.
+            // Any resolution finer than whole seconds shows tenths.
             bool isAdvancedTimeResolution = EventManager.EventRecord.RaceData.TimeResolution !=
-                                            RaceSplitData.TimeResolutionEnum.Minute;
+                                            TimeResolution.Seconds;
 
             foreach (var splitTime in entryRecord.ResultData.SplitTimes)
             {
@@ -404,12 +403,12 @@ namespace MiniReader.Activities
                 }
             }
 
-            string result = Event.EventManager.Results.GetResultString(entryRecord);
+            string result = EventManager.Results.GetResultString(entryRecord);
 
             // The closing row is created with the true flag, after all split lines.
             readoutListSubItems.Add(new ReadoutListSubitem(true));
 
-            string eventClassName = Event.EventManager.Classes.GetClassName(entryRecord.ClassId);
+            string eventClassName = EventManager.Classes.GetClassName(entryRecord.ClassId);
             var readoutListItem = new ReadoutListItem(
                 entryRecord.FirstName,
                 entryRecord.FamilyName,
@@ -436,7 +435,7 @@ namespace MiniReader.Activities
                 {
                     switch (e.ChangeType)
                     {
-                        case ChangeType.Added:
+                        case ChangeType.Inserted:
                         case ChangeType.Updated:
                             ReadoutListItem readoutListItem = SubtaskCreateHeader(e.Record);
                             if (readoutListItem != null)
@@ -668,7 +667,7 @@ namespace MiniReader.Activities
 
             CardDataRecord cardDataRecord = new CardDataRecord()
             {
-                EventId = Event.EventManager.EventId,
+                EventId = EventManager.EventId,
                 UploadSuccessful = false,
                 RawCardData = new CardData()
                 {
@@ -700,7 +699,7 @@ namespace MiniReader.Activities
             string cardNumber = cardDataRecord.RawCardData.SportidentCard.Siid;
             var entryRecords =
                 EventDatabase.GetEntryRecordsByCardNumber(
-                    Event.EventManager.EventId,
+                    EventManager.EventId,
                     cardNumber
                 );
 
@@ -732,7 +731,7 @@ namespace MiniReader.Activities
                         // stored in that case.
                         if (AppManager.Settings.AutoPrintSplitTimes)
                         {
-                            Event.EventManager.Activities.StartPrintIndividualResultThread(Parent, entryRecord);
+                            EventManager.Activities.StartPrintIndividualResultThread(Parent, entryRecord);
                         }
 
                         Parent?.ShowToast(Resources.GetString(Resource.String.toast_cardAlreadyRead));
@@ -765,9 +764,9 @@ namespace MiniReader.Activities
             // When personal data is asked for, a readout is never turned into an entry silently.
             // If any entry still lacks results, the user is offered assignment to it first;
             // registration is offered only when none is left.
-            if (Event.EventManager.EventRecord.EventSettings.AskForPersonalData)
+            if (EventManager.EventRecord.EventSettings.AskForPersonalData)
             {
-                var records = EventDatabase.GetAllEntryRecords(Event.EventManager.EventId)
+                var records = EventDatabase.GetAllEntryRecords(EventManager.EventId)
                     .Where(x => !x.ResultData.HasResultData)
                     .OfType<IPersonalRecord>().ToList();
 
@@ -785,7 +784,7 @@ namespace MiniReader.Activities
                 // Without personal data the entry is built from the card alone and inserted first,
                 // so the link step below can update an existing row.
                 SportidentCard card = cardDataRecord.RawCardData.SportidentCard;
-                var entryRecord = Event.EventManager.Activities.CreateEntryRecordFromCard(card);
+                var entryRecord = EventManager.Activities.CreateEntryRecordFromCard(card);
                 EventDatabase.InsertEntryRecord(entryRecord);
                 LinkCardDataRecordToExistingEntryRecordAndAssignClass(entryRecord, cardDataRecord);
             }
@@ -803,7 +802,7 @@ namespace MiniReader.Activities
             entryRecord.CardNumber = cardDataRecord.RawCardData.SportidentCard.Siid;
 
             //  Search for class fitting for this card
-            Event.EventManager.Activities.AssignClassByCardDataRecordCreateNewIfNecessary(entryRecord, cardDataRecord);
+            EventManager.Activities.AssignClassByCardDataRecordCreateNewIfNecessary(entryRecord, cardDataRecord);
 
             // Evaluation, result list update, print and the result dialog all need a real class.
             // Without one the entry is saved with the link only, and the user must complete it in
@@ -811,14 +810,14 @@ namespace MiniReader.Activities
             if (entryRecord.ClassId != Class.UNASSIGNED_CLASS_ID)
             {
                 // Calculate result
-                Event.EventManager.Evaluation.EvaluateIndividualResult(entryRecord);
+                EventManager.Evaluation.EvaluateIndividualResult(entryRecord);
                 EventDatabase.UpdateEntryRecord(entryRecord);
 
                 if (AppManager.Settings.AutoPrintSplitTimes)
                 {
-                    Event.EventManager.Activities.StartPrintIndividualResultThread(Parent, entryRecord);
+                    EventManager.Activities.StartPrintIndividualResultThread(Parent, entryRecord);
                 }
-                Event.EventManager.Results.UpdateResultList(entryRecord.ClassId);
+                EventManager.Results.UpdateResultList(entryRecord.ClassId);
 
                 // The link can run on the card-read callback thread, so the dialog is posted to
                 // the UI thread.
@@ -883,7 +882,7 @@ namespace MiniReader.Activities
 
         private void _listAdapter_PrintButtonClick(object sender, Guid id)
         {
-            Event.EventManager.Activities.StartPrintIndividualResultThread(Parent, id);
+            EventManager.Activities.StartPrintIndividualResultThread(Parent, id);
         }
 
         private void _listAdapter_EditButtonClick(object sender, Guid id)
@@ -1146,8 +1145,8 @@ namespace MiniReader.Activities
             }
 
             tvCompetitorName.Text = entryRecord.FullName;
-            tvClass.Text = Event.EventManager.Classes.GetClassName(entryRecord.ClassId);
-            tvStatus.Text = Event.EventManager.Results.GetResultString(entryRecord);
+            tvClass.Text = EventManager.Classes.GetClassName(entryRecord.ClassId);
+            tvStatus.Text = EventManager.Results.GetResultString(entryRecord);
 
             if (entryRecord.ResultStatus == ResultStatus.OK)
             {

@@ -18,7 +18,6 @@ using Android.Support.V7.App;
 using SPORTident.Communication;
 using MiniReader.Helpers;
 using static MiniReader.Application.AppStyleManager;
-using MiniReader.OtherExternal;
 using SPORTident;
 using MiniReader.Entities.Event;
 using Android.Text;
@@ -383,8 +382,8 @@ namespace MiniReader.Activities
 				// Id.
 				switch (e.ChangeType)
 				{
-					case ChangeType.Added:
-					case ChangeType.Modified:
+					case ChangeType.Inserted:
+					case ChangeType.Updated:
 						{
 							_listAdapter.AddOrUpdate(e.Record.Id, CreateRegistration(e.Record), true);
 							break;

@@ -15,8 +15,9 @@ using Clans.Fab;
 using MiniReader.Activities.Event;
 using MiniReader.Adapters;
 using MiniReader.Application;
-using MiniReader.Application.Event.EventManager;
-using MiniReader.Application.Event.EventManager.Results;
+using MiniReader.Application.Event;
+using static MiniReader.Application.Event.EventManager;
+using static MiniReader.Application.Event.EventManager.Results;
 using MiniReader.Entities.Event;
 
 namespace MiniReader.Activities
@@ -209,7 +210,7 @@ namespace MiniReader.Activities
         private void LoadSubtitleText()
         {
             if(_tvSubTitle != null)
-                _tvSubTitle.Text = Activities.GetFinishersAndCompetitorsString(Results.FinishersCount, Results.CompetitorsCount);
+                _tvSubTitle.Text = EventManager.Activities.GetFinishersAndCompetitorsString(Results.FinishersCount, Results.CompetitorsCount);
         }
 
         private void DisplayAllResults()
@@ -258,7 +259,7 @@ namespace MiniReader.Activities
         private ResultsListItem CreateResultsHeader(ResultList resultList, Guid resultListId)
         {
             List<ResultsListSubitem> subitems = new List<ResultsListSubitem>();
-            String subHeader = Activities.GetLengthAndClimbString(resultList.CourseLengthMeters, resultList.CourseClimbMeters);
+            String subHeader = EventManager.Activities.GetLengthAndClimbString(resultList.CourseLengthMeters, resultList.CourseClimbMeters);
             String header = resultList.FinishersCount + " / " + resultList.CompetitorsCount;
             String title = resultList.ClassName;
 
@@ -634,7 +635,7 @@ namespace MiniReader.Activities
                 return;
             }
 
-            Activities.StartPrintResultListThread(Parent, resultList);
+            EventManager.Activities.StartPrintResultListThread(Parent, resultList);
         }
 
         private void PrintAllResults()
@@ -643,7 +644,7 @@ namespace MiniReader.Activities
             {
                 if (resultList.ClassId != Class.UNASSIGNED_CLASS_ID)
                 {
-                   Activities.StartPrintResultListThread(Parent, resultList);
+                   EventManager.Activities.StartPrintResultListThread(Parent, resultList);
                 }
             }
         }

@@ -188,7 +188,7 @@ namespace MiniReader.Activities
         {
             // The title and subtitle depend on event data and statistics. The handler may be
             // raised on any thread, so the view updates are marshalled to the UI thread.
-            if (e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.All ||
+            if (e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.FullRecord ||
                 e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.BaseData ||
                 e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.Statistics ||
                 e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.ClassCourseData ||
@@ -203,7 +203,7 @@ namespace MiniReader.Activities
 
             // All and ClassCourseData match both conditions, so they refresh both the texts and
             // the sync blocks.
-            if (e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.All ||
+            if (e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.FullRecord ||
                 e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.EventSettings ||
                 e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.ClassCourseData ||
                 e.UpdateType == Application.Event.EventDatabase.EventRecordUpdateType.ResultsUploadState)

@@ -4,7 +4,7 @@ using Android.Views;
 using Android.Widget;
 using MiniReader.Helpers;
 using MiniReader.Services;
-using MiniReader.Services.Background.CommunicationExtension;
+using static MiniReader.Services.Background.CommunicationExtension;
 
 
 namespace MiniReader.Adapters

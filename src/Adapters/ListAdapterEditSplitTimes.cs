@@ -9,7 +9,6 @@ using MiniReader.Helpers;
 using Android.Graphics;
 using MiniReader.Application.Event;
 using MiniReader.Application;
-using MiniReader.Helpers.Ocad;
 
 namespace MiniReader.Adapters
 {
@@ -66,8 +65,8 @@ namespace MiniReader.Adapters
             var deleteControlImageView = view.FindViewById<ImageView>(Resource.Id.deleteControlImageView);
             var editControlImageView = view.FindViewById<ImageView>(Resource.Id.editControlImageView);
 
-            // Any resolution other than Minutes shows seconds.
-            bool showTimeInSeconds =  EventManager.EventRecord.RaceData.TimeResolution != TimeResolutionOption.Minutes;
+            // Any resolution finer than whole seconds shows tenths.
+            bool showTimeInSeconds =  EventManager.EventRecord.RaceData.TimeResolution != TimeResolution.Seconds;
 
             // Set the default color
             controlNumberTextView.SetTextColor(Color.Black);

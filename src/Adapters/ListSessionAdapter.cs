@@ -1,7 +1,6 @@
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using MiniReader.Utils;
 using System;
 using System.Collections.Generic;
 

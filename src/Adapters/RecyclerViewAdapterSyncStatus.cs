@@ -4,7 +4,6 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
 using MiniReader.Entities.Event;
-using MiniReader.Exceptions;
 using MiniReader.Entities;
 using System;
 

@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static MiniReader.Entities.Event.CompetitorDatabaseRecord;
-using CenterClasses = MiniReader.center;
+using CenterClasses = global::center;
 
 namespace MiniReader.Application
 {

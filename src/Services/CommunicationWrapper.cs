@@ -355,9 +355,9 @@ namespace MiniReader.Services
             var newDeviceConfig = new SportidentDevice(currentDeviceConfig);
             switch (desiredOperatingMode)
             {
-                case CommunicationExtension.CommunicationMode.ReadoutSiacAndPcard:
-                case CommunicationExtension.CommunicationMode.ReadoutBasicStation:
-                case CommunicationExtension.CommunicationMode.ReadoutPlusStation:
+                case CommunicationExtension.CommunicationMode.DetectCards:
+                case CommunicationExtension.CommunicationMode.ReadCards:
+                case CommunicationExtension.CommunicationMode.ReadPersonalDataOnly:
                 {
                     newDeviceConfig.OperatingMode = OperatingMode.Readout;
                     newDeviceConfig.AutoSendMode = false;

@@ -745,7 +745,7 @@ namespace MiniReader.Activities.MobileReader
 
         private void EventDatabase_DatabaseCardDataRecordChanged(object sender, EventDatabase.RecordChangedEventArgs<CardDataRecord> e)
         {
-            if (e.ChangeType == EventDatabase.RecordChangedEventArgs<CardDataRecord>.ChangeTypes.CardDataRecordAdded)
+            if (e.ChangeType == EventDatabase.ChangeType.Inserted)
             {
                 ResetUploadStateIfQueueIsEmpty();
 

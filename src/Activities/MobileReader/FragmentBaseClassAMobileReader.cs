@@ -256,13 +256,13 @@ namespace MiniReader.Activities.MobileReader
                         {
                             parameters.Add(String.Format("StackTrace{0}", i), stackTrace[i].ToString());
                         }
-                        Logger.Error(TAG, "TryToRunOnUiThread", ex, parameters: parameters);
+                        Logger.Error(TAG, "TryToRunOnUiThread", ex, properties: parameters);
                     }
                 });
             }
             else
             {
-                Logger.Info(TAG, "TryToRunOnUiThread", "Activity not set.", parameters: new Dictionary<string, string>
+                Logger.Info(TAG, "TryToRunOnUiThread", "Activity not set.", properties: new Dictionary<string, string>
                 {
                     { "Caller", new StackFrame(1).GetMethod().Name }
                 });

@@ -355,7 +355,7 @@ namespace MiniReader.Activities.MobileReader
         {
             // Any of these updates may have changed the name, so the title is refreshed.
             // Settings-only updates, such as the ones this fragment makes, are skipped.
-            if(e.UpdateType == EventDatabase.EventRecordUpdateType.NotSpecified
+            if(e.UpdateType == EventDatabase.EventRecordUpdateType.FullRecord
                 || e.UpdateType == EventDatabase.EventRecordUpdateType.BaseData
                 || e.UpdateType == EventDatabase.EventRecordUpdateType.Statistics
                 || e.UpdateType == EventDatabase.EventRecordUpdateType.ClassCourseData

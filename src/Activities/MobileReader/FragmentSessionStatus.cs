@@ -178,7 +178,7 @@ namespace MiniReader.Activities.MobileReader
             // When signed out, upload starts only after a successful login.
             if (!CurrentUser.SignedIn)
             {
-                Parent?.ShowLoginDialog(onSuccess: () =>
+                Parent?.ShowLoginDialog(successAction: () =>
                 {
                     Parent?.RunOnUiThread(() =>
                     {

@@ -179,7 +179,7 @@ namespace MiniReader.Application.Event
             NewMaps = new List<Map>();
             NewControls = new List<Control>();
 
-            NextCourseSectionIdNumber = _currentClassCourseData.NextCourseIdNumber;
+            NextCourseSectionIdNumber = _currentClassCourseData.NextCourseSectionIdNumber;
             NextCourseIdNumber = _currentClassCourseData.NextCourseIdNumber;
             NextClassIdNumber = _currentClassCourseData.NextClassIdNumber;
             // Map numbers restart at 1 on every import and are not taken from the current data.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MiniReader.Entities;
 using MiniReader.Entities.Event;
 using SQLite;
 using MiniReader.Entities.Migration;

@@ -1,5 +1,4 @@
 using System;
-using MiniReader.Entities.Enums;
 using MiniReader.Entities.Event;
 
 namespace MiniReader.Application.Event

@@ -22,7 +22,7 @@ using MiniReader.Application.Printing;
 using MiniReader.Entities;
 using MiniReader.Entities.Center;
 using MiniReader.Entities.Event;
-using MiniReader.Entities.XML.IofDefinitions;
+using CourseData = MiniReader.Entities.XML.IofDefinitions.CourseData;
 using MiniReader.Helpers;
 using SPORTident;
 using Attribute = System.Attribute;
@@ -1833,7 +1833,7 @@ namespace MiniReader.Application.Event
                 thread.Start();
             }
 
-            private static void TryToUploadResults()
+            public static void TryToUploadResults()
             {
                 try
                 {
@@ -1964,7 +1964,7 @@ namespace MiniReader.Application.Event
 
                 // Data source
                 bool hasBackupCardData = resultData.CardDataOverride != null;
-                SplitTime.SplitTimeSource cardDataSource = hasBackupCardData ? SplitTime.SplitTimeSource.CardBackup : SplitTime.SplitTimeSource.Card;
+                SplitTime.SplitTimeSource cardDataSource = hasBackupCardData ? SplitTime.SplitTimeSource.CardOverride : SplitTime.SplitTimeSource.Card;
 
                 // Time reference data as basis for any cycle/day calculations
                 DateTime referenceDateTime = resultData.SplitTimesEvaluationReferenceDateTime;
@@ -1981,8 +1981,8 @@ namespace MiniReader.Application.Event
 
                 // Only classic orienteering course data can be evaluated
                 if (cls == null || course == null || 
-                    course.Type != Course.CourseType.Normal ||
-                    cls.EvaluationType != Class.EvaluationTypes.ControlCodes)
+                    course.Type != Course.CourseType.Default ||
+                    cls.EvaluationType != Class.ClassEvaluationType.Default)
                 {
                     hasValidCourseFound = false;
                 }
@@ -2002,7 +2002,7 @@ namespace MiniReader.Application.Event
                         Guid courseSectionId = course.DefaultCourseVariant.SectionIds[0];
                         if (EventRecord.ClassCourseData.CourseSections.TryGetValue(courseSectionId, out courseSection))
                         {
-                            if (courseSection.Type != CourseSection.CourseVariantSectionType.Normal)
+                            if (courseSection.Type != CourseSection.SectionType.Default)
                             {
                                 hasValidCourseFound = false;
                             }

@@ -18,11 +18,11 @@ namespace MiniReader.Entities.Event
         public bool UploadSuccessful { get; set; }
         [Ignore]
         public CardDataRecordType Type { get; set; }
-        public string TypeText { get { return Type.ToString(); } private set { Type = GetEnumValueFromText<CardDataRecordType>(value); } }
+        public string TypeText { get { return Type.ToString(); } set { Type = GetEnumValueFromText<CardDataRecordType>(value); } }
         /// <summary>
         /// Stored as UTC Unix seconds; it is converted back to UTC on load, not to local time.
         /// </summary>
-        public long CreatedTimeUnix { get { return Helpers.TimeHelper.GetUtcUnixTimeFromDateTime(CreatedTime); } private set { CreatedTime = Helpers.TimeHelper.GetUtcDateTimeFromUnixTime(value); } }
+        public long CreatedTimeUnix { get { return Helpers.TimeHelper.GetUtcUnixTimeFromDateTime(CreatedTime); } set { CreatedTime = Helpers.TimeHelper.GetUtcDateTimeFromUnixTime(value); } }
 
         [Ignore]
         public CardData RawCardData { get; set; } = new CardData();
@@ -32,7 +32,7 @@ namespace MiniReader.Entities.Event
             {
                 return SerializeObjectToByteArray(RawCardData);
             }
-            private set
+            set
             {
                 RawCardData = DeserializeObjectFromByteArray<CardData>(value);
             }
@@ -45,7 +45,7 @@ namespace MiniReader.Entities.Event
             {
                 return SerializeObjectToByteArray(LogData);
             }
-            private set
+            set
             {
                 LogData = DeserializeObjectFromByteArray<CardLogData>(value);
             }

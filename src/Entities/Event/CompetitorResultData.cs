@@ -53,7 +53,7 @@ namespace MiniReader.Entities.Event
         /// <summary>
         /// True as soon as any card, split, finish override or status override exists.
         /// </summary>
-        public bool HasResultData => HasCardData || SplitTimes != null || FinishTimeOverride != DateTime.MinValue || ResultStatusOverride != ResultStatus.NoResult;
+        public bool HasResultData => HasCardData || SplitTimes != null || FinishTimeOverride != DateTime.MinValue || ResultStatusOverride != ResultStatus.Auto;
 
         public enum EvaluationStatus
         {

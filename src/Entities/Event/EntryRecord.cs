@@ -23,7 +23,7 @@ namespace MiniReader.Entities.Event
         /// <summary>
         /// Stores the enum by name, so renaming an enum member breaks existing rows.
         /// </summary>
-        public string TypeText { get { return Type.ToString(); } private set { Type = GetEnumValueFromText<EntryRecordType>(value); } }
+        public string TypeText { get { return Type.ToString(); } set { Type = GetEnumValueFromText<EntryRecordType>(value); } }
 
         [Ignore]
         public DateTime EntryTime { get; set; } = DateTime.Now;
@@ -43,11 +43,11 @@ namespace MiniReader.Entities.Event
         public string CourseVariant { get; set; }
         [Ignore]
         public ResultStatus ResultStatus { get; set; }
-        public string ResultStatusText { get { return ResultStatus.ToString(); } private set { ResultStatus = GetEnumValueFromText<ResultStatus>(value); } }
+        public string ResultStatusText { get { return ResultStatus.ToString(); } set { ResultStatus = GetEnumValueFromText<ResultStatus>(value); } }
         /// <summary>
         /// Uses the non-UTC helpers, unlike the UTC conversions used for the event dates.
         /// </summary>
-        public long EntryTimeUnix { get { return TimeHelper.GetUnixTimeFromDateTime(EntryTime); } private set { EntryTime = TimeHelper.GetDateTimeFromUnixTime(value); } }
+        public long EntryTimeUnix { get { return TimeHelper.GetUnixTimeFromDateTime(EntryTime); } set { EntryTime = TimeHelper.GetDateTimeFromUnixTime(value); } }
         /// <summary>
         /// -1 means the card has not been read out.
         /// </summary>
@@ -65,7 +65,7 @@ namespace MiniReader.Entities.Event
             {
                 return SerializeObjectToByteArray(PersonalData);
             }
-            private set
+            set
             {
                 PersonalData = DeserializeObjectFromByteArray<CompetitorPersonalData>(value);
             }
@@ -78,7 +78,7 @@ namespace MiniReader.Entities.Event
             {
                 return SerializeObjectToByteArray(ResultData);
             }
-            private set
+            set
             {
                 ResultData = DeserializeObjectFromByteArray<CompetitorResultData>(value);
             }

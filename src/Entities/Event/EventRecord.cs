@@ -15,11 +15,11 @@ namespace MiniReader.Entities.Event
     {
         public const string TABLE_NAME = "EventRecords";
         /// <summary>
-        /// DataFormat defaults to this version, while the private setter lets a loaded row keep its
+        /// DataFormat defaults to this version, while the setter lets a loaded row keep its
         /// stored value so older formats can be detected.
         /// </summary>
         public const int DATA_FORMAT_VERSION = 5;
-        public int DataFormat { get; private set; } = DATA_FORMAT_VERSION;
+        public int DataFormat { get; set; } = DATA_FORMAT_VERSION;
         /// <summary>
         /// The default name uses the creation date formatted with the invariant culture, so it is
         /// always yyyy-MM-dd.
@@ -44,13 +44,13 @@ namespace MiniReader.Entities.Event
         /// <summary>
         /// Enum states are stored by name; renaming an enum member breaks loading of existing rows.
         /// </summary>
-        public string ResultsUploadStateText { get { return ResultsUploadState.ToString(); } private set { ResultsUploadState = GetEnumValueFromText<UploadState>(value); } }
+        public string ResultsUploadStateText { get { return ResultsUploadState.ToString(); } set { ResultsUploadState = GetEnumValueFromText<UploadState>(value); } }
         [Ignore]
         public EventState State { get; set; }
-        public string StateText { get { return State.ToString(); } private set { State = GetEnumValueFromText<EventState>(value); } }
+        public string StateText { get { return State.ToString(); } set { State = GetEnumValueFromText<EventState>(value); } }
         [Ignore]
         public EventRecordType Type { get; set; }
-        public string TypeText { get { return Type.ToString(); } private set { Type = GetEnumValueFromText<EventRecordType>(value); } }
+        public string TypeText { get { return Type.ToString(); } set { Type = GetEnumValueFromText<EventRecordType>(value); } }
 
         public int NumberOfEntryRecords { get; set; }
         public int NumberOfCardDataRecords { get; set; }
@@ -59,13 +59,13 @@ namespace MiniReader.Entities.Event
         public DateTime EndDate { get; set; }
 
         // Database
-        public long CreatedDateUnix { get { return TimeHelper.GetUtcUnixTimeFromDateTime(CreatedDate); } private set { CreatedDate = TimeHelper.GetUtcDateTimeFromUnixTime(value); } }
-        public long LastModifiedDateUnix { get { return TimeHelper.GetUtcUnixTimeFromDateTime(LastModifiedDate); } private set { LastModifiedDate = TimeHelper.GetUtcDateTimeFromUnixTime(value); } }
-        public long StartDateUnix { get { return TimeHelper.GetUnixTimeFromDateTime(StartDate); } private set { StartDate = TimeHelper.GetDateTimeFromUnixTime(value); } }
+        public long CreatedDateUnix { get { return TimeHelper.GetUtcUnixTimeFromDateTime(CreatedDate); } set { CreatedDate = TimeHelper.GetUtcDateTimeFromUnixTime(value); } }
+        public long LastModifiedDateUnix { get { return TimeHelper.GetUtcUnixTimeFromDateTime(LastModifiedDate); } set { LastModifiedDate = TimeHelper.GetUtcDateTimeFromUnixTime(value); } }
+        public long StartDateUnix { get { return TimeHelper.GetUnixTimeFromDateTime(StartDate); } set { StartDate = TimeHelper.GetDateTimeFromUnixTime(value); } }
         /// <summary>
         /// Unlike StartDateUnix, the loaded value is converted with ToLocalTime as well.
         /// </summary>
-        public long EndDateUnix { get { return TimeHelper.GetUnixTimeFromDateTime(EndDate); } private set { EndDate = TimeHelper.GetDateTimeFromUnixTime(value).ToLocalTime(); } }
+        public long EndDateUnix { get { return TimeHelper.GetUnixTimeFromDateTime(EndDate); } set { EndDate = TimeHelper.GetDateTimeFromUnixTime(value).ToLocalTime(); } }
 
         public byte[] SerializedEventSettings
         {
@@ -73,7 +73,7 @@ namespace MiniReader.Entities.Event
             {
                 return SerializeObjectToByteArray(this.EventSettings);
             }
-            private set
+            set
             {
                 this.EventSettings = DeserializeObjectFromByteArray<EventSettings>(value);
             }
@@ -84,7 +84,7 @@ namespace MiniReader.Entities.Event
             {
                 return SerializeObjectToByteArray(this.RaceData);
             }
-            private set
+            set
             {
                 this.RaceData = DeserializeObjectFromByteArray<RaceData>(value);
             }
@@ -98,7 +98,7 @@ namespace MiniReader.Entities.Event
             {
                 return SerializeObjectToByteArray(this.ClassCourseData);
             }
-            private set
+            set
             {
                 this.ClassCourseData = DeserializeObjectFromByteArray<ClassCourseData>(value);
             }

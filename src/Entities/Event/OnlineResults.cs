@@ -468,7 +468,7 @@ namespace MiniReader.Entities.Event
         {
             var sectionResult = new center.SectionResult();
 
-            if (splitTime.Status == SplitTime.SplitTimeStatus.Ok)
+            if (splitTime.Status == SplitTime.SplitTimeStatus.OK)
             {
                 // Negative or zero durations are written as 0, since the fields are unsigned.
                 if (splitTime.DiffToPrevious > TimeSpan.Zero)

@@ -115,7 +115,7 @@ namespace MiniReader.Services.Background
 		{
 			// Wait until the device is connected.
 			if (_backgroundServiceHelper.BackgroundService.CommunicationExtension.GetSetupState() == CommunicationExtension.DeviceSetupState.Connecting ||
-				_backgroundServiceHelper.BackgroundService.CommunicationExtension.GetSetupState() == CommunicationExtension.DeviceSetupState.None)
+				_backgroundServiceHelper.BackgroundService.CommunicationExtension.GetSetupState() == CommunicationExtension.DeviceSetupState.Disconnected)
 			{
 				// Removing before adding keeps only one subscription of this handler when this
 				// method is called repeatedly while connecting.
