@@ -1,0 +1,55 @@
+using System.Xml.Serialization;
+
+namespace MiniReader.Entities.XML.IofDefinitions
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.orienteering.org/datastandard/3.0")]
+    public class Map
+    {
+
+        private MapPosition mapPositionTopLeftField;
+
+        private MapPosition mapPositionBottomRightField;
+
+        private Extensions extensionsField;
+
+        public MapPosition MapPositionTopLeft
+        {
+            get
+            {
+                return this.mapPositionTopLeftField;
+            }
+            set
+            {
+                this.mapPositionTopLeftField = value;
+            }
+        }
+
+        public MapPosition MapPositionBottomRight
+        {
+            get
+            {
+                return this.mapPositionBottomRightField;
+            }
+            set
+            {
+                this.mapPositionBottomRightField = value;
+            }
+        }
+
+        public Extensions Extensions
+        {
+            get
+            {
+                return this.extensionsField;
+            }
+            set
+            {
+                this.extensionsField = value;
+            }
+        }
+    }
+}
