@@ -163,7 +163,7 @@ namespace Android.Content
         public int GetIntExtra(string name, int defaultValue) => _extras == null ? defaultValue : _extras.GetInt(name, defaultValue);
         public long GetLongExtra(string name, long defaultValue) => _extras == null ? defaultValue : _extras.GetLong(name, defaultValue);
         public byte[] GetByteArrayExtra(string name) => _extras?.Get(name) as byte[];
-        public Java.Lang.ICharSequence GetCharSequenceExtra(string name) => _extras?.GetCharSequence(name);
+        public string GetCharSequenceExtra(string name) => _extras?.GetCharSequence(name)?.ToString();
         public IParcelable GetParcelableExtra(string name) => _extras?.Get(name) as IParcelable;
         public Bundle GetBundleExtra(string name) => _extras?.Get(name) as Bundle;
 

@@ -86,6 +86,9 @@ namespace AndroidStub
             Idle();
         }
 
+        /// <summary>The dialogs open over the activity, oldest first.</summary>
+        internal static List<Dialog> OpenDialogs(Activity activity) => Dialogs.All.Where(d => Dialogs.OwnerOf(d) == activity || Dialogs.OwnerOf(d) == null).ToList();
+
         /// <summary>A manifest string: "@string/x" resolved, a literal as is.</summary>
         internal static string ResolveText(string value)
         {

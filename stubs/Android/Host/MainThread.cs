@@ -22,6 +22,7 @@ namespace AndroidStub
         static Thread _thread;
         static long _seq;
         static bool _busy;
+        static int _background;
         static readonly List<Exception> _crashes = new List<Exception>();
 
         public static bool IsCurrent => Thread.CurrentThread == _thread;
@@ -54,6 +55,34 @@ namespace AndroidStub
         {
             lock (_gate)
                 _queue.RemoveAll(m => (token == null || m.Token == token) && (action == null || m.Action == action));
+        }
+
+        /// <summary>Runs the action on a worker thread; WaitIdle waits for it (Android work the system runs in the
+        /// background for the app, such as filtering).</summary>
+        internal static void RunInBackground(Action action)
+        {
+            lock (_gate)
+                _background++;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception exception)
+                {
+                    lock (_gate)
+                        _crashes.Add(exception);
+                }
+                finally
+                {
+                    lock (_gate)
+                    {
+                        _background--;
+                        Monitor.PulseAll(_gate);
+                    }
+                }
+            });
         }
 
         /// <summary>Runs the action now when called on the main thread, else posts it.</summary>
@@ -127,7 +156,7 @@ namespace AndroidStub
             {
                 while (Now < end)
                 {
-                    bool idle = !_busy && (_queue.Count == 0 || _queue[0].Due > Now + horizonMs);
+                    bool idle = !_busy && _background == 0 && (_queue.Count == 0 || _queue[0].Due > Now + horizonMs);
                     if (!idle)
                         quietSince = -1;
                     else if (quietSince < 0)

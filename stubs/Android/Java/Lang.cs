@@ -42,6 +42,18 @@ namespace Java.Lang
         public static explicit operator double(Object value) => Convert.ToDouble(Unbox(value));
         public static explicit operator string(Object value) => value?.ToString();
 
+        /// <summary>A .NET value as the Java object Android would hand out (strings as Java.Lang.String).</summary>
+        internal static Object Wrap(object value)
+        {
+            switch (value)
+            {
+                case null: return null;
+                case Object javaObject: return javaObject;
+                case string text: return new String(text);
+                default: return new Boxed(value);
+            }
+        }
+
         static object Unbox(Object value)
         {
             if (value is Boxed boxed)

@@ -96,7 +96,7 @@ namespace Android.Support.V4.App
 
         public bool IsResumed => _state == ActivityState.Resumed;
 
-        public View View { get; private set; }
+        public Android.Views.View View { get; private set; }
 
         public LayoutInflater LayoutInflater => LayoutInflater.From(Activity);
 
@@ -120,9 +120,9 @@ namespace Android.Support.V4.App
         {
         }
 
-        public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
+        public virtual Android.Views.View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
 
-        public virtual void OnViewCreated(View view, Bundle savedInstanceState)
+        public virtual void OnViewCreated(Android.Views.View view, Bundle savedInstanceState)
         {
         }
 

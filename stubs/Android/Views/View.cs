@@ -21,9 +21,9 @@ namespace Android.Views
             Context = context;
         }
 
+        /// <summary>The inflater applies the layout attributes after construction.</summary>
         public View(Context context, IAttributeSet attrs) : this(context)
         {
-            AndroidStub.LayoutInflation.ApplyViewAttributes(this, attrs);
         }
 
         public View(Context context, IAttributeSet attrs, int defStyleAttr) : this(context, attrs)
@@ -307,6 +307,8 @@ namespace Android.Views
             }
             return null;
         }
+
+        internal LayoutParams MakeLayoutParams() => GenerateLayoutParams(null);
 
         protected virtual bool CheckLayoutParams(LayoutParams p) => p is MarginLayoutParams;
 
