@@ -53,10 +53,13 @@ namespace AndroidStub
                         continue;
                     case "include":
                         int layout = ResourceTable.ParseReference((string)element.Attribute("layout"));
-                        View included = Inflate(context, layout, parent, false);
-                        if (ReferenceEquals(included, parent))
+                        XElement includedRoot = ResourceTable.LoadXml("layout", layout, "layout").Root;
+                        if (includedRoot.Name.LocalName == "merge")
+                        {
+                            InflateChildren(context, includedRoot, parent);
                             continue;
-                        included.LayoutParameters = null;
+                        }
+                        View included = Inflate(context, layout, null, false);
                         Apply(included, new XmlAttributeSet(element));
                         parent.AddView(included);
                         continue;
@@ -259,9 +262,9 @@ namespace AndroidStub
         internal static void Tap(View view, Android.App.Activity activity)
         {
             if (!view.IsShown)
-                throw new InvalidOperationException(view + " is not shown");
+                throw new HostException(view + " is not shown");
             if (!view.Enabled)
-                throw new InvalidOperationException(view + " is disabled");
+                throw new HostException(view + " is disabled");
             bool consumed = false;
             _target = view;
             try

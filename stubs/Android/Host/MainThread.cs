@@ -195,12 +195,22 @@ namespace AndroidStub
                 });
                 done.Wait();
             }
+            if (error is HostException)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
             if (error != null)
                 throw new AppCrashException(error);
             return result;
         }
 
         public static void Invoke(Action action) => Invoke<object>(() => { action(); return null; });
+    }
+
+    /// <summary>A host action that a person could not do (no such view, view hidden or disabled, no dialog).</summary>
+    public sealed class HostException : InvalidOperationException
+    {
+        public HostException(string message) : base(message)
+        {
+        }
     }
 
     /// <summary>An exception thrown by the app's code while the host drove it.</summary>

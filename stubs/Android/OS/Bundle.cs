@@ -34,7 +34,7 @@ namespace Android.OS
 
         internal void Put(string key, object value) => _items[key] = value;
 
-        internal object Get(string key) => _items.TryGetValue(key, out object value) ? value : null;
+        public object Get(string key) => _items.TryGetValue(key, out object value) ? value : null;
 
         public void PutString(string key, string value) => Put(key, value);
         public void PutInt(string key, int value) => Put(key, value);

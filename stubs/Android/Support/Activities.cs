@@ -90,7 +90,8 @@ namespace Android.Support.V4.App
 
         public Android.Content.Res.Resources Resources => Android.Content.Res.Resources.Shared;
 
-        public bool IsAdded => _manager != null && _state != ActivityState.Destroyed;
+        /// <summary>Added and not detached (a pager page out of range is detached), as on Android.</summary>
+        public bool IsAdded => _manager != null && !Detached && _state != ActivityState.Destroyed;
 
         public bool IsVisible => IsAdded && _viewCreated && View != null && View.IsShown;
 
