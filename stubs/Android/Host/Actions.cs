@@ -273,6 +273,13 @@ namespace AndroidStub
             button.PerformClick();
         });
 
+        /// <summary>Picks a date in the open date picker dialog (then press its positive button).</summary>
+        public static void PickDate(DateTime date) => Do(() =>
+        {
+            var picker = Dialog as DatePickerDialog ?? throw new HostException("no date picker open");
+            picker.UpdateDate(date.Year, date.Month - 1, date.Day);
+        });
+
         /// <summary>Taps the action of the newest snackbar shown.</summary>
         public static void SnackbarAction()
         {

@@ -43,8 +43,12 @@ namespace AndroidStub
             DataDir = Path.GetFullPath(dataDir);
             foreach (string folder in new[] { "files", "cache", "shared_prefs" })
                 Directory.CreateDirectory(Path.Combine(DataDir, folder));
-            // On Android the .NET personal folder is the app's files folder.
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(DataDir, "files"));
+            // On Android the .NET personal (documents) folder is the app's files folder; .NET on Linux takes it
+            // from the XDG user-dirs file.
+            string config = Path.Combine(DataDir, ".config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "user-dirs.dirs"), "XDG_DOCUMENTS_DIR=\"" + Path.Combine(DataDir, "files") + "\"\n");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
             ResourceTable.AppAssembly = appAssembly;
             AppManifest.AppAssembly = appAssembly;
             if (preferences != null && preferences.Count > 0)
