@@ -126,12 +126,18 @@ namespace Android.App
         public Intent Intent => _intent;
 
         /// <summary>Sends the intent as the system would: starts the activity or delivers the broadcast.</summary>
-        public void Send()
+        public void Send() => Send(null, 0, null);
+
+        /// <summary>Sends the intent with the extras of fillInIntent added (as the system does for a USB permission answer).</summary>
+        public void Send(Context context, int code, Intent fillInIntent)
         {
+            var intent = new Intent(_intent);
+            if (fillInIntent != null)
+                intent.PutExtras(fillInIntent);
             if (_broadcast)
-                AndroidStub.Broadcasts.Send(_intent);
+                AndroidStub.Broadcasts.Send(intent);
             else
-                AndroidStub.ActivityManager.Send(_intent);
+                AndroidStub.ActivityManager.Send(intent);
         }
     }
 
