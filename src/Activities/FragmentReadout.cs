@@ -784,7 +784,7 @@ namespace MiniReader.Activities
                 // Without personal data the entry is built from the card alone and inserted first,
                 // so the link step below can update an existing row.
                 SportidentCard card = cardDataRecord.RawCardData.SportidentCard;
-                var entryRecord = EventManager.Activities.CreateEntryRecordFromCard(card);
+                var entryRecord = EventManager.Activities.CreateEntryRecordFromCard(card, false);
                 EventDatabase.InsertEntryRecord(entryRecord);
                 LinkCardDataRecordToExistingEntryRecordAndAssignClass(entryRecord, cardDataRecord);
             }

@@ -443,8 +443,8 @@ namespace MiniReader.Activities.Event {
                     this.ShowConfirmCancelDialog (
                         this.GetString (Resource.String.text_importMapAndCourseData),
                         this.GetString (Resource.String.text_importMapAndCourseData2),
-                        yesAction: () => this.ImportCourseData (),
-                        noAction: () => _importCourseDataSnackbar = null
+                        confirmAction: () => this.ImportCourseData (),
+                        cancelAction: () => _importCourseDataSnackbar = null
                     );
                 });
 

@@ -295,7 +295,7 @@ namespace MiniReader.Activities.MobileReader
                 {
                     // New cards reload the page data. Other changes only redraw what is already
                     // loaded.
-                    if (changeType == EventDatabase.ChangeType.Add)
+                    if (changeType == EventDatabase.ChangeType.Inserted)
                     {
                         _mainListAdapter.RefreshCurrentPage(true);
                     }

@@ -260,7 +260,7 @@ namespace MiniReader.Activities.MobileReader
                 // The database counts are read inside the UI-thread action, so they run on the UI
                 // thread.
                 int allCards = GetCardDataRecordsCount(EventId);
-                int cardsUploaded = GetCardDataRecordsCount(EventId, onlyUploaded: true);
+                int cardsUploaded = GetCardDataRecordsCount(EventId, uploadSuccessful: true);
                 string cardsUploadedText = $"{cardsUploaded} of {allCards}";
 
                 int queuedForUpload = 0;
