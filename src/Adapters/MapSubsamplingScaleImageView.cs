@@ -5,7 +5,7 @@ using Android.Util;
 using DaveMorrisseyLabs.SubScaleView;
 using MiniReader.Application;
 using SkiaSharp;
-using SkiaSharp.Extended.Svg;
+using Svg.Skia;
 using System;
 
 namespace MiniReader.Adapters
@@ -56,8 +56,8 @@ namespace MiniReader.Adapters
 
             if (_overlaySvg!=null)
             {
-                float ovlWidth = _overlaySvg.CanvasSize.Width;
-                float ovlHeight = _overlaySvg.CanvasSize.Height;
+                float ovlWidth = _overlaySvg.Picture.CullRect.Width;
+                float ovlHeight = _overlaySvg.Picture.CullRect.Height;
 
                 PointF topLeft = SourceToViewCoord(0, 0);
                 PointF bottomRight = SourceToViewCoord(SWidth, SHeight);
@@ -74,7 +74,7 @@ namespace MiniReader.Adapters
                     {
                         // Skia renders straight into the bitmap's pixel memory; stride is width
                         // times 4 bytes for 32-bit pixels.
-                        using (var surface = SKSurface.Create(canvas.Width, canvas.Height, SKColorType.Rgba8888, SKAlphaType.Premul, bmp.LockPixels(), canvas.Width * 4))
+                        using (var surface = SKSurface.Create(new SKImageInfo(canvas.Width, canvas.Height, SKColorType.Rgba8888, SKAlphaType.Premul), bmp.LockPixels(), canvas.Width * 4))
                         {
                             var skcanvas = surface.Canvas;
                             skcanvas.Scale(ratio, ratio);

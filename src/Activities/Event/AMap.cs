@@ -18,7 +18,7 @@ using MiniReader.Adapters;
 using MiniReader.Entities.XML.IofDefinitions;
 using MiniReader.Entities.Event;
 using MiniReader.Helpers;
-using SkiaSharp.Extended.Svg;
+using Svg.Skia;
 using Class = MiniReader.Entities.Event.Class;
 using Course = MiniReader.Entities.Event.Course;
 
