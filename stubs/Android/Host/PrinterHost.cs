@@ -26,13 +26,13 @@ namespace AndroidStub
         /// <summary>Whether the printer answers the identity query; off, the app finds it unsupported.</summary>
         public static bool AnswersIdentity { get; set; } = true;
 
-        /// <summary>The jobs printed so far: connections that carried more than queries.</summary>
-        public static int JobCount
+        /// <summary>Every byte of each job printed so far (a connection that carried more than queries), oldest first.</summary>
+        public static IReadOnlyList<byte[]> Jobs
         {
             get
             {
                 lock (_gate)
-                    return _jobs.Count;
+                    return _jobs.Select(j => j.Bytes).ToList();
             }
         }
 
@@ -120,7 +120,7 @@ namespace AndroidStub
                     || pictureWidth > 0 && (unit.Kind == EscPosKind.LineFeed || unit.Kind == EscPosKind.Command && unit.Length == 1);
                 if (!inPicture && pictureWidth > 0)
                 {
-                    text.Append("[bitmap " + pictureWidth + "x" + pictureHeight + "]\n");
+                    AppendLine(text, "[bitmap " + pictureWidth + "x" + pictureHeight + "]");
                     pictureWidth = pictureHeight = 0;
                 }
                 switch (unit.Kind)
@@ -153,18 +153,26 @@ namespace AndroidStub
                         pictureHeight += Math.Min(unit.Arg2, lineSpacing);
                         break;
                     case EscPosKind.Raster:
-                        text.Append("[bitmap " + unit.Arg + "x" + unit.Arg2 + "]\n");
+                        AppendLine(text, "[bitmap " + unit.Arg + "x" + unit.Arg2 + "]");
                         break;
                     case EscPosKind.Qr:
-                        text.Append("[qr " + Encoding.ASCII.GetString(data, unit.Start + 7, unit.Arg) + "]\n");
+                        AppendLine(text, "[qr " + Encoding.ASCII.GetString(data, unit.Start + 7, unit.Arg) + "]");
                         break;
                 }
             }
             if (pending.Count > 0)
                 text.Append((gbk ? Encoding.GetEncoding(936) : encoding).GetString(pending.ToArray()));
             if (pictureWidth > 0)
-                text.Append("[bitmap " + pictureWidth + "x" + pictureHeight + "]\n");
+                AppendLine(text, "[bitmap " + pictureWidth + "x" + pictureHeight + "]");
             return text.ToString();
+        }
+
+        /// <summary>A picture or QR code on a line of its own.</summary>
+        static void AppendLine(StringBuilder text, string line)
+        {
+            if (text.Length > 0 && text[text.Length - 1] != '\n')
+                text.Append('\n');
+            text.Append(line).Append('\n');
         }
 
         /// <summary>The code page of an ESC t table: the tables of the app's Codepage, and the printer's own 437 and 850.</summary>
