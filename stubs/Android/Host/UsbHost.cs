@@ -1,6 +1,7 @@
 // Stand-in for plugging the station into the phone's USB port: attach lists the station (VID 0x10C4, PID 0x800A)
 // and sends USB_DEVICE_ATTACHED to the activity whose intent filter asks for it; detach removes it and broadcasts
 // USB_DEVICE_DETACHED to the registered receivers. The station's behaviour is the SDK stand-in's simulated station.
+using System.Linq;
 using Android.Content;
 using Android.Hardware.Usb;
 
@@ -18,10 +19,12 @@ namespace AndroidStub
 
         /// <summary>
         /// Plugs the station in: each plug gets the next device path on bus 1, as Linux numbers them. The serial
-        /// number is the station's (the host passes the simulated station's).
+        /// number is the station's (the host passes the simulated station's). A plugged station stays as it is.
         /// </summary>
         public static UsbDevice Attach(string serialNumber)
         {
+            if (Attached)
+                return UsbManager.Instance.DeviceList.Values.First();
             var device = new UsbDevice("/dev/bus/usb/001/" + (++_deviceNumber).ToString("000"), StationVendorId, StationProductId,
                 "SPORTident USB to UART Bridge Controller", serialNumber);
             UsbManager.Attach(device);
