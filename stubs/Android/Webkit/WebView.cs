@@ -271,8 +271,7 @@ namespace Android.Webkit
     {
         internal WebResourceRequest(string url, string method, IDictionary<string, string> headers)
         {
-            // The skeleton's placeholder Uri has no Parse; part 1's Android.Net.Uri.Parse is found at run time.
-            Url = (Android.Net.Uri)typeof(Android.Net.Uri).GetMethod("Parse", new[] { typeof(string) }).Invoke(null, new object[] { url });
+            Url = Android.Net.Uri.Parse(url);
             Method = method;
             RequestHeaders = headers;
         }
