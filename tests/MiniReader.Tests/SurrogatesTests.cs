@@ -11,31 +11,13 @@ using Xunit;
 
 namespace MiniReader.Tests
 {
+	// The app registers the surrogates when it starts (MiniReaderApp.OnCreate).
+	[Collection(PhoneCollection.NAME)]
 	public class SurrogatesTests
 	{
-		/// <summary>
-		/// Registers the surrogates as MiniReader.OnCreate does; a model already in use is left as it is.
-		/// </summary>
-		private static void RegisterSurrogates()
-		{
-			lock (RuntimeTypeModel.Default)
-			{
-				if (RuntimeTypeModel.Default.IsDefined(typeof(SportidentCard)))
-				{
-					return;
-				}
-				RuntimeTypeModel.Default.Add(typeof(SportidentCard), false).SetSurrogate(typeof(SportidentCardSurrogate));
-				RuntimeTypeModel.Default.Add(typeof(CardPunchData), false).SetSurrogate(typeof(CardPunchDataSurrogate));
-				RuntimeTypeModel.Default.Add(typeof(SportidentTime), false).SetSurrogate(typeof(SportidentTimeSurrogate));
-				RuntimeTypeModel.Default.Add(typeof(CardPersonalData), false).SetSurrogate(typeof(CardPersonalDataSurrogate));
-				RuntimeTypeModel.Default.Add(typeof(System.Version), false).SetSurrogate(typeof(VersionSurrogate));
-			}
-		}
-
 		[Fact]
 		public void CardWithPersonalDataAndPunchesRoundTripsThroughCardData()
 		{
-			RegisterSurrogates();
 			DateTime day = new DateTime(2000, 1, 1);
 			var card = new SportidentCard { Siid = "8123456", ReadoutDateTime = DateTime.Now, CardType = CardType.SIAC };
 			card.PersonalData.FirstName = "Ada";

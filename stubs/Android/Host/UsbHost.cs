@@ -26,7 +26,7 @@ namespace AndroidStub
             if (Attached)
                 return UsbManager.Instance.DeviceList.Values.First();
             var device = new UsbDevice("/dev/bus/usb/001/" + (++_deviceNumber).ToString("000"), StationVendorId, StationProductId,
-                "SPORTident USB to UART Bridge Controller", serialNumber);
+                "USB to UART Bridge Controller", serialNumber);
             UsbManager.Attach(device);
             var intent = new Intent(UsbManager.ActionUsbDeviceAttached);
             intent.PutExtra(UsbManager.ExtraDevice, device);
