@@ -168,6 +168,10 @@ namespace Phone
                     string[] pair = args[++i].Split('=', 2);
                     preferences[pair[0]] = pair[1];
                 }
+                else if (args[i] == "--station-mode")
+                {
+                    SimulatedStation.Instance.Config.OperatingMode = Enum.Parse<OperatingMode>(args[++i], true);
+                }
             }
             Start(dataDir, preferences);
             Console.WriteLine(Host.Screen());

@@ -143,12 +143,16 @@ namespace AndroidStub
                 return;
             }
             Resume(record);
-            if (top != null && top.State != ActivityState.Destroyed)
+            // As on Android, the activity below stops once the new one is up: after what is already queued.
+            MainThread.Post(() =>
             {
-                Stop(top);
-                if (top.Finishing)
-                    Destroy(top);
-            }
+                if (top != null && top.State != ActivityState.Destroyed && top.State != ActivityState.Resumed)
+                {
+                    Stop(top);
+                    if (top.Finishing)
+                        Destroy(top);
+                }
+            });
         }
 
         static ActivityRecord TopRecord()
