@@ -77,6 +77,18 @@ namespace CenterServer
             }
         }
 
+        /// <summary>
+        /// Stands for OCAD's upload of an event's course files: the files of the folder become the
+        /// event's files under ocad/, with a new index. A test's own call in its process.
+        /// </summary>
+        public static void UploadOcadFiles(Server server, int eventId, string folder)
+        {
+            lock (server._state.Lock)
+            {
+                server._state.Events.First(e => e.Id == eventId).AddFolder(folder, "ocad");
+            }
+        }
+
         private static Server Create(string[] args, bool quiet)
         {
             var builder = WebApplication.CreateBuilder(args);
