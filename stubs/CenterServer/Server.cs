@@ -6,6 +6,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -332,7 +333,14 @@ namespace CenterServer
                 int eventId = int.TryParse(request.Query["eventId"], out var queryEventId) ? queryEventId
                     : route.StartsWith("events/") && int.TryParse(route.Split('/')[1], out var routeEventId) ? routeEventId : 0;
                 var user = userId == null ? null : state.FindUser(userId.Value);
-                return Pages.Html(Pages.Frontend(area + "/" + route, user?.Account, state.Events.FirstOrDefault(e => e.Id == eventId)));
+                var centerEvent = state.Events.FirstOrDefault(e => e.Id == eventId);
+                // An event's results page gives its published results as a file to download.
+                if (route == $"events/{eventId}/results" && centerEvent?.PublishResults == true && centerEvent.PublishedResults != null)
+                {
+                    request.HttpContext.Response.Headers.ContentDisposition = $"attachment; filename=results-{centerEvent.Slug}.html";
+                    return Results.Bytes(Encoding.UTF8.GetBytes(Pages.ResultsPage(centerEvent.PublishedResults, centerEvent.PublishedRevision.Value)), "text/html");
+                }
+                return Pages.Html(Pages.Frontend(area + "/" + route, user?.Account, centerEvent));
             });
             app.MapGet("/admin/{**route}", (HttpRequest request, string route) => Frontend(request, "admin", route ?? ""));
             app.MapGet("/admin-classic/{**route}", (HttpRequest request, string route) => Frontend(request, "admin-classic", route ?? ""));

@@ -3,6 +3,7 @@ using Android.Widget;
 using AndroidStub;
 using MiniReader.Activities;
 using MiniReader.Application;
+using MiniReader.Application.Event;
 using Xunit;
 
 namespace MiniReader.Tests
@@ -56,6 +57,44 @@ namespace MiniReader.Tests
 			Assert.Empty(AppManager.Settings.SportidentCenterOAuthRefreshToken);
 			Assert.True(MainThread.Invoke(() => Host.Find("wait_et_sportidentCenterlPassword").IsShown));
 			Host.Back();
+		}
+
+		private static void Rename(string name)
+		{
+			Host.Tap("et_eventName");
+			Host.Type("_etDialogInput", name);
+			Host.DialogAction("positive");
+		}
+
+		private static void ExpireAccessToken() =>
+			typeof(SportidentCenter).GetProperty(nameof(SportidentCenter.AccessToken)).SetValue(null, "expired");
+
+		[Fact]
+		public void AnExpiredTokenIsRenewedOnceAndAFailedRenewalRollsTheLinkedEventBack()
+		{
+			_phone.SignIn("runner", "runner-58-secret");
+			try
+			{
+				int centerEventId = _phone.OpenLinkedCompetition().EventSettings.CenterEventId;
+				ExpireAccessToken();
+				Rename("Renewed");
+				Assert.NotEqual("expired", SportidentCenter.AccessToken);
+				Assert.Equal("Renewed", SportidentCenter.Event.GetEvent(centerEventId).name);
+				Assert.Equal("Renewed", EventDatabase.GetEventRecord(EventManager.EventId).Name);
+
+				ExpireAccessToken();
+				AppManager.Settings.SportidentCenterOAuthRefreshToken = "revoked";
+				int toasts = Recorded.Toasts.Count;
+				Rename("Refused");
+				Assert.Equal("Renewed", Text("et_eventName"));
+				Assert.Equal("Renewed", EventManager.EventRecord.Name);
+				Assert.Equal("Communication with SPORTident Center failed.", Recorded.Toasts.Skip(toasts).Single());
+				Assert.Equal("expired", SportidentCenter.AccessToken);
+			}
+			finally
+			{
+				_phone.SignOut();
+			}
 		}
 	}
 }

@@ -84,12 +84,16 @@ namespace MiniReader.Tests
 			return line.Trim().Split(' ', ':')[1];
 		}
 
+		/// <summary>The view with that id in a list's row.</summary>
+		public static Android.Views.View InRow(string listIdName, int row, string idName) =>
+			MainThread.Invoke(() => ((Android.Views.ViewGroup)Host.Find(listIdName)).GetChildAt(row).FindViewById(Host.IdOf(idName)));
+
 		/// <summary>Taps a shown, enabled view of a list's row, as a finger on that row's button.</summary>
 		public static void TapInRow(string listIdName, int row, string idName)
 		{
+			var view = InRow(listIdName, row, idName);
 			Host.Run(() =>
 			{
-				var view = ((Android.Views.ViewGroup)Host.Find(listIdName)).GetChildAt(row).FindViewById(Host.IdOf(idName));
 				Assert.True(view.IsShown && view.Enabled, idName + " is not shown or disabled");
 				view.PerformClick();
 			});

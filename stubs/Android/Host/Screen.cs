@@ -179,6 +179,11 @@ namespace AndroidStub
                     if (id == null && string.IsNullOrEmpty(input.Error))
                         return null;
                     break;
+                case Android.Webkit.WebView web:
+                    // The page's URL, status and its text without markup.
+                    if (web.Page != null)
+                        state = web.Page + " " + Quote(System.Text.RegularExpressions.Regex.Replace(web.Page.Text ?? "", "<[^>]*>|\\s+", " ").Trim());
+                    break;
                 case ImageView image:
                     if (image.ImageResource != 0)
                         state = "@" + ResourceTable.NameOf(image.ImageResource);

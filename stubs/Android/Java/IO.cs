@@ -12,11 +12,12 @@ namespace Java.IO
             Path = path;
         }
 
-        public File(File parent, string child) : this(System.IO.Path.Combine(parent.Path, child))
+        public File(File parent, string child) : this(parent.Path, child)
         {
         }
 
-        public File(string parent, string child) : this(System.IO.Path.Combine(parent, child))
+        /// <summary>As in Java, a child that starts with a slash still lies inside the parent.</summary>
+        public File(string parent, string child) : this(System.IO.Path.Combine(parent, child.TrimStart('/')))
         {
         }
 
