@@ -9,6 +9,7 @@ using MiniReader.Adapters;
 using MiniReader.Application;
 using MiniReader.Application.Center;
 using MiniReader.Application.Event;
+using MiniReader.Testing;
 using SkiaSharp;
 using Xunit;
 
@@ -130,7 +131,7 @@ namespace MiniReader.Tests
 		}
 
 		[Fact]
-		public void ANewIndexRevisionFetchesOnlyTheChangedFilesAndReimportsOnlyNewCourses()
+		public void ANewIndexRevisionFetchesOnlyTheChangedFilesAndNewCoursesAwaitTheImportSnackbar()
 		{
 			int centerEventId = OpenCompetitionWithOcadFiles();
 			string folder = Directory.CreateTempSubdirectory().FullName;
@@ -147,7 +148,9 @@ namespace MiniReader.Tests
 				Assert.Equal(mapWritten, File.GetLastWriteTimeUtc(LocalFile("ocad-latest", "map-1.png")));
 				Assert.Equal(indexRevision, EventManager.EventRecord.ClassCourseData.ImportedIndexRevisionId);
 
-				// New courses: the long course is longer now; the map stays as it was.
+				// New courses, while the event has an entry: the long course is longer now; the map stays as it
+				// was. They wait for the import snackbar of the map.
+				Host.Run(() => TestDataGenerator.AddAndEvaluateRandomEntry());
 				foreach (string file in Directory.GetFiles(SEED_OCAD_FOLDER))
 				{
 					File.Copy(file, System.IO.Path.Combine(folder, System.IO.Path.GetFileName(file)));
@@ -156,6 +159,11 @@ namespace MiniReader.Tests
 				File.WriteAllText(courses, File.ReadAllText(courses).Replace("<Length>3400</Length>", "<Length>3600</Length>"));
 				CenterServer.Server.UploadOcadFiles(_phone.Center, centerEventId, folder);
 				CheckForUpdates();
+				Assert.Equal(coursesRevision, EventManager.EventRecord.ClassCourseData.ImportedCoursesRevisionId);
+				Host.Menu("optionShowMap");
+				Host.SnackbarAction();
+				Host.DialogAction("positive");
+				Host.Back();
 				data = EventManager.EventRecord.ClassCourseData;
 				Assert.NotEqual(coursesRevision, data.ImportedCoursesRevisionId);
 				var longCourse = data.Courses.Values.Single(c => c.Name == "Long");
