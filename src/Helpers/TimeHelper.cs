@@ -63,18 +63,28 @@ namespace MiniReader.Helpers
 
 		/// <summary>
 		/// The clock time as HH:mm:ss, with tenths of a second when deciseconds is set.
+		/// DateTime.MinValue (no time) gives an empty text.
 		/// </summary>
 		public static string GetTimeString(DateTime clockTime, bool deciseconds)
 		{
+			if (clockTime == DateTime.MinValue)
+			{
+				return string.Empty;
+			}
 			return clockTime.ToString(deciseconds ? "HH:mm:ss.f" : "HH:mm:ss", CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
 		/// An elapsed time as m:ss, or h:mm:ss from one hour on, with tenths of a second when
-		/// deciseconds is set; the tenths are cut, not rounded.
+		/// deciseconds is set; the tenths are cut, not rounded. TimeSpan.MinValue (no time) gives an
+		/// empty text.
 		/// </summary>
 		public static string GetTimeSpanString(TimeSpan timeSpan, bool deciseconds)
 		{
+			if (timeSpan == TimeSpan.MinValue)
+			{
+				return string.Empty;
+			}
 			string sign = timeSpan < TimeSpan.Zero ? "-" : string.Empty;
 			timeSpan = timeSpan.Duration();
 			string text = timeSpan.TotalHours >= 1
