@@ -41,7 +41,14 @@ namespace Phone
                     WebHost.WaitIdle();
                     break;
                 case "tap":
-                    Host.Tap(id);
+                    if (words.Length > 2)
+                    {
+                        Host.Tap(id, int.Parse(words[2]));
+                    }
+                    else
+                    {
+                        Host.Tap(id);
+                    }
                     break;
                 case "long":
                     Host.LongPress(id);
@@ -78,6 +85,9 @@ namespace Phone
                     break;
                 case "dialog":
                     Host.DialogAction(id);
+                    break;
+                case "date":
+                    Host.PickDate(DateTime.ParseExact(id, "yyyy-MM-dd", CultureInfo.InvariantCulture));
                     break;
                 case "attach":
                     UsbHost.Attach(SimulatedStation.Instance.Config.SerialNumber);

@@ -95,6 +95,15 @@ namespace AndroidStub
             Do(() => Input.Tap(view, OwnerActivity(view)));
         }
 
+        /// <summary>Taps the view number index (from 0) of those with that id on screen, e.g. an icon in a list's row.</summary>
+        public static void Tap(string idName, int index)
+        {
+            int id = IdOf(idName);
+            View view = MainThread.Invoke(() => Descendants(Dialog?.Content ?? Current.ContentRoot).Where(v => v.Id == id && v.IsShown).ElementAtOrDefault(index))
+                ?? throw new HostException("no view " + idName + " number " + index + " on screen");
+            Do(() => Input.Tap(view, OwnerActivity(view)));
+        }
+
         public static void LongPress(string idName)
         {
             View view = Get<View>(idName);

@@ -123,11 +123,15 @@ namespace AndroidStub
                         text.Append(' ', 2 * depth + 2).AppendLine(entry.Child < 0
                             ? "[" + entry.Group + "]" + (expandable.IsGroupExpanded(entry.Group) ? "v " : "> ") + RowText(entry.View)
                             : "  [" + entry.Group + "." + entry.Child + "] " + RowText(entry.View));
+                    foreach (View footer in expandable.Footers)
+                        Dump(footer, depth, text);
                     return;
                 case ListView list:
                     for (int i = 0; i < list.Rows.Count; i++)
                         if (list.Rows[i].Visibility == ViewStates.Visible)
                             text.Append(' ', 2 * depth + 2).AppendLine("[" + i + "] " + RowText(list.Rows[i]));
+                    foreach (View footer in list.Footers)
+                        Dump(footer, depth, text);
                     return;
                 case RecyclerView recycler:
                     for (int i = 0; i < recycler.Holders.Count; i++)

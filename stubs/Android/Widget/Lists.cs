@@ -193,7 +193,6 @@ namespace Android.Widget
     public class ListView : AbsListView
     {
         IListAdapter _adapter;
-        readonly List<View> _footers = new List<View>();
 
         public ListView(Context context) : base(context)
         {
@@ -218,9 +217,11 @@ namespace Android.Widget
         /// <summary>The row views of the last layout pass, by position.</summary>
         internal List<View> Rows { get; } = new List<View>();
 
+        internal List<View> Footers { get; } = new List<View>();
+
         public void AddFooterView(View view)
         {
-            _footers.Add(view);
+            Footers.Add(view);
             Dirty = true;
             RequestLayout();
         }
@@ -236,7 +237,12 @@ namespace Android.Widget
                 if (row.ParentGroup == null)
                     AddView(row);
             }
-            foreach (View footer in _footers)
+            AddFooters();
+        }
+
+        protected void AddFooters()
+        {
+            foreach (View footer in Footers)
                 if (footer.ParentGroup == null)
                     AddView(footer);
         }
@@ -324,6 +330,7 @@ namespace Android.Widget
                 for (int child = 0; child < children; child++)
                     Add(group, child, _adapter.GetChildView(group, child, child == children - 1, null, this));
             }
+            AddFooters();
         }
 
         void Add(int group, int child, View view)
