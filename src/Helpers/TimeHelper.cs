@@ -76,8 +76,8 @@ namespace MiniReader.Helpers
 
 		/// <summary>
 		/// An elapsed time as m:ss, or h:mm:ss from one hour on, with tenths of a second when
-		/// deciseconds is set; the tenths are cut, not rounded. TimeSpan.MinValue (no time) gives an
-		/// empty text.
+		/// deciseconds is set; the tenths are cut, not rounded. TimeSpan.MinValue, the mark of a
+		/// split without a time that callers format before they check it, gives an empty text.
 		/// </summary>
 		public static string GetTimeSpanString(TimeSpan timeSpan, bool deciseconds)
 		{
