@@ -1,5 +1,8 @@
 using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
+using MiniReader.Application.Event;
+using MiniReader.Entities.Event;
 using MiniReader.Entities.XML.IofDefinitions;
 using Xunit;
 
@@ -32,37 +35,27 @@ namespace MiniReader.Tests
 </CourseData>";
 
 		[Fact]
-		public void CoursesFileIsReadAsTheCourseImportReadsIt()
+		public void CoursesFileIsImportedIntoClassesCoursesControlsAndMap()
 		{
-			// Read as OcadFileManager.GetCourseData reads the courses file.
-			var serializer = new XmlSerializer(typeof(CourseData));
-			var courseData = (CourseData)serializer.Deserialize(new StringReader(COURSES_XML));
+			// Read as OcadFileManager.GetCourseData reads the courses file, imported as EventManager.Classes.ImportCourseData does.
+			var courseData = (CourseData)new XmlSerializer(typeof(CourseData)).Deserialize(new StringReader(COURSES_XML));
+			var classCourseData = new ClassCourseData();
+			var update = new ClassCourseDataUpdate(classCourseData);
+			update.ImportIofRaceCourseData(courseData.RaceCourseData[0], "index-1", "courses-1", courseData.createTime, true);
+			classCourseData.ImportClassCourseData(update);
 
-			Assert.True(courseData.createTimeSpecified);
-			RaceCourseData race = Assert.Single(courseData.RaceCourseData);
+			Entities.Event.Class h21 = classCourseData.Classes.Values.Single(c => c.Name == "H21");
+			Entities.Event.Course course = classCourseData.Courses[h21.CourseId];
+			Assert.Equal(("A", "7", "S1", "F1"), (course.Name, course.ImportedCourseId, course.DefaultCourseVariant.StartControl, course.DefaultCourseVariant.FinishControl));
+			CourseSection section = classCourseData.CourseSections[course.DefaultCourseVariant.SectionIds[0]];
+			Assert.Equal(new[] { "31" }, section.ControlCodes);
+			Assert.Equal((2500, 0), (section.LengthMeters, section.ClimbMeters));
 
-			Map map = Assert.Single(race.Map);
-			Assert.Equal(MapPositionUnit.mm, map.MapPositionTopLeft.unit);
-			Assert.Equal(300, map.MapPositionBottomRight.x - map.MapPositionTopLeft.x);
-			Assert.Equal("PositionTopLeft", Assert.Single(map.Extensions.Any).LocalName);
-
-			Assert.Equal(new[] { "S1", "31" }, new[] { race.Control[0].Id.Value, race.Control[1].Id.Value });
-			Assert.Equal(ControlType.Start, race.Control[0].type);
-			Assert.Equal(47.42, race.Control[1].Position.lat);
-
-			Course course = Assert.Single(race.Course);
-			Assert.Equal("7", course.Id.Value);
-			Assert.Equal("A", course.Name);
-			Assert.True(course.LengthSpecified);
-			Assert.False(course.ClimbSpecified);
-			Assert.Equal(new[] { ControlType.Start, ControlType.Control, ControlType.Finish }, System.Array.ConvertAll(course.CourseControl, c => c.type));
-			Assert.True(course.CourseControl[1].typeSpecified);
-			Assert.Equal("31", Assert.Single(course.CourseControl[1].Control));
-
-			ClassCourseAssignment assignment = Assert.Single(race.ClassCourseAssignment);
-			Assert.Equal("H21", assignment.ClassName);
-			Assert.Equal("A", assignment.CourseName);
-			Assert.Null(assignment.CourseFamily);
+			Assert.Equal(new[] { "S1", "31" }, update.NewControls.Select(c => c.ControlId));
+			Assert.Equal(47.42f, update.NewControls[1].Coordinates.Lat);
+			Entities.Event.Map map = Assert.Single(update.NewMaps);
+			Assert.Equal(("map-1.png", 300f, 210f, 47.4f), (map.FileName, map.WidthMm, map.HeightMm, map.TopLeft.Lat));
+			Assert.Equal("courses-1", classCourseData.ImportedCoursesRevisionId);
 		}
 	}
 }

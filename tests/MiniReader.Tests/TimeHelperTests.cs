@@ -33,6 +33,8 @@ namespace MiniReader.Tests
 			Assert.Equal("5:07", TimeHelper.GetTimeSpanString(new TimeSpan(0, 0, 5, 7, 890), false));
 			Assert.Equal("1:02:03.9", TimeHelper.GetTimeSpanString(clock.AddHours(-1).AddMinutes(-2).AddSeconds(-3).AddMilliseconds(-990), clock, true));
 			Assert.Equal("-0:04", TimeHelper.GetTimeSpanString(TimeSpan.FromSeconds(-4), false));
+			// No time (the MinValue marks) reads as nothing.
+			Assert.Equal("", TimeHelper.GetTimeString(DateTime.MinValue, false) + TimeHelper.GetTimeSpanString(TimeSpan.MinValue, true));
 			Assert.Equal(new DateTime(2024, 5, 4, 23, 59, 59, 999), TimeHelper.GetOneMillisecondBeforeMidnight(clock));
 		}
 	}
