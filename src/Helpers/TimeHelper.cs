@@ -63,9 +63,14 @@ namespace MiniReader.Helpers
 
 		/// <summary>
 		/// The clock time as HH:mm:ss, with tenths of a second when deciseconds is set.
+		/// DateTime.MinValue (no time) gives an empty text.
 		/// </summary>
 		public static string GetTimeString(DateTime clockTime, bool deciseconds)
 		{
+			if (clockTime == DateTime.MinValue)
+			{
+				return string.Empty;
+			}
 			return clockTime.ToString(deciseconds ? "HH:mm:ss.f" : "HH:mm:ss", CultureInfo.InvariantCulture);
 		}
 
