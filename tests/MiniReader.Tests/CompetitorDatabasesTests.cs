@@ -73,6 +73,38 @@ namespace MiniReader.Tests
 		}
 
 		[Fact]
+		public void RegistrationPicksACompetitorFromTheEventsDatabase()
+		{
+			_phone.Home();
+			CenterServer.Server.GiveSubscription(_phone.Center, 57);
+			_phone.SignIn("demo", "demo-57-secret");
+			try
+			{
+				StaticDatabase.DeleteCompetitorDatabaseRecord(DATABASE);
+				CompetitorDatabaseManager.DownloadCompetitorDatabases();
+				var picked = StaticDatabase.GetCompetitorRecords(DATABASE).OrderBy(c => c.FirstName).Last();
+				EventSteps.NewCompetition(EventSteps.UniqueName("Database"));
+				Host.Select("sp_selectCompetitorDatabase", 2);
+				Assert.Equal(DATABASE, EventManager.EventRecord.EventSettings.CompetitorDatabaseId);
+				EventSteps.AddClass("H21", "31 32");
+				Host.Back();
+				Host.Tab(0);
+
+				Host.Tap("btn_NewRegistration");
+				EventSteps.WaitFor<ASelectCompetitor>();
+				Host.Type("et_searchInDatabase", picked.FirstName);
+				Host.Row("lv_db", 0);
+				EventSteps.WaitFor<AEditCompetitor>();
+				Assert.Equal((picked.CardNumber, picked.FirstName, picked.FamilyName, picked.PersonalData.City),
+					(EventSteps.Text("aecp_et_cardNumber"), EventSteps.Text("aecp_et_firstName"), EventSteps.Text("aecp_et_familyName"), EventSteps.Text("aecp_et_city")));
+			}
+			finally
+			{
+				_phone.SignOut();
+			}
+		}
+
+		[Fact]
 		public void DeltasBringNewChangedAndDeletedCompetitorsAndPostLocalChangesBack()
 		{
 			CenterServer.Server.GiveSubscription(_phone.Center, 57);
