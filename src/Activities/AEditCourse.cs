@@ -505,6 +505,7 @@ namespace MiniReader.Activities
                 else
                 {
                     var tempClass = EventManager.Classes.CreateNewClass(className, _courseId);
+                    _classId = tempClass.Id;
                     tempClass.MassStartTime = _massStartTime;
 
                     EventManager.EventRecord.ClassCourseData.LastModification = DateTime.UtcNow;

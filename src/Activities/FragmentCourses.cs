@@ -299,8 +299,8 @@ namespace MiniReader.Activities
             // The in-memory record is changed first, then stamped and persisted as
             // ClassCourseData. That update type is what makes the handler reload both the list and
             // the subtitle.
-            EventManager.EventRecord.ClassCourseData.Courses.Remove(EventManager.EventRecord.ClassCourseData.Classes[classId].CourseId);
             EventManager.EventRecord.ClassCourseData.Classes.Remove(classId);
+            EventManager.EventRecord.ClassCourseData.Courses.Remove(classId);
             EventManager.EventRecord.ClassCourseData.LastModification = DateTime.UtcNow;
             EventDatabase.UpdateEventRecord(EventManager.EventRecord, EventDatabase.EventRecordUpdateType.ClassCourseData);
             // Results for the class are removed after the record is saved.

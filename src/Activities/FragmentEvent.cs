@@ -316,6 +316,7 @@ namespace MiniReader.Activities {
                     return;
                 }
                 EventManager.UpdateEventRecordWithDataFromCenter(response);
+                EventDatabase.UpdateEventRecord(EventManager.EventRecord, EventDatabase.EventRecordUpdateType.BaseData);
                 LoadTitleText();
             }
             else {
@@ -394,6 +395,7 @@ namespace MiniReader.Activities {
                     return;
                 }
                 EventManager.UpdateEventRecordWithDataFromCenter(response);
+                EventDatabase.UpdateEventRecord(EventManager.EventRecord, EventDatabase.EventRecordUpdateType.BaseData);
             }
             else {
                 // For an event that is not linked, the race zero time follows the start date. For
@@ -590,8 +592,8 @@ namespace MiniReader.Activities {
 
         /// <summary>
         /// Publication switches use the dedicated publication endpoint; other settings send the
-        /// whole event without courses. A linked event is updated from the service response rather
-        /// than saved directly.
+        /// whole event without courses. A linked event is updated from the service response, then
+        /// saved.
         /// </summary>
         private UpdateEventResult UpdateEventSettingsInCenterAndLocally(bool updatePublicationSettings = false) {
             if (EventManager.EventRecord.EventSettings.IsLinkedWithCenter) {
@@ -602,6 +604,7 @@ namespace MiniReader.Activities {
                     return UpdateEventResult.FailedToUpdateInCenter;
                 }
                 EventManager.UpdateEventRecordWithDataFromCenter(response);
+                EventDatabase.UpdateEventRecord(EventManager.EventRecord, EventDatabase.EventRecordUpdateType.EventSettings);
                 // A result upload is attempted after every successful settings change, linked or
                 // not.
                 TryToRunOnUiThread(() => { EventManager.Results.TryToUploadResults(); });

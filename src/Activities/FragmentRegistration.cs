@@ -467,6 +467,7 @@ namespace MiniReader.Activities
 				{
 					EntryRecord entryRecord = EventManager.Activities.CreateEntryRecordFromCard(e.Card, true);
 					EventDatabase.InsertEntryRecord(entryRecord);
+					EventManager.Results.UpdateResultList(entryRecord.ClassId);
 				}
 			}
 		}
@@ -491,6 +492,7 @@ namespace MiniReader.Activities
 				{
 					EntryRecord entryRecord = EventManager.Activities.CreateEntryRecordFromCard(card, true);
 					EventDatabase.InsertEntryRecord(entryRecord);
+					EventManager.Results.UpdateResultList(entryRecord.ClassId);
 				}
 			}
 		}

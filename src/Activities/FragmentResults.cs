@@ -181,8 +181,12 @@ namespace MiniReader.Activities
                 }
 
                 // Records the event's timestamp so DisplayAllResults will not rebuild from a
-                // snapshot that is not newer than this change.
-                _lastDrawnResultTimestamp = e.Timestamp;
+                // snapshot that is not newer than this change; a page off screen has not had its
+                // full draw yet, so it leaves the increments to the one it gets when shown.
+                if (UserVisibleHint)
+                {
+                    _lastDrawnResultTimestamp = e.Timestamp;
+                }
                 LoadSubtitleText();
             });
         }

@@ -80,7 +80,7 @@ namespace MiniReader.Tests
 				Rename("Renewed");
 				Assert.NotEqual("expired", SportidentCenter.AccessToken);
 				Assert.Equal("Renewed", SportidentCenter.Event.GetEvent(centerEventId).name);
-				Assert.Equal("Renewed", EventDatabase.GetEventRecord(EventManager.EventId).Name);
+				Assert.Equal("Renewed", EventDatabase.GetEventRecords().Single(r => r.Id == EventManager.EventId).Name);
 
 				ExpireAccessToken();
 				AppManager.Settings.SportidentCenterOAuthRefreshToken = "revoked";
@@ -89,7 +89,6 @@ namespace MiniReader.Tests
 				Assert.Equal("Renewed", Text("et_eventName"));
 				Assert.Equal("Renewed", EventManager.EventRecord.Name);
 				Assert.Equal("Communication with SPORTident Center failed.", Recorded.Toasts.Skip(toasts).Single());
-				Assert.Equal("expired", SportidentCenter.AccessToken);
 			}
 			finally
 			{

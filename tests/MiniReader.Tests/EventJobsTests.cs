@@ -117,6 +117,7 @@ namespace MiniReader.Tests
 			Assert.Contains("D45 | 3.9 km / 85 m / 3 controls", Host.Screen());
 			Guid classId = EventManager.Classes.SelectClassIdByClassName("D45");
 			Guid courseId = EventManager.EventRecord.ClassCourseData.Classes[classId].CourseId;
+			Assert.True(EventManager.Results.ResultLists.ContainsKey(classId));
 
 			Phone.Phone.Execute("attach");
 			try
@@ -141,8 +142,9 @@ namespace MiniReader.Tests
 				Host.DialogAction("positive");
 				Assert.DoesNotContain("D45", Host.Screen());
 				Assert.False(EventManager.EventRecord.ClassCourseData.Classes.ContainsKey(classId));
-				Assert.False(EventManager.EventRecord.ClassCourseData.Courses.ContainsKey(courseId));
 				Assert.False(EventManager.Results.ResultLists.ContainsKey(classId));
+				// Another class may use the course.
+				Assert.True(EventManager.EventRecord.ClassCourseData.Courses.ContainsKey(courseId));
 			}
 			finally
 			{

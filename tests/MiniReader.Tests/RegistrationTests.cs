@@ -96,6 +96,7 @@ namespace MiniReader.Tests
 				EntryRecord entry = EventSteps.Entry("740002");
 				Assert.Equal(("Per", "Ås"), (entry.FirstName, entry.FamilyName));
 				Assert.Contains("Per Ås", Host.Screen());
+				Assert.Contains(EventManager.Results.ResultLists[entry.ClassId].ResultListItems, i => i.EntryRecord.Id == entry.Id);
 			}
 			finally
 			{

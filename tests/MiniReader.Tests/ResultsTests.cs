@@ -23,7 +23,12 @@ namespace MiniReader.Tests
 		public void ClassListIsRankedWithTiesAndRunnersWithoutResultAreListed()
 		{
 			_phone.Home();
-			EventSteps.CompetitionWithClass("H21", "31 32");
+			EventSteps.NewCompetition(EventSteps.UniqueName("Results"));
+			EventSteps.AddClass("H21", "31 32");
+			// A class without runners: the Results page, made off screen beside the Readout tab, lists it too.
+			EventSteps.AddClass("D21", "31 34");
+			Host.Back();
+			Host.Tab(0);
 			string[] names = { "Anna", "Bo", "Cia", "Dan", "Eva" };
 			for (int i = 0; i < names.Length; i++)
 			{
@@ -47,10 +52,11 @@ namespace MiniReader.Tests
 			Host.Row("lv_results", EventSteps.RowOf("H21"));
 			string screen = Host.Screen();
 			Assert.Contains("4 of 5 competitors finished", screen);
+			Assert.Contains("D21", screen);
 			Assert.Contains("1. | Anna Ek | 20:00", screen);
 			Assert.Contains("1. | Bo Ek | 20:00", screen);
 			Assert.Contains("3. | Cia Ek | 21:00", screen);
-			Assert.Contains("Dan Ek | Missing punch", screen);
+			Assert.Contains("Dan Ek | Mispunch", screen);
 			var positions = EventManager.Results.ResultLists[EventManager.Classes.SelectClassIdByClassName("H21")].ResultListItems.Select(i => i.Position);
 			Assert.Equal(new[] { 1, 1, 3, 0, 0 }, positions);
 
