@@ -200,6 +200,16 @@ namespace CenterServer
             };
         }
 
+        /// <summary>
+        /// Takes back what GiveSubscription gave: the user is unpaid again, as seeded.
+        /// </summary>
+        public void TakeSubscription(int userId)
+        {
+            var account = FindUser(userId).Account;
+            account.trialSubscriptionAvailable = true;
+            account.subscription = null;
+        }
+
         #region stored data
 
         public class User

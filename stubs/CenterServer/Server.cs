@@ -79,6 +79,18 @@ namespace CenterServer
         }
 
         /// <summary>
+        /// Takes back a subscription that GiveSubscription gave, in the test's finally, so that the
+        /// next test runs unpaid.
+        /// </summary>
+        public static void TakeSubscription(Server server, int userId)
+        {
+            lock (server._state.Lock)
+            {
+                server._state.TakeSubscription(userId);
+            }
+        }
+
+        /// <summary>
         /// Stands for OCAD's upload of an event's course files: the files of the folder become the
         /// event's files under ocad/, with a new index. A test's own call in its process.
         /// </summary>

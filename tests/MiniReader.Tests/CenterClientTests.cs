@@ -28,35 +28,42 @@ namespace MiniReader.Tests
 		{
 			_phone.Home();
 			CenterServer.Server.GiveSubscription(_phone.Center, 57);
-			Host.Menu("action_user_account");
-			int toasts = Recorded.Toasts.Count;
-			Host.Type("wait_et_sportidentCenterlUsername", "demo");
-			Host.Type("wait_et_sportidentCenterlPassword", "wrong");
-			Host.Tap("aua_btnSportidentCenterLogin");
-			PhoneFixture.Until(() => Recorded.Toasts.Count > toasts);
-			Assert.Equal("Sign-in failed.", Recorded.Toasts.Last());
-			Assert.False(SportidentCenter.CurrentUser.SignedIn);
+			try
+			{
+				Host.Menu("action_user_account");
+				int toasts = Recorded.Toasts.Count;
+				Host.Type("wait_et_sportidentCenterlUsername", "demo");
+				Host.Type("wait_et_sportidentCenterlPassword", "wrong");
+				Host.Tap("aua_btnSportidentCenterLogin");
+				PhoneFixture.Until(() => Recorded.Toasts.Count > toasts);
+				Assert.Equal("Sign-in failed.", Recorded.Toasts.Last());
+				Assert.False(SportidentCenter.CurrentUser.SignedIn);
 
-			Host.Type("wait_et_sportidentCenterlPassword", "demo-57-secret");
-			Host.Tap("aua_btnSportidentCenterLogin");
-			PhoneFixture.Until(() => Text("aua_btnSportidentCenterLogin") == "Sign out");
-			Assert.Equal("Dora Demo", Text("aua_tvFullName"));
-			Assert.Equal("OK Demo", Text("aua_tvOrganisationName"));
-			Assert.Equal("Test subscription", Text("aua_tv_userInformation5"));
-			Assert.NotEmpty(AppManager.Settings.SportidentCenterOAuthRefreshToken);
+				Host.Type("wait_et_sportidentCenterlPassword", "demo-57-secret");
+				Host.Tap("aua_btnSportidentCenterLogin");
+				PhoneFixture.Until(() => Text("aua_btnSportidentCenterLogin") == "Sign out");
+				Assert.Equal("Dora Demo", Text("aua_tvFullName"));
+				Assert.Equal("OK Demo", Text("aua_tvOrganisationName"));
+				Assert.Equal("Test subscription", Text("aua_tv_userInformation5"));
+				Assert.NotEmpty(AppManager.Settings.SportidentCenterOAuthRefreshToken);
 
-			// The session ends with the app; the next start signs in with the stored refresh token.
-			Host.Back();
-			SportidentCenter.Logout();
-			Host.Menu("action_user_account");
-			PhoneFixture.Until(() => Text("aua_btnSportidentCenterLogin") == "Sign out");
-			Assert.Equal(57, SportidentCenter.CurrentUser.UserId);
+				// The session ends with the app; the next start signs in with the stored refresh token.
+				Host.Back();
+				SportidentCenter.Logout();
+				Host.Menu("action_user_account");
+				PhoneFixture.Until(() => Text("aua_btnSportidentCenterLogin") == "Sign out");
+				Assert.Equal(57, SportidentCenter.CurrentUser.UserId);
 
-			Host.Tap("aua_btnSportidentCenterLogin");
-			Assert.False(SportidentCenter.CurrentUser.SignedIn);
-			Assert.Empty(AppManager.Settings.SportidentCenterOAuthRefreshToken);
-			Assert.True(MainThread.Invoke(() => Host.Find("wait_et_sportidentCenterlPassword").IsShown));
-			Host.Back();
+				Host.Tap("aua_btnSportidentCenterLogin");
+				Assert.False(SportidentCenter.CurrentUser.SignedIn);
+				Assert.Empty(AppManager.Settings.SportidentCenterOAuthRefreshToken);
+				Assert.True(MainThread.Invoke(() => Host.Find("wait_et_sportidentCenterlPassword").IsShown));
+				Host.Back();
+			}
+			finally
+			{
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
+			}
 		}
 
 		private static void Rename(string name)

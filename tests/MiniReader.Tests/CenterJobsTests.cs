@@ -97,6 +97,7 @@ namespace MiniReader.Tests
 			}
 			finally
 			{
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
 				_phone.SignOut();
 			}
 		}
@@ -135,6 +136,7 @@ namespace MiniReader.Tests
 			}
 			finally
 			{
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
 				_phone.SignOut();
 			}
 		}

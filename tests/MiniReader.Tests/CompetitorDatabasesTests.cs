@@ -68,6 +68,7 @@ namespace MiniReader.Tests
 			}
 			finally
 			{
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
 				_phone.SignOut();
 			}
 		}
@@ -100,6 +101,7 @@ namespace MiniReader.Tests
 			}
 			finally
 			{
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
 				_phone.SignOut();
 			}
 		}
@@ -145,6 +147,7 @@ namespace MiniReader.Tests
 			}
 			finally
 			{
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
 				_phone.SignOut();
 			}
 		}

@@ -1,38 +1,52 @@
 using System;
-using MiniReader.Entities.Migration.Event;
+using System.IO;
+using System.Linq;
+using MiniReader.Application;
+using MiniReader.Application.Event;
+using MiniReader.Entities.Event;
 using SQLite;
 using Xunit;
 
 namespace MiniReader.Tests
 {
+	[Collection(PhoneCollection.NAME)]
 	public class MigrationTests
 	{
 		[Fact]
-		public void Migration002FillsTheColumnsThatTheEventListReads()
+		public void AnOldEventFileIsMigratedAndItsEventsAreListed()
 		{
-			using var db = new SQLiteConnection(":memory:");
-			// A version 1 file, after CreateTable has added the version 2 columns with NULL.
-			db.Execute("CREATE TABLE EventRecords (Uuid blob primary key not null, Name varchar, TypeText varchar, StateText varchar, ResultsUploadStateText varchar, NumberOfEntryRecords integer, NumberOfCardDataRecords integer)");
-			db.Execute("CREATE TABLE EntryRecords (Uuid blob primary key not null, EventId varchar)");
-			db.Execute("CREATE TABLE CardDataRecords (Uuid blob primary key not null, EventId varchar)");
-			Guid eventId = Guid.NewGuid();
-			db.Execute("INSERT INTO EventRecords (Uuid, Name) VALUES (?, 'Old')", eventId.ToByteArray());
-			db.Execute("INSERT INTO EventRecords (Uuid, Name) VALUES (?, 'Empty')", Guid.NewGuid().ToByteArray());
-			// EventDatabase binds EventId as a Guid, which is stored as its text.
-			foreach (string table in new[] { "EntryRecords", "EntryRecords", "CardDataRecords" })
+			string path = AppManager.EventDatabasePath;
+			File.Move(path, path + ".aside", true);
+			try
 			{
-				db.Execute("INSERT INTO " + table + " (Uuid, EventId) VALUES (?, ?)", Guid.NewGuid().ToByteArray(), eventId);
-			}
+				// Version 1: event tables without the migration history and without the columns that version 2 added.
+				var old = new EventRecord { Name = "Old" };
+				using (var db = new SQLiteConnection(path))
+				{
+					db.CreateTable<EventRecord>();
+					db.CreateTable<EntryRecord>();
+					db.CreateTable<CardDataRecord>();
+					db.Insert(old);
+					foreach (string column in new[] { "TypeText", "StateText", "ResultsUploadStateText", "NumberOfEntryRecords", "NumberOfCardDataRecords" })
+					{
+						db.Execute("ALTER TABLE EventRecords DROP COLUMN " + column);
+					}
+					foreach (string table in new[] { "EntryRecords", "EntryRecords", "CardDataRecords" })
+					{
+						db.Execute("INSERT INTO " + table + " (Uuid, EventId) VALUES (?, ?)", Guid.NewGuid().ToByteArray(), old.Id);
+					}
+				}
 
-			foreach (string query in new Migration002().GetSqlQueries())
+				// As the app's start opens its file.
+				EventDatabase.Initialize();
+				EventRecord listed = EventDatabase.GetEventRecords(EventRecord.EventRecordType.MobileReader).Single();
+				Assert.Equal((old.Id, "Old", 2, 1), (listed.Id, listed.Name, listed.NumberOfEntryRecords, listed.NumberOfCardDataRecords));
+				Assert.Equal((EventRecord.EventState.Active, EventRecord.UploadState.NotPublished), (listed.State, listed.ResultsUploadState));
+			}
+			finally
 			{
-				db.Execute(query);
+				File.Move(path + ".aside", path, true);
 			}
-
-			Assert.Equal(1, db.ExecuteScalar<int>("SELECT COUNT(*) FROM EventRecords WHERE TypeText = 'MobileReader' AND StateText = 'Active' AND ResultsUploadStateText = 'NotPublished' AND Uuid = ?", eventId.ToByteArray()));
-			Assert.Equal(2, db.ExecuteScalar<int>("SELECT NumberOfEntryRecords FROM EventRecords WHERE Name = 'Old'"));
-			Assert.Equal(1, db.ExecuteScalar<int>("SELECT NumberOfCardDataRecords FROM EventRecords WHERE Name = 'Old'"));
-			Assert.Equal(0, db.ExecuteScalar<int>("SELECT NumberOfEntryRecords FROM EventRecords WHERE Name = 'Empty'"));
 		}
 	}
 }

@@ -44,6 +44,7 @@ namespace MiniReader.Tests
 		private void CloseCompetition()
 		{
 			AppManager.Settings.EnableFeatureOcadImport = false;
+			CenterServer.Server.TakeSubscription(_phone.Center, 57);
 			_phone.SignOut();
 			_phone.Home();
 		}

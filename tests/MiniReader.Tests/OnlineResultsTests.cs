@@ -76,12 +76,13 @@ namespace MiniReader.Tests
 			}
 			finally
 			{
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
 				_phone.SignOut();
 			}
 		}
 
 		[Fact]
-		public void PublishedResultsOpenAsKioskPageShareAsLinkAndShowAndPrintAsQrCode()
+		public void PublishedResultsOpenAsKioskPageShareAsLinkShowAsQrCodeAndStandOnTheReceipt()
 		{
 			OpenPublishingCompetition(() =>
 			{
@@ -118,15 +119,23 @@ namespace MiniReader.Tests
 				Host.Tap("fab_qr_code");
 				Assert.IsType<AQrCode>(Host.Current);
 				Assert.Equal(url, DecodeQrCode(GraphicsHost.ImageOf((Android.Widget.ImageView)Host.Find("iv_qrcode"))));
+				Host.Back();
+
+				// The split-time receipt of a published event carries the results link (J24).
+				Host.Tab(1);
+				Host.Row("ListViewCompetitor", 0);
 				int jobs = PrinterHost.Jobs.Count;
-				Host.Tap("bt_print");
+				Host.Tap("button_print");
 				PhoneFixture.Until(() => PrinterHost.Jobs.Count > jobs);
 				PrinterHost.WaitIdle();
-				Assert.Contains("[qr " + url + "]", PrinterHost.Printed());
-				Host.Back();
+				string receipt = PrinterHost.Printed();
+				Assert.Contains("Eva Kiosk", receipt);
+				Assert.Contains("\n" + url + "\n", receipt);
+				Assert.Contains("[qr " + url + "]", receipt);
 			}
 			finally
 			{
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
 				_phone.SignOut();
 			}
 		}
@@ -154,6 +163,7 @@ namespace MiniReader.Tests
 			{
 				_phone.OpenLinkedCompetition();
 				Assert.True(EventManager.Results.TryToUploadResults(null));
+				int revision = EventManager.EventRecord.EventSettings.ResultsRevision;
 				Assert.Equal(EventRecord.UploadState.UpToDate, EventManager.EventRecord.ResultsUploadState);
 				// Uploaded, not published: no public link.
 				Assert.Null(EventManager.EventRecord.EventSettings.ResultsPublicUrl);
@@ -166,12 +176,21 @@ namespace MiniReader.Tests
 				});
 				Assert.Equal(EventRecord.UploadState.OutOfDate, EventManager.EventRecord.ResultsUploadState);
 
-				_phone.SignIn("runner", "runner-58-secret");
+				// Unpaid, the owner of the linked event is refused by the app.
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
+				_phone.SignIn("demo", "demo-57-secret");
 				Assert.False(EventManager.Results.TryToUploadResults(null));
 				Assert.Equal(EventRecord.UploadState.OutOfDate, EventManager.EventRecord.ResultsUploadState);
+
+				// Paid again, the next upload is the Center's next revision: the refused one never reached it.
+				CenterServer.Server.GiveSubscription(_phone.Center, 57);
+				_phone.SignIn("demo", "demo-57-secret");
+				Assert.True(EventManager.Results.TryToUploadResults(null));
+				Assert.Equal(revision + 1, EventManager.EventRecord.EventSettings.ResultsRevision);
 			}
 			finally
 			{
+				CenterServer.Server.TakeSubscription(_phone.Center, 57);
 				_phone.SignOut();
 			}
 		}

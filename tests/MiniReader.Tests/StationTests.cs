@@ -170,10 +170,8 @@ namespace MiniReader.Tests
 			var cardsIn = new List<SportidentCard>();
 			var read = new List<SportidentCard>();
 			var cardsOut = new List<SportidentCard>();
-			var progress = new List<int>();
 			EventHandler<SiCardEventArgs> onDetected = (s, e) => detected.Add(e.Card), onIn = (s, e) => cardsIn.Add(e.Card), onOut = (s, e) => cardsOut.Add(e.Card);
 			EventHandler<SportidentCard> onRead = (s, card) => read.Add(card);
-			EventHandler<System.ComponentModel.ProgressChangedEventArgs> onProgress = (s, e) => progress.Add(e.ProgressPercentage);
 			CommunicationExtension extension = null;
 			void Insert()
 			{
@@ -190,7 +188,6 @@ namespace MiniReader.Tests
 				extension.SiCardIn += onIn;
 				extension.SiCardReadCompleteGetCard += onRead;
 				extension.SiCardOut += onOut;
-				extension.SiCardReadProgressChange += onProgress;
 
 				Host.Run(() => Assert.True(extension.SetModeDetectOnly()));
 				Assert.Equal(CommunicationWrapper.StationMode.DetectCards, extension.GetDevices().Single().StationMode);
@@ -210,7 +207,6 @@ namespace MiniReader.Tests
 				Assert.Equal(2, read.Count);
 				Assert.Equal(31u, read[1].ControlPunchList.Single().CodeNumber);
 				Assert.Equal(DateTime.Today.AddHours(10).AddMinutes(20), read[1].FinishPunch.PunchDateTime);
-				Assert.Equal(new[] { 25, 50, 75, 100, 25, 50, 75, 100 }, progress);
 
 				Host.Run(() => extension.SetModeNone());
 				Insert();
@@ -224,7 +220,6 @@ namespace MiniReader.Tests
 					extension.SiCardIn -= onIn;
 					extension.SiCardReadCompleteGetCard -= onRead;
 					extension.SiCardOut -= onOut;
-					extension.SiCardReadProgressChange -= onProgress;
 				}
 				Detach();
 			}

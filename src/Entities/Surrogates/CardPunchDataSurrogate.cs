@@ -5,7 +5,7 @@ using SPORTident;
 namespace MiniReader.Entities.Surrogates
 {
     /// <summary>
-    /// Stores a CardPunchData for protobuf; registered in MiniReader.OnCreate. SiidValue, TimeSI
+    /// Stores a CardPunchData for protobuf; registered in MiniReaderApp.OnCreate. SiidValue, TimeSI
     /// and IsMissingOrEmpty follow from the stored members.
     /// </summary>
     [ProtoContract(UseProtoMembersOnly = true)]

@@ -7,7 +7,7 @@ using SPORTident.supportclasses;
 namespace MiniReader.Entities.Surrogates
 {
     /// <summary>
-    /// Stores a SportidentCard for protobuf; registered in MiniReader.OnCreate. Punches, personal
+    /// Stores a SportidentCard for protobuf; registered in MiniReaderApp.OnCreate. Punches, personal
     /// data and versions go through their own registered surrogates.
     /// </summary>
     [ProtoContract(UseProtoMembersOnly = true)]

@@ -4,7 +4,7 @@ using SPORTident.supportclasses;
 namespace MiniReader.Entities.Surrogates
 {
     /// <summary>
-    /// Stores a SportidentTime for protobuf; registered in MiniReader.OnCreate.
+    /// Stores a SportidentTime for protobuf; registered in MiniReaderApp.OnCreate.
     /// </summary>
     [ProtoContract(UseProtoMembersOnly = true)]
     public class SportidentTimeSurrogate

@@ -4,7 +4,7 @@ using ProtoBuf;
 namespace MiniReader.Entities.Surrogates
 {
     /// <summary>
-    /// Stores a System.Version for protobuf; registered in MiniReader.OnCreate. Build and Revision
+    /// Stores a System.Version for protobuf; registered in MiniReaderApp.OnCreate. Build and Revision
     /// are -1 where the version leaves them out.
     /// </summary>
     [ProtoContract(UseProtoMembersOnly = true)]
