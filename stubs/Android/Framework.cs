@@ -25,9 +25,7 @@ namespace Android
         public static class Permission
         {
             public const string WriteExternalStorage = "android.permission.WRITE_EXTERNAL_STORAGE";
-            public const string ReadExternalStorage = "android.permission.READ_EXTERNAL_STORAGE";
             public const string RequestIgnoreBatteryOptimizations = "android.permission.REQUEST_IGNORE_BATTERY_OPTIMIZATIONS";
-            public const string Internet = "android.permission.INTERNET";
         }
     }
 }
@@ -40,15 +38,10 @@ namespace Android.Util
         public int HeightPixels { get; set; } = 1920;
         public float Density { get; set; } = 2.625f;
         public int DensityDpi { get; set; } = 420;
-        public float ScaledDensity { get; set; } = 2.625f;
-        public float Xdpi { get; set; } = 420;
-        public float Ydpi { get; set; } = 420;
     }
 
     public interface IAttributeSet : Android.Runtime.IJavaObject
     {
-        int AttributeCount { get; }
-
         string GetAttributeValue(string namespaceUri, string name);
     }
 
@@ -66,10 +59,8 @@ namespace Android.Util
         public static int Info(string tag, string message) => Write("I", tag, message);
         public static int Warn(string tag, string message) => Write("W", tag, message);
         public static int Warn(string tag, Java.Lang.Throwable throwable, string message) => Write("W", tag, message + " " + throwable);
-        public static int Warn(string tag, string message, Java.Lang.Throwable throwable) => Write("W", tag, message + " " + throwable);
         public static int Error(string tag, string message) => Write("E", tag, message);
         public static int Error(string tag, Java.Lang.Throwable throwable, string message) => Write("E", tag, message + " " + throwable);
-        public static int Error(string tag, string message, Java.Lang.Throwable throwable) => Write("E", tag, message + " " + throwable);
     }
 }
 
@@ -84,16 +75,6 @@ namespace Android.Graphics
             _argb = argb;
         }
 
-        public Color(byte r, byte g, byte b) : this(r, g, b, 255)
-        {
-        }
-
-        public Color(byte r, byte g, byte b, byte a)
-        {
-            _argb = a << 24 | r << 16 | g << 8 | b;
-        }
-
-        public byte A => (byte)(_argb >> 24);
         public byte R => (byte)(_argb >> 16);
         public byte G => (byte)(_argb >> 8);
         public byte B => (byte)_argb;
@@ -104,13 +85,6 @@ namespace Android.Graphics
         public static Color White => new Color(unchecked((int)0xffffffff));
         public static Color Gray => new Color(unchecked((int)0xff808080));
         public static Color DarkGray => new Color(unchecked((int)0xffa9a9a9));
-        public static Color LightGray => new Color(unchecked((int)0xffd3d3d3));
-        public static Color Red => new Color(unchecked((int)0xffff0000));
-        public static Color Green => new Color(unchecked((int)0xff00ff00));
-        public static Color Blue => new Color(unchecked((int)0xff0000ff));
-        public static Color Transparent => new Color(0);
-
-        public static implicit operator int(Color color) => color._argb;
 
         public override string ToString() => "#" + ((uint)_argb).ToString("x8");
     }
@@ -123,7 +97,6 @@ namespace Android.Graphics
     public sealed class Typeface : Java.Lang.Object
     {
         public static Typeface Default { get; } = new Typeface();
-        public static Typeface DefaultBold { get; } = new Typeface();
     }
 
     public enum TypefaceStyle
@@ -146,10 +119,6 @@ namespace Android.Graphics
 
     public class PointF : Java.Lang.Object
     {
-        public PointF()
-        {
-        }
-
         public PointF(float x, float y)
         {
             X = x;

@@ -15,19 +15,7 @@ namespace Android.Runtime
     {
     }
 
-    [AttributeUsage(AttributeTargets.All, AllowMultiple = false)]
-    public sealed class RegisterAttribute : Attribute
-    {
-        public RegisterAttribute(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-    }
-
     public interface IJavaObject : IDisposable
     {
-        IntPtr Handle { get; }
     }
 }

@@ -10,11 +10,6 @@ using System.Text;
 using System.Text.Json;
 using MiniReader.Entities.Center;
 
-namespace MiniReader.Entities.Event
-{
-    // The app's JSON models import this namespace; the server needs nothing from it.
-}
-
 namespace CenterServer
 {
     internal class CenterState

@@ -14,8 +14,6 @@ namespace Phone
 {
     public static class Phone
     {
-        public const string TAG = nameof(Phone);
-
         /// <summary>
         /// Starts the app with its data folder and the preferences seeded before it starts.
         /// </summary>

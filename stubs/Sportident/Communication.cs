@@ -324,12 +324,6 @@ namespace SPORTident.Communication.TranslatorClass
 {
     public class SerialDataToSendArgs : EventArgs
     {
-        public SerialDataToSendArgs(byte[] data, int timeout)
-        {
-            Data = data;
-            Timeout = timeout;
-        }
-
         public byte[] Data { get; }
 
         /// <summary>

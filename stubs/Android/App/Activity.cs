@@ -23,10 +23,6 @@ namespace Android.App
             set => _intent = value;
         }
 
-        public void SetIntent(Intent intent) => _intent = intent;
-
-        public Application Application => AndroidStub.Host.Application;
-
         public bool IsFinishing => Record != null && Record.Finishing;
 
         public bool IsDestroyed => Record != null && Record.State == AndroidStub.ActivityState.Destroyed;
@@ -40,8 +36,6 @@ namespace Android.App
         }
 
         public void SetTitle(int titleId) => Title = Resources.GetString(titleId);
-
-        public void SetTitle(string title) => Title = title;
 
         protected virtual void OnCreate(Bundle savedInstanceState)
         {

@@ -96,12 +96,6 @@ namespace Android.App
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
         }
-
-        public virtual void OnConfigurationChanged(Android.Content.Res.Configuration newConfig)
-        {
-        }
-
-        public ScreenOrientation RequestedOrientation { get; set; } = ScreenOrientation.Unspecified;
     }
 }
 

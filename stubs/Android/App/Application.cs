@@ -26,10 +26,6 @@ namespace Android.App
         public virtual void OnConfigurationChanged(Android.Content.Res.Configuration newConfig)
         {
         }
-
-        public virtual void OnTerminate()
-        {
-        }
     }
 
     public abstract class Service : ContextWrapper
@@ -37,8 +33,6 @@ namespace Android.App
         protected Service() : base(null)
         {
         }
-
-        public Application Application => AndroidStub.Host.Application;
 
         public virtual void OnCreate()
         {

@@ -10,7 +10,6 @@ namespace Android.App
     public sealed class ApplicationAttribute : Attribute
     {
         public string Icon { get; set; }
-        public string Label { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
@@ -27,8 +26,6 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
     public sealed class ServiceAttribute : Attribute
     {
-        public string Name { get; set; }
-        public bool Exported { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
@@ -40,7 +37,6 @@ namespace Android.App
         }
 
         public string[] Actions { get; }
-        public string[] Categories { get; set; }
         public string Label { get; set; }
         public string Icon { get; set; }
     }
@@ -55,7 +51,6 @@ namespace Android.App
 
         public string Name { get; }
         public string Resource { get; set; }
-        public string Value { get; set; }
     }
 }
 
@@ -65,7 +60,6 @@ namespace Android.Content
     public sealed class BroadcastReceiverAttribute : Attribute
     {
         public bool Enabled { get; set; } = true;
-        public bool Exported { get; set; }
     }
 }
 

@@ -21,10 +21,6 @@ namespace Android.App
             Context = context;
         }
 
-        public Dialog(Context context, int themeResId) : this(context)
-        {
-        }
-
         public Context Context { get; }
 
         public bool IsShowing { get; private set; }
@@ -43,29 +39,13 @@ namespace Android.App
 
         public void SetTitle(string title) => TitleText = title;
 
-        public void SetTitle(int titleId) => TitleText = Context.Resources.GetString(titleId);
-
         public void SetCancelable(bool flag) => Cancelable = flag;
-
-        public void SetCanceledOnTouchOutside(bool cancel)
-        {
-        }
 
         public virtual void SetContentView(View view)
         {
             Content.RemoveAllViews();
             Content.AddView(view);
         }
-
-        public void SetContentView(int layoutResID)
-        {
-            Content.RemoveAllViews();
-            LayoutInflater.From(Context).Inflate(layoutResID, Content, true);
-        }
-
-        public View FindViewById(int id) => Content.FindViewById(id);
-
-        public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 
         public virtual void Show()
         {
@@ -75,8 +55,6 @@ namespace Android.App
             AndroidStub.Dialogs.Open(this);
             ShowEvent?.Invoke(this, EventArgs.Empty);
         }
-
-        public void Hide() => Dismiss();
 
         public virtual void Dismiss()
         {
@@ -98,7 +76,6 @@ namespace Android.App
         // The alert parts (AlertDialog, its support twin and the pickers share them).
         internal string Message;
         internal readonly Dictionary<DialogButtonType, Button> Buttons = new Dictionary<DialogButtonType, Button>();
-        internal IList<string> Items;
         internal IListAdapter ItemAdapter;
         internal EventHandler<DialogClickEventArgs> ItemHandler;
 
@@ -120,9 +97,9 @@ namespace Android.App
             Dismiss();
         }
 
-        internal int ItemCount => Items?.Count ?? ItemAdapter?.Count ?? 0;
+        internal int ItemCount => ItemAdapter?.Count ?? 0;
 
-        internal string ItemText(int position) => Items != null ? Items[position] : ItemAdapter.GetItem(position)?.ToString();
+        internal string ItemText(int position) => ItemAdapter.GetItem(position)?.ToString();
     }
 
     public class AlertDialog : Dialog
@@ -133,19 +110,9 @@ namespace Android.App
 
         public Button GetButton(int whichButton) => Buttons.TryGetValue((DialogButtonType)whichButton, out Button button) ? button : null;
 
-        public void SetMessage(string message) => Message = message;
-
-        public void SetView(View view) => SetContentView(view);
-
-        public void SetButton(int whichButton, string text, EventHandler<DialogClickEventArgs> handler) => SetButton((DialogButtonType)whichButton, text, handler);
-
         public class Builder : AndroidStub.AlertBuilder<Builder, AlertDialog>
         {
             public Builder(Context context) : base(context, c => new AlertDialog(c))
-            {
-            }
-
-            public Builder(Context context, int themeResId) : this(context)
             {
             }
         }
@@ -208,7 +175,6 @@ namespace Android.App
             public int Year { get; }
             public int Month { get; }
             public int DayOfMonth { get; }
-            public DateTime Date => new DateTime(Year, Month + 1, DayOfMonth);
         }
     }
 }
@@ -221,19 +187,11 @@ namespace Android.Support.V7.App
         {
         }
 
-        public Button GetButton(int whichButton) => Buttons.TryGetValue((Android.App.DialogButtonType)whichButton, out Button button) ? button : null;
-
-        public void SetMessage(string message) => Message = message;
-
         public void SetView(Android.Views.View view) => SetContentView(view);
 
         public class Builder : AndroidStub.AlertBuilder<Builder, AlertDialog>
         {
             public Builder(Context context) : base(context, c => new AlertDialog(c))
-            {
-            }
-
-            public Builder(Context context, int themeResId) : this(context)
             {
             }
         }
@@ -267,26 +225,13 @@ namespace AndroidStub
         string Text(int resId) => Context.Resources.GetString(resId);
 
         public TBuilder SetTitle(string title) => Step(d => d.SetTitle(title));
-        public TBuilder SetTitle(int titleId) => SetTitle(Text(titleId));
         public TBuilder SetMessage(string message) => Step(d => d.Message = message);
-        public TBuilder SetMessage(int messageId) => SetMessage(Text(messageId));
         public TBuilder SetView(View view) => Step(d => d.SetContentView(view));
-        public TBuilder SetView(int layoutResId) => Step(d => d.SetContentView(layoutResId));
         public TBuilder SetCancelable(bool cancelable) => Step(d => d.SetCancelable(cancelable));
-        public TBuilder SetIcon(int iconId) => (TBuilder)this;
 
         public TBuilder SetPositiveButton(string text, EventHandler<Android.App.DialogClickEventArgs> handler) => Step(d => d.SetButton(Android.App.DialogButtonType.Positive, text, handler));
         public TBuilder SetPositiveButton(int textId, EventHandler<Android.App.DialogClickEventArgs> handler) => SetPositiveButton(Text(textId), handler);
         public TBuilder SetNegativeButton(string text, EventHandler<Android.App.DialogClickEventArgs> handler) => Step(d => d.SetButton(Android.App.DialogButtonType.Negative, text, handler));
-        public TBuilder SetNegativeButton(int textId, EventHandler<Android.App.DialogClickEventArgs> handler) => SetNegativeButton(Text(textId), handler);
-        public TBuilder SetNeutralButton(string text, EventHandler<Android.App.DialogClickEventArgs> handler) => Step(d => d.SetButton(Android.App.DialogButtonType.Neutral, text, handler));
-        public TBuilder SetNeutralButton(int textId, EventHandler<Android.App.DialogClickEventArgs> handler) => SetNeutralButton(Text(textId), handler);
-
-        public TBuilder SetItems(string[] items, EventHandler<Android.App.DialogClickEventArgs> handler) => Step(d =>
-        {
-            d.Items = items;
-            d.ItemHandler = handler;
-        });
 
         public TBuilder SetAdapter(Android.Widget.IListAdapter adapter, EventHandler<Android.App.DialogClickEventArgs> handler) => Step(d =>
         {

@@ -1,6 +1,5 @@
 // Stand-in for Android (Xamarin.Android's notifications and PendingIntent): notifications are recorded for the host
 // (AndroidStub.Notifications); a pending intent sends its intent when the host taps the notification.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Android.Content;
@@ -98,10 +97,6 @@ namespace Android.App
         }
 
         public void Notify(int id, Notification notification) => AndroidStub.Notifications.Post(id, notification, null);
-
-        public void Cancel(int id) => AndroidStub.Notifications.Cancel(id);
-
-        public void CancelAll() => AndroidStub.Notifications.Cancel(null);
     }
 
     public sealed class PendingIntent : Java.Lang.Object
@@ -115,11 +110,7 @@ namespace Android.App
             _broadcast = broadcast;
         }
 
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent, false);
-
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, int flags) => new PendingIntent(intent, false);
-
-        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent, true);
 
         public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, int flags) => new PendingIntent(intent, true);
 
@@ -139,16 +130,6 @@ namespace Android.App
             else
                 AndroidStub.ActivityManager.Send(intent);
         }
-    }
-
-    [Flags]
-    public enum PendingIntentFlags
-    {
-        OneShot = 0x40000000,
-        NoCreate = 0x20000000,
-        CancelCurrent = 0x10000000,
-        UpdateCurrent = 0x08000000,
-        Immutable = 0x04000000,
     }
 }
 
@@ -179,12 +160,6 @@ namespace AndroidStub
                 else
                     _shown.Add((id, notification, foreground));
             }
-        }
-
-        internal static void Cancel(int? id)
-        {
-            lock (_shown)
-                _shown.RemoveAll(s => id == null || s.Id == id);
         }
 
         internal static void RemoveForeground(Android.App.Service service)

@@ -15,7 +15,6 @@ namespace Android.Content
         public const string UsbService = "usb";
         public const string WindowService = "window";
         public const string DownloadService = "download";
-        public const string BluetoothService = "bluetooth";
 
         protected Context()
         {
@@ -89,8 +88,6 @@ namespace Android.Content
 
         public virtual void UnbindService(IServiceConnection connection) => AndroidStub.ServiceManager.Unbind(connection);
 
-        public virtual void SendBroadcast(Intent intent) => AndroidStub.Broadcasts.Send(this, intent);
-
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => AndroidStub.Broadcasts.Register(receiver, filter);
 
         public virtual void UnregisterReceiver(BroadcastReceiver receiver) => AndroidStub.Broadcasts.Unregister(receiver);
@@ -130,19 +127,11 @@ namespace Android.Content
 
         public string GetString(int resId) => Resources.GetString(resId);
 
-        public string GetString(int resId, params object[] formatArgs) => Resources.GetString(resId, formatArgs);
-
-        public Java.Lang.ICharSequence GetText(int resId) => Resources.GetText(resId);
-
         public virtual void SetTheme(int resid)
         {
         }
 
-        public virtual Java.IO.File FilesDir => Folder("files");
-
         public virtual Java.IO.File CacheDir => Folder("cache");
-
-        public virtual Java.IO.File GetExternalFilesDir(string type) => Folder(type == null ? "external" : System.IO.Path.Combine("external", type));
 
         static Java.IO.File Folder(string name)
         {

@@ -17,8 +17,6 @@ namespace Android.Content
         public const string CategoryLauncher = "android.intent.category.LAUNCHER";
         public const string CategoryOpenable = "android.intent.category.OPENABLE";
         public const string ExtraText = "android.intent.extra.TEXT";
-        public const string ExtraSubject = "android.intent.extra.SUBJECT";
-        public const string ExtraEmail = "android.intent.extra.EMAIL";
         public const string ExtraIntent = "android.intent.extra.INTENT";
         public const string ExtraTitle = "android.intent.extra.TITLE";
 
@@ -32,12 +30,6 @@ namespace Android.Content
         public Intent(string action)
         {
             Action = action;
-        }
-
-        public Intent(string action, Android.Net.Uri uri)
-        {
-            Action = action;
-            Data = uri;
         }
 
         public Intent(Context context, Type type)
@@ -67,8 +59,6 @@ namespace Android.Content
         public Android.Net.Uri Data { get; set; }
 
         public string Type { get; set; }
-
-        public ICollection<string> Categories => _categories;
 
         /// <summary>Null while the intent has no extras, as on Android.</summary>
         public Bundle Extras => _extras == null ? null : new Bundle(_extras);
@@ -124,27 +114,16 @@ namespace Android.Content
         }
 
         public Intent PutExtra(string name, string value) => Put(name, value);
-        public Intent PutExtra(string name, string[] value) => Put(name, value);
         public Intent PutExtra(string name, bool value) => Put(name, value);
         public Intent PutExtra(string name, int value) => Put(name, value);
-        public Intent PutExtra(string name, long value) => Put(name, value);
-        public Intent PutExtra(string name, double value) => Put(name, value);
         public Intent PutExtra(string name, byte[] value) => Put(name, value);
         public Intent PutExtra(string name, IParcelable value) => Put(name, value);
-        public Intent PutExtra(string name, Bundle value) => Put(name, value);
 
         public Intent PutExtras(Intent source)
         {
             if (source._extras != null)
                 foreach (var pair in source._extras.Items)
                     Put(pair.Key, pair.Value);
-            return this;
-        }
-
-        public Intent PutExtras(Bundle extras)
-        {
-            foreach (var pair in extras.Items)
-                Put(pair.Key, pair.Value);
             return this;
         }
 
@@ -158,14 +137,11 @@ namespace Android.Content
         }
 
         public string GetStringExtra(string name) => _extras?.GetString(name);
-        public string[] GetStringArrayExtra(string name) => _extras?.Get(name) as string[];
         public bool GetBooleanExtra(string name, bool defaultValue) => _extras == null ? defaultValue : _extras.GetBoolean(name, defaultValue);
         public int GetIntExtra(string name, int defaultValue) => _extras == null ? defaultValue : _extras.GetInt(name, defaultValue);
-        public long GetLongExtra(string name, long defaultValue) => _extras == null ? defaultValue : _extras.GetLong(name, defaultValue);
         public byte[] GetByteArrayExtra(string name) => _extras?.Get(name) as byte[];
         public string GetCharSequenceExtra(string name) => _extras?.GetCharSequence(name)?.ToString();
         public IParcelable GetParcelableExtra(string name) => _extras?.Get(name) as IParcelable;
-        public Bundle GetBundleExtra(string name) => _extras?.Get(name) as Bundle;
 
         public static Intent CreateChooser(Intent target, string title)
         {
@@ -209,7 +185,5 @@ namespace Android.Content
         public void AddAction(string action) => _actions.Add(action);
 
         public bool HasAction(string action) => _actions.Contains(action);
-
-        public int CountActions() => _actions.Count;
     }
 }

@@ -22,8 +22,6 @@ namespace Android.Content.Res
         /// <summary>All contexts of the app process share one Resources (and so one configuration).</summary>
         internal static Resources Shared => _shared ?? (_shared = new Resources());
 
-        public static Resources System => Shared;
-
         public Configuration Configuration { get; private set; } = new Configuration();
 
         public Android.Util.DisplayMetrics DisplayMetrics { get; } = new Android.Util.DisplayMetrics();
@@ -44,10 +42,6 @@ namespace Android.Content.Res
 
         public string GetString(int id) => Text(Value(id, "string"));
 
-        public string GetString(int id, params object[] formatArgs) => JavaFormat.Format(GetString(id), formatArgs);
-
-        public Java.Lang.ICharSequence GetText(int id) => new Java.Lang.String(GetString(id));
-
         public string GetQuantityString(int id, int quantity) => Text(PluralItem(id, quantity));
 
         public string GetQuantityString(int id, int quantity, params object[] formatArgs) => JavaFormat.Format(GetQuantityString(id, quantity), formatArgs);
@@ -61,19 +55,9 @@ namespace Android.Content.Res
                 ?? items.First();
         }
 
-        public string[] GetStringArray(int id) => Value(id, "array").Elements("item").Select(Text).ToArray();
-
         public int GetColor(int id) => ParseColor(Value(id, "color").Value.Trim());
 
-        public int GetColor(int id, Theme theme) => GetColor(id);
-
         public ColorStateList GetColorStateList(int id) => ColorStateList.ValueOf(new Android.Graphics.Color(GetColor(id)));
-
-        public int GetInteger(int id) => int.Parse(Value(id, "integer").Value.Trim(), CultureInfo.InvariantCulture);
-
-        public bool GetBoolean(int id) => bool.Parse(Value(id, "bool").Value.Trim());
-
-        public string GetResourceEntryName(int id) => ResourceTable.NameOf(id, null);
 
         /// <summary>The text of a string element: references resolved, Android escapes and quotes applied.</summary>
         internal string Text(XElement element)
@@ -144,10 +128,6 @@ namespace Android.Content.Res
             if (hex.Length == 6)
                 hex = "ff" + hex;
             return unchecked((int)uint.Parse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
-        }
-
-        public sealed class Theme : Java.Lang.Object
-        {
         }
 
         public class NotFoundException : Java.Lang.RuntimeException

@@ -11,11 +11,8 @@ namespace Android.Content
 {
     public interface ISharedPreferences : Android.Runtime.IJavaObject
     {
-        bool Contains(string key);
         string GetString(string key, string defValue);
         int GetInt(string key, int defValue);
-        long GetLong(string key, long defValue);
-        float GetFloat(string key, float defValue);
         bool GetBoolean(string key, bool defValue);
         ISharedPreferencesEditor Edit();
     }
@@ -24,11 +21,7 @@ namespace Android.Content
     {
         ISharedPreferencesEditor PutString(string key, string value);
         ISharedPreferencesEditor PutInt(string key, int value);
-        ISharedPreferencesEditor PutLong(string key, long value);
-        ISharedPreferencesEditor PutFloat(string key, float value);
         ISharedPreferencesEditor PutBoolean(string key, bool value);
-        ISharedPreferencesEditor Remove(string key);
-        ISharedPreferencesEditor Clear();
         void Apply();
         bool Commit();
     }
@@ -129,15 +122,9 @@ namespace AndroidStub
                 return _values.TryGetValue(key, out var value) ? value.Value : null;
         }
 
-        public bool Contains(string key) => Raw(key) != null;
-
         public string GetString(string key, string defValue) => Raw(key) ?? defValue;
 
         public int GetInt(string key, int defValue) => int.TryParse(Raw(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : defValue;
-
-        public long GetLong(string key, long defValue) => long.TryParse(Raw(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out long value) ? value : defValue;
-
-        public float GetFloat(string key, float defValue) => float.TryParse(Raw(key), NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : defValue;
 
         public bool GetBoolean(string key, bool defValue) => bool.TryParse(Raw(key), out bool value) ? value : defValue;
 
@@ -147,7 +134,6 @@ namespace AndroidStub
         {
             readonly SharedPreferencesFile _file;
             readonly Dictionary<string, (string Type, string Value)> _changes = new Dictionary<string, (string, string)>();
-            bool _clear;
 
             internal Editor(SharedPreferencesFile file)
             {
@@ -162,16 +148,7 @@ namespace AndroidStub
 
             public Android.Content.ISharedPreferencesEditor PutString(string key, string value) => Put(key, "string", value);
             public Android.Content.ISharedPreferencesEditor PutInt(string key, int value) => Put(key, "int", value.ToString(CultureInfo.InvariantCulture));
-            public Android.Content.ISharedPreferencesEditor PutLong(string key, long value) => Put(key, "long", value.ToString(CultureInfo.InvariantCulture));
-            public Android.Content.ISharedPreferencesEditor PutFloat(string key, float value) => Put(key, "float", value.ToString(CultureInfo.InvariantCulture));
             public Android.Content.ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, "boolean", value ? "true" : "false");
-            public Android.Content.ISharedPreferencesEditor Remove(string key) => Put(key, null, null);
-
-            public Android.Content.ISharedPreferencesEditor Clear()
-            {
-                _clear = true;
-                return this;
-            }
 
             public void Apply() => Commit();
 
@@ -179,8 +156,6 @@ namespace AndroidStub
             {
                 lock (_file._values)
                 {
-                    if (_clear)
-                        _file._values.Clear();
                     foreach (var change in _changes)
                     {
                         if (change.Value.Type == null || change.Value.Value == null)

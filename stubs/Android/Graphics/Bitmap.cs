@@ -58,8 +58,6 @@ namespace Android.Graphics
             public bool InScaled { get; set; } = true;
         }
 
-        public static Bitmap DecodeResource(Resources res, int id) => DecodeResource(res, id, null);
-
         /// <summary>The drawable or mipmap with that id, or null when it can't be decoded.</summary>
         public static Bitmap DecodeResource(Resources res, int id, Options opts)
         {

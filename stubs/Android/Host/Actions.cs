@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Android.App;
-using Android.Content;
 using Android.Views;
 using Android.Widget;
 
@@ -298,19 +297,6 @@ namespace AndroidStub
             if (snackbar == null)
                 throw new HostException("no snackbar with an action shown");
             Do(snackbar.PerformAction);
-        }
-
-        /// <summary>Delivers an intent as the system does (to the activity whose class or intent filter it names).</summary>
-        public static void SendIntent(Intent intent)
-        {
-            ActivityManager.Send(intent);
-            Idle();
-        }
-
-        public static void SendBroadcast(Intent intent)
-        {
-            Broadcasts.Send(intent);
-            Idle();
         }
 
         /// <summary>Waits, letting the app's timers and background work run.</summary>

@@ -38,16 +38,6 @@ namespace AndroidStub
         static readonly List<ActivityRecord> _stack = new List<ActivityRecord>();
         static readonly List<Intent> _otherIntents = new List<Intent>();
 
-        /// <summary>The activities of the task, bottom first.</summary>
-        public static IReadOnlyList<Activity> Stack
-        {
-            get
-            {
-                lock (_stack)
-                    return _stack.Select(r => r.Activity).ToList();
-            }
-        }
-
         public static Activity Top
         {
             get
@@ -268,12 +258,6 @@ namespace AndroidStub
             lock (_stack)
                 _stack.Remove(record);
             Dialogs.CloseAll(record.Activity);
-        }
-
-        internal static bool IsStarted(Activity activity)
-        {
-            ActivityState state = activity.Record?.State ?? ActivityState.Initialized;
-            return state == ActivityState.Started || state == ActivityState.Resumed || state == ActivityState.Paused;
         }
 
         /// <summary>Delivers an intent as Android does: to a running activity (OnNewIntent) or by starting one.</summary>

@@ -174,8 +174,6 @@ namespace AndroidStub
                 _element = element;
             }
 
-            public int AttributeCount => _element.Attributes().Count();
-
             public string GetAttributeValue(string namespaceUri, string name)
                 => (string)_element.Attribute(string.IsNullOrEmpty(namespaceUri) ? XName.Get(name) : XName.Get(name, namespaceUri));
 

@@ -13,7 +13,6 @@ namespace AndroidStub
             internal long Due;
             internal long Seq;
             internal Action Action;
-            internal object Token;
         }
 
         static readonly object _gate = new object();
@@ -41,20 +40,14 @@ namespace AndroidStub
             }
         }
 
-        public static void Post(Action action, long delayMs = 0, object token = null)
+        public static void Post(Action action, long delayMs = 0)
         {
             lock (_gate)
             {
-                _queue.Add(new Message { Due = Now + Math.Max(0, delayMs), Seq = _seq++, Action = action, Token = token });
+                _queue.Add(new Message { Due = Now + Math.Max(0, delayMs), Seq = _seq++, Action = action });
                 _queue.Sort((a, b) => a.Due != b.Due ? a.Due.CompareTo(b.Due) : a.Seq.CompareTo(b.Seq));
                 Monitor.PulseAll(_gate);
             }
-        }
-
-        internal static void RemoveAll(object token, Action action = null)
-        {
-            lock (_gate)
-                _queue.RemoveAll(m => (token == null || m.Token == token) && (action == null || m.Action == action));
         }
 
         /// <summary>Runs the action on a worker thread; WaitIdle waits for it (Android work the system runs in the

@@ -25,8 +25,6 @@ namespace Java.IO
 
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
 
-        public string Name => System.IO.Path.GetFileName(Path.TrimEnd('/'));
-
         public File ParentFile
         {
             get
@@ -35,10 +33,6 @@ namespace Java.IO
                 return parent == null ? null : new File(parent);
             }
         }
-
-        public bool IsDirectory => Directory.Exists(Path);
-
-        public bool IsFile => System.IO.File.Exists(Path);
 
         public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
 
@@ -69,17 +63,11 @@ namespace Java.IO
             return true;
         }
 
-        public long Length() => System.IO.File.Exists(Path) ? new FileInfo(Path).Length : 0;
-
         public override string ToString() => Path;
     }
 
     public class IOException : Java.Lang.Exception
     {
-        public IOException()
-        {
-        }
-
         public IOException(string message) : base(message)
         {
         }
@@ -98,10 +86,6 @@ namespace Java.IO
     public abstract class OutputStream : Java.Lang.Object
     {
         public abstract void Write(byte[] buffer, int offset, int count);
-
-        public virtual void Flush()
-        {
-        }
 
         public virtual void Close()
         {
@@ -137,8 +121,6 @@ namespace Java.IO
 
         public override void Write(byte[] buffer, int offset, int count) => _stream.Write(buffer, offset, count);
 
-        public override void Flush() => _stream.Flush();
-
         public override void Close() => _stream.Dispose();
     }
 }
@@ -157,8 +139,6 @@ namespace Java.Util.Zip
         public string Name => Entry.FullName;
 
         public bool IsDirectory => Entry.FullName.EndsWith("/", StringComparison.Ordinal);
-
-        public long Size => Entry.Length;
     }
 
     /// <summary>Reads the entries of a zip stream one after the other, as Java's ZipInputStream.</summary>

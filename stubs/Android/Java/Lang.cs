@@ -18,8 +18,6 @@ namespace Java.Lang
         {
         }
 
-        public IntPtr Handle => IntPtr.Zero;
-
         public void Dispose()
         {
             Dispose(true);
@@ -31,16 +29,9 @@ namespace Java.Lang
         }
 
         public static implicit operator Object(int value) => new Boxed(value);
-        public static implicit operator Object(long value) => new Boxed(value);
-        public static implicit operator Object(bool value) => new Boxed(value);
-        public static implicit operator Object(double value) => new Boxed(value);
         public static implicit operator Object(string value) => value == null ? null : new String(value);
 
         public static explicit operator int(Object value) => Convert.ToInt32(Unbox(value));
-        public static explicit operator long(Object value) => Convert.ToInt64(Unbox(value));
-        public static explicit operator bool(Object value) => Convert.ToBoolean(Unbox(value));
-        public static explicit operator double(Object value) => Convert.ToDouble(Unbox(value));
-        public static explicit operator string(Object value) => value?.ToString();
 
         /// <summary>A .NET value as the Java object Android would hand out (strings as Java.Lang.String).</summary>
         internal static Object Wrap(object value)
@@ -81,10 +72,6 @@ namespace Java.Lang
 
     public interface ICharSequence : IJavaObject
     {
-        char CharAt(int index);
-
-        int Length();
-
         string ToString();
     }
 
@@ -96,10 +83,6 @@ namespace Java.Lang
         {
             _value = value ?? "";
         }
-
-        public char CharAt(int index) => _value[index];
-
-        public int Length() => _value.Length;
 
         public override string ToString() => _value;
 
@@ -117,8 +100,6 @@ namespace Java.Lang
 
         public Type Type { get; }
 
-        public string Name => Type.FullName;
-
         public static Class FromType(Type type) => new Class(type);
     }
 
@@ -135,8 +116,6 @@ namespace Java.Lang
         public Throwable(string message, System.Exception inner) : base(message, inner)
         {
         }
-
-        public IntPtr Handle => IntPtr.Zero;
 
         public void Dispose()
         {
@@ -161,10 +140,6 @@ namespace Java.Lang
 
     public class RuntimeException : Exception
     {
-        public RuntimeException()
-        {
-        }
-
         public RuntimeException(string message) : base(message)
         {
         }

@@ -36,11 +36,6 @@ namespace Android.OS
 
         public object Get(string key) => _items.TryGetValue(key, out object value) ? value : null;
 
-        public void PutString(string key, string value) => Put(key, value);
-        public void PutInt(string key, int value) => Put(key, value);
-        public void PutBoolean(string key, bool value) => Put(key, value);
-        public void PutLong(string key, long value) => Put(key, value);
-
         public string GetString(string key) => Get(key)?.ToString();
 
         public Java.Lang.ICharSequence GetCharSequence(string key)
@@ -50,7 +45,6 @@ namespace Android.OS
         }
 
         public int GetInt(string key, int defaultValue = 0) => Get(key) is int value ? value : defaultValue;
-        public long GetLong(string key, long defaultValue = 0) => Get(key) is long value ? value : defaultValue;
         public bool GetBoolean(string key, bool defaultValue = false) => Get(key) is bool value ? value : defaultValue;
     }
 

@@ -13,8 +13,6 @@ namespace Android.OS
         }
 
         public static Looper MainLooper { get; } = new Looper();
-
-        public static Looper MyLooper() => AndroidStub.MainThread.IsCurrent ? MainLooper : null;
     }
 
     /// <summary>A handler of the main looper (the only looper of the app).</summary>
@@ -30,33 +28,22 @@ namespace Android.OS
 
         public bool Post(Action action)
         {
-            AndroidStub.MainThread.Post(action, 0, this);
+            AndroidStub.MainThread.Post(action);
             return true;
         }
 
         public bool PostDelayed(Action action, long delayMillis)
         {
-            AndroidStub.MainThread.Post(action, delayMillis, this);
+            AndroidStub.MainThread.Post(action, delayMillis);
             return true;
         }
-
-        public void RemoveCallbacks(Action action) => AndroidStub.MainThread.RemoveAll(this, action);
-
-        public void RemoveCallbacksAndMessages(Java.Lang.Object token) => AndroidStub.MainThread.RemoveAll(this);
     }
 
     public static class Build
     {
-        public static string Manufacturer => "Stand-in";
-        public static string Model => "Phone";
-        public static string Brand => "stand-in";
-        public static string Device => "phone";
-        public static string Product => "phone";
-
         public static class VERSION
         {
             public static BuildVersionCodes SdkInt => BuildVersionCodes.P;
-            public static string Release => "9";
         }
     }
 
@@ -85,8 +72,6 @@ namespace Android.OS
                 return new Java.IO.File(path);
             }
         }
-
-        public static Java.IO.File GetExternalStoragePublicDirectory(string type) => new Java.IO.File(ExternalStorageDirectory, type);
     }
 
     public class PowerManager : Java.Lang.Object
@@ -128,8 +113,6 @@ namespace Android.Net
         public string Query => string.IsNullOrEmpty(_uri?.Query) ? null : System.Uri.UnescapeDataString(_uri.Query.Substring(1));
 
         public string EncodedSchemeSpecificPart => Scheme == null ? _text : _text.Substring(Scheme.Length + 1);
-
-        public string LastPathSegment => _uri?.Segments.Length > 0 ? System.Uri.UnescapeDataString(_uri.Segments[_uri.Segments.Length - 1].TrimEnd('/')) : null;
 
         public override string ToString() => _text;
 

@@ -32,8 +32,6 @@ namespace Android.Support.V4.App
 
         internal FragmentActivity Activity { get; }
 
-        public IList<Fragment> Fragments => _fragments.ToList();
-
         internal ActivityState ActivityState => Activity.Record?.State ?? ActivityState.Initialized;
 
         /// <summary>Adds (or re-attaches) the fragment with its view inside container and brings it to the activity's state.</summary>
@@ -86,22 +84,14 @@ namespace Android.Support.V4.App
 
         public Context Context => Activity;
 
-        public FragmentManager FragmentManager => _manager;
-
         public Android.Content.Res.Resources Resources => Android.Content.Res.Resources.Shared;
 
         /// <summary>Added and not detached (a pager page out of range is detached), as on Android.</summary>
         public bool IsAdded => _manager != null && !Detached && _state != ActivityState.Destroyed;
 
-        public bool IsVisible => IsAdded && _viewCreated && View != null && View.IsShown;
-
-        public bool IsResumed => _state == ActivityState.Resumed;
-
         public Android.Views.View View { get; private set; }
 
         public LayoutInflater LayoutInflater => LayoutInflater.From(Activity);
-
-        public Bundle Arguments { get; set; }
 
         public virtual bool UserVisibleHint
         {
@@ -110,8 +100,6 @@ namespace Android.Support.V4.App
         }
 
         public string GetString(int resId) => Resources.GetString(resId);
-
-        public string GetString(int resId, params object[] formatArgs) => Resources.GetString(resId, formatArgs);
 
         public virtual void OnAttach(Context context)
         {
@@ -160,10 +148,6 @@ namespace Android.Support.V4.App
         }
 
         public virtual void OnActivityResult(int requestCode, int resultCode, Intent data)
-        {
-        }
-
-        public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults)
         {
         }
 
@@ -299,8 +283,6 @@ namespace Android.Support.V7.App
                     _actionBar.Title = value;
             }
         }
-
-        public void SupportInvalidateOptionsMenu() => InvalidateOptionsMenu();
     }
 
     public class ActionBar : Java.Lang.Object
@@ -318,8 +300,6 @@ namespace Android.Support.V7.App
             set => _toolbar.Title = value;
         }
 
-        public string Subtitle { get; set; }
-
         public bool HomeAsUp { get; private set; }
 
         public void SetDisplayHomeAsUpEnabled(bool showHomeAsUp) => HomeAsUp = showHomeAsUp;
@@ -328,19 +308,7 @@ namespace Android.Support.V7.App
         {
         }
 
-        public void SetDisplayShowTitleEnabled(bool showTitle)
-        {
-        }
-
         public void SetHomeAsUpIndicator(int resId)
-        {
-        }
-
-        public void Hide()
-        {
-        }
-
-        public void Show()
         {
         }
     }

@@ -25,8 +25,6 @@ namespace Android.Support.V7.Widget
         }
 
         public string Title { get; set; }
-
-        public string Subtitle { get; set; }
     }
 
     public class LinearLayoutManager : RecyclerView.LayoutManager
@@ -61,8 +59,6 @@ namespace Android.Support.V7.Widget
         }
 
         public Adapter GetAdapter() => _adapter;
-
-        public LayoutManager GetLayoutManager() => _layoutManager;
 
         LayoutManager _layoutManager;
 
@@ -123,13 +119,7 @@ namespace Android.Support.V7.Widget
 
             public void NotifyDataSetChanged() => Changed?.Invoke();
 
-            public void NotifyItemChanged(int position) => Changed?.Invoke();
-
             public void NotifyItemRangeChanged(int positionStart, int itemCount) => Changed?.Invoke();
-
-            public void NotifyItemInserted(int position) => Changed?.Invoke();
-
-            public void NotifyItemRemoved(int position) => Changed?.Invoke();
         }
 
         public abstract class ViewHolder : Java.Lang.Object
@@ -142,8 +132,6 @@ namespace Android.Support.V7.Widget
             public Android.Views.View ItemView { get; }
 
             public int AdapterPosition { get; internal set; } = -1;
-
-            public int LayoutPosition => AdapterPosition;
 
             public int ItemViewType { get; internal set; }
         }
@@ -203,7 +191,6 @@ namespace Android.Support.V4.View
         public int OffscreenPageLimit { get; set; } = 1;
 
         public event EventHandler<PageSelectedEventArgs> PageSelected;
-        public event EventHandler<PageScrollStateChangedEventArgs> PageScrollStateChanged;
 
         internal event Action AdapterChanged;
 
@@ -286,8 +273,6 @@ namespace Android.Support.V4.View
 
         internal Android.Views.View CurrentPageView => _adapter != null && _pages.TryGetValue(_current, out Java.Lang.Object page) ? _adapter.ViewOf(page) : null;
 
-        internal Java.Lang.Object CurrentPage => _pages.TryGetValue(_current, out Java.Lang.Object page) ? page : null;
-
         internal override IEnumerable<Android.Views.View> ShownChildren
         {
             get
@@ -305,16 +290,6 @@ namespace Android.Support.V4.View
             }
 
             public int Position { get; }
-        }
-
-        public class PageScrollStateChangedEventArgs : EventArgs
-        {
-            public PageScrollStateChangedEventArgs(int state)
-            {
-                State = state;
-            }
-
-            public int State { get; }
         }
     }
 }
@@ -414,8 +389,6 @@ namespace Android.Support.Design.Widget
 
             public int Position { get; }
 
-            public string Text => _layout.TitleOf(Position);
-
             public void Select()
             {
                 if (_layout._pager != null)
@@ -462,16 +435,11 @@ namespace Android.Support.Design.Widget
         public FloatingActionButton(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-
-        public void Show() => Visibility = ViewStates.Visible;
-
-        public void Hide() => Visibility = ViewStates.Gone;
     }
 
     public abstract class BaseTransientBottomBar : Java.Lang.Object
     {
         public const int LengthIndefinite = -2;
-        public const int LengthShort = -1;
         public const int LengthLong = 0;
     }
 
@@ -504,8 +472,6 @@ namespace Android.Support.Design.Widget
 
         public static Snackbar Make(Android.Views.View view, string text, int duration) => new Snackbar(view, text, duration);
 
-        public static Snackbar Make(Android.Views.View view, Java.Lang.ICharSequence text, int duration) => new Snackbar(view, text?.ToString(), duration);
-
         public static Snackbar Make(Android.Views.View view, int resId, int duration) => new Snackbar(view, view.Resources.GetString(resId), duration);
 
         public Snackbar SetAction(string text, Action<Android.Views.View> action)
@@ -514,8 +480,6 @@ namespace Android.Support.Design.Widget
             _action = action;
             return this;
         }
-
-        public Snackbar SetAction(Java.Lang.ICharSequence text, Action<Android.Views.View> action) => SetAction(text?.ToString(), action);
 
         public Snackbar SetAction(int resId, Action<Android.Views.View> action) => SetAction(View.Resources.GetString(resId), action);
 
@@ -557,10 +521,6 @@ namespace Android.Support.V4.App
         public class Builder : Android.App.Notification.Builder
         {
             public Builder(Context context) : base(context)
-            {
-            }
-
-            public Builder(Context context, string channelId) : base(context, channelId)
             {
             }
         }

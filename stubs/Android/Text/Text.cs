@@ -43,26 +43,13 @@ namespace Android.Text
         {
         }
 
-        public SpannableStringBuilder(string text)
-        {
-            _text.Append(text);
-        }
-
         public SpannableStringBuilder Append(string text)
         {
             _text.Append(text);
             return this;
         }
 
-        public SpannableStringBuilder Append(Java.Lang.ICharSequence text) => Append(text?.ToString());
-
         public SpannableStringBuilder Append(string text, Java.Lang.Object what, SpanTypes flags) => Append(text);
-
-        public SpannableStringBuilder Append(Java.Lang.ICharSequence text, Java.Lang.Object what, SpanTypes flags) => Append(text?.ToString());
-
-        public char CharAt(int index) => _text[index];
-
-        public int Length() => _text.Length;
 
         public override string ToString() => _text.ToString();
     }

@@ -10,28 +10,20 @@ namespace Android.Views
 {
     public interface IMenu : Android.Runtime.IJavaObject
     {
-        int Size();
-        IMenuItem GetItem(int index);
         IMenuItem FindItem(int id);
         IMenuItem Add(int groupId, int itemId, int order, string title);
-        void RemoveItem(int id);
-        void Clear();
     }
 
     public interface IMenuItem : Android.Runtime.IJavaObject
     {
         int ItemId { get; }
         int GroupId { get; }
-        Java.Lang.ICharSequence TitleFormatted { get; }
         bool IsVisible { get; }
         bool IsEnabled { get; }
         bool IsChecked { get; }
         IMenuItem SetVisible(bool visible);
         IMenuItem SetEnabled(bool enabled);
         IMenuItem SetChecked(bool isChecked);
-        IMenuItem SetTitle(string title);
-        IMenuItem SetTitle(int titleRes);
-        IMenuItem SetIcon(int iconRes);
     }
 
     public class MenuInflater : Java.Lang.Object
@@ -74,10 +66,6 @@ namespace Android.Views
 
         internal IReadOnlyList<MenuItemImpl> Items => _items;
 
-        public int Size() => _items.Count;
-
-        public IMenuItem GetItem(int index) => _items[index];
-
         public IMenuItem FindItem(int id) => _items.FirstOrDefault(i => i.ItemId == id);
 
         public IMenuItem Add(int groupId, int itemId, int order, string title)
@@ -86,10 +74,6 @@ namespace Android.Views
             _items.Add(item);
             return item;
         }
-
-        public void RemoveItem(int id) => _items.RemoveAll(i => i.ItemId == id);
-
-        public void Clear() => _items.Clear();
     }
 
     internal sealed class MenuItemImpl : Java.Lang.Object, IMenuItem
@@ -105,7 +89,6 @@ namespace Android.Views
 
         public int ItemId { get; }
         public int GroupId { get; }
-        public Java.Lang.ICharSequence TitleFormatted => new Java.Lang.String(Title);
         public bool IsVisible { get; private set; } = true;
         public bool IsEnabled { get; private set; } = true;
         public bool IsChecked { get; private set; }
@@ -127,15 +110,5 @@ namespace Android.Views
             IsChecked = isChecked;
             return this;
         }
-
-        public IMenuItem SetTitle(string title)
-        {
-            Title = title;
-            return this;
-        }
-
-        public IMenuItem SetTitle(int titleRes) => SetTitle(Android.Content.Res.Resources.Shared.GetString(titleRes));
-
-        public IMenuItem SetIcon(int iconRes) => this;
     }
 }

@@ -26,10 +26,6 @@ namespace Android.Views
         {
         }
 
-        public View(Context context, IAttributeSet attrs, int defStyleAttr) : this(context, attrs)
-        {
-        }
-
         protected View(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
@@ -50,8 +46,6 @@ namespace Android.Views
 
         public bool Clickable { get; set; }
 
-        public bool LongClickable { get; set; }
-
         public bool Focusable { get; set; }
 
         public bool FocusableInTouchMode { get; set; }
@@ -61,10 +55,6 @@ namespace Android.Views
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
 
         public ColorStateList BackgroundTintList { get; set; }
-
-        public float Alpha { get; set; } = 1;
-
-        public IViewParent Parent => ParentGroup;
 
         internal ViewGroup ParentGroup { get; set; }
 
@@ -76,7 +66,6 @@ namespace Android.Views
         public int Right => Width;
         public int Bottom => 0;
         public int Width => Resources.DisplayMetrics.WidthPixels;
-        public int Height => 0;
 
         public bool IsShown
         {
@@ -121,10 +110,6 @@ namespace Android.Views
             return args.Handled;
         }
 
-        public bool IsFocused => AndroidStub.Focus.Current == this;
-
-        public bool HasFocus => IsFocused;
-
         public bool RequestFocus()
         {
             View previous = AndroidStub.Focus.Current;
@@ -134,14 +119,6 @@ namespace Android.Views
             previous?.FocusChange?.Invoke(previous, new FocusChangeEventArgs(false));
             FocusChange?.Invoke(this, new FocusChangeEventArgs(true));
             return true;
-        }
-
-        public void ClearFocus()
-        {
-            if (AndroidStub.Focus.Current != this)
-                return;
-            AndroidStub.Focus.Current = null;
-            FocusChange?.Invoke(this, new FocusChangeEventArgs(false));
         }
 
         public View FindViewById(int id) => id == NoId ? null : FindViewTraversal(id);
@@ -154,10 +131,6 @@ namespace Android.Views
         {
         }
 
-        public void SetBackgroundResource(int resid)
-        {
-        }
-
         public void SetPadding(int left, int top, int right, int bottom)
         {
         }
@@ -167,18 +140,6 @@ namespace Android.Views
         }
 
         public void RequestLayout() => AndroidStub.LayoutPass.Request();
-
-        public bool Post(Action action)
-        {
-            AndroidStub.MainThread.Post(action);
-            return true;
-        }
-
-        public bool PostDelayed(Action action, long delayMillis)
-        {
-            AndroidStub.MainThread.Post(action, delayMillis);
-            return true;
-        }
 
         public override string ToString() => GetType().Name + "{" + AndroidStub.ResourceTable.NameOf(Id) + "}";
 
@@ -239,19 +200,7 @@ namespace Android.Views
         {
         }
 
-        public ViewGroup(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs)
-        {
-        }
-
-        protected ViewGroup(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
-        public int ChildCount => _children.Count;
-
         public View GetChildAt(int index) => index >= 0 && index < _children.Count ? _children[index] : null;
-
-        public int IndexOfChild(View child) => _children.IndexOf(child);
 
         public virtual void AddView(View child) => AddView(child, -1);
 
@@ -267,12 +216,6 @@ namespace Android.Views
             else
                 _children.Insert(index, child);
             RequestLayout();
-        }
-
-        public virtual void AddView(View child, LayoutParams layoutParams)
-        {
-            child.LayoutParameters = layoutParams;
-            AddView(child);
         }
 
         public virtual void RemoveView(View child)
@@ -316,7 +259,6 @@ namespace Android.Views
 
         public class LayoutParams : Java.Lang.Object
         {
-            public const int MatchParent = -1;
             public const int WrapContent = -2;
 
             public LayoutParams(int width, int height)
@@ -344,18 +286,7 @@ namespace Android.Views
             {
             }
 
-            public int LeftMargin { get; set; }
-            public int TopMargin { get; set; }
             public int RightMargin { get; set; }
-            public int BottomMargin { get; set; }
-
-            public void SetMargins(int left, int top, int right, int bottom)
-            {
-                LeftMargin = left;
-                TopMargin = top;
-                RightMargin = right;
-                BottomMargin = bottom;
-            }
         }
     }
 
@@ -370,15 +301,9 @@ namespace Android.Views
 
         public MotionEventActions Action { get; }
 
-        public MotionEventActions ActionMasked => Action;
-
         public float RawX { get; }
 
         public float RawY { get; }
-
-        public float GetX() => RawX;
-
-        public float GetY() => RawY;
     }
 
     public enum MotionEventActions

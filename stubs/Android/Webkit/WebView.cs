@@ -39,9 +39,6 @@ namespace Android.Webkit
 
         public WebSettings Settings { get; } = new WebSettings();
 
-        /// <summary>The URL of the page shown (null before the first page).</summary>
-        public string Url => Page?.Url;
-
         internal WebPage Page { get; private set; }
 
         public void SetWebViewClient(WebViewClient client) => _client = client ?? new WebViewClient();

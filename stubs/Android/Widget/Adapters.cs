@@ -14,18 +14,13 @@ namespace Android.Widget
     public interface IAdapter : IJavaObject
     {
         int Count { get; }
-        bool HasStableIds { get; }
-        bool IsEmpty { get; }
-        int ViewTypeCount { get; }
         Java.Lang.Object GetItem(int position);
         long GetItemId(int position);
-        int GetItemViewType(int position);
         View GetView(int position, View convertView, ViewGroup parent);
     }
 
     public interface IListAdapter : IAdapter
     {
-        bool AreAllItemsEnabled();
         bool IsEnabled(int position);
     }
 
@@ -56,20 +51,13 @@ namespace Android.Widget
         }
 
         public abstract int Count { get; }
-        public virtual bool HasStableIds => false;
-        public virtual bool IsEmpty => Count == 0;
-        public virtual int ViewTypeCount => 1;
         public abstract Java.Lang.Object GetItem(int position);
         public abstract long GetItemId(int position);
-        public virtual int GetItemViewType(int position) => 0;
         public abstract View GetView(int position, View convertView, ViewGroup parent);
         public virtual View GetDropDownView(int position, View convertView, ViewGroup parent) => GetView(position, convertView, parent);
-        public virtual bool AreAllItemsEnabled() => true;
         public virtual bool IsEnabled(int position) => true;
 
         public virtual void NotifyDataSetChanged() => DataSetChangedEvent?.Invoke();
-
-        public virtual void NotifyDataSetInvalidated() => DataSetChangedEvent?.Invoke();
     }
 
     public class ArrayAdapter : BaseAdapter
@@ -96,8 +84,6 @@ namespace Android.Widget
             if (objects != null)
                 Items.AddRange(objects.Cast<object>());
         }
-
-        public Context Context => _context;
 
         public override int Count => Items.Count;
 
@@ -148,21 +134,7 @@ namespace Android.Widget
         {
         }
 
-        public ArrayAdapter(Context context, int textViewResourceId, T[] objects) : base(context, textViewResourceId, objects)
-        {
-        }
-
-        public new T GetItem(int position) => (T)Items[position];
-
         public void Add(T item) => AddItem(item);
-
-        public void AddAll(ICollection<T> items)
-        {
-            Items.AddRange(items.Cast<object>());
-            NotifyDataSetChanged();
-        }
-
-        public int GetPosition(T item) => Items.IndexOf(item);
     }
 
     public interface IExpandableListAdapter : IJavaObject
@@ -210,11 +182,7 @@ namespace Android.Widget
         {
         }
 
-        public virtual bool IsEmpty => GroupCount == 0;
-
         public virtual void NotifyDataSetChanged() => DataSetChangedEvent?.Invoke();
-
-        public virtual void NotifyDataSetInvalidated() => DataSetChangedEvent?.Invoke();
     }
 
     public abstract class Filter : Java.Lang.Object

@@ -1,7 +1,5 @@
 // Stand-in for Android (Xamarin.Android's layout containers in Android.Widget): containers without measuring.
-using System;
 using Android.Content;
-using Android.Runtime;
 using Android.Util;
 using Android.Views;
 
@@ -16,10 +14,6 @@ namespace Android.Widget
         public FrameLayout(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-
-        protected FrameLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
     }
 
     public class LinearLayout : ViewGroup
@@ -29,10 +23,6 @@ namespace Android.Widget
         }
 
         public LinearLayout(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        protected LinearLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
 
@@ -55,10 +45,6 @@ namespace Android.Widget
         {
         }
 
-        protected RelativeLayout(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
         protected override bool CheckLayoutParams(ViewGroup.LayoutParams p) => p is LayoutParams;
 
         protected override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p)
@@ -76,13 +62,7 @@ namespace Android.Widget
             {
             }
 
-            public void AddRule(LayoutRules verb) => AddRule(verb, -1);
-
             public void AddRule(LayoutRules verb, int subject) => _rules[(int)verb] = subject;
-
-            public void RemoveRule(LayoutRules verb) => _rules[(int)verb] = 0;
-
-            public int[] GetRules() => (int[])_rules.Clone();
         }
     }
 
@@ -106,23 +86,6 @@ namespace Android.Widget
         CenterVertical = 15,
     }
 
-    public class ScrollView : FrameLayout
-    {
-        public ScrollView(Context context) : base(context)
-        {
-        }
-
-        public ScrollView(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public void ScrollTo(int x, int y)
-        {
-        }
-
-        public bool FullScroll(FocusSearchDirection direction) => true;
-    }
-
     public class HorizontalScrollView : FrameLayout
     {
         public HorizontalScrollView(Context context) : base(context)
@@ -132,14 +95,5 @@ namespace Android.Widget
         public HorizontalScrollView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-    }
-}
-
-namespace Android.Views
-{
-    public enum FocusSearchDirection
-    {
-        Up = 33,
-        Down = 130,
     }
 }

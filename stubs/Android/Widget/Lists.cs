@@ -36,8 +36,6 @@ namespace Android.Widget
 
         public long SelectedItemId => SelectedItemPosition >= 0 && SelectedItemPosition < Count ? RawAdapter.GetItemId(SelectedItemPosition) : long.MinValue;
 
-        public Java.Lang.Object GetItemAtPosition(int position) => RawAdapter?.GetItem(position);
-
         public long GetItemIdAtPosition(int position) => position >= 0 && position < Count ? RawAdapter.GetItemId(position) : long.MinValue;
 
         public virtual void SetSelection(int position)
@@ -163,22 +161,8 @@ namespace Android.Widget
 
         public event EventHandler<ScrollStateChangedEventArgs> ScrollStateChanged;
 
-        public int FirstVisiblePosition => 0;
-
-        public void SmoothScrollToPosition(int position)
-        {
-        }
-
         public class ScrollStateChangedEventArgs : EventArgs
         {
-            public ScrollStateChangedEventArgs(AbsListView view, ScrollState scrollState)
-            {
-                View = view;
-                ScrollState = scrollState;
-            }
-
-            public AbsListView View { get; }
-
             public ScrollState ScrollState { get; }
         }
     }
@@ -277,8 +261,6 @@ namespace Android.Widget
         public ExpandableListView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-
-        public IExpandableListAdapter ExpandableListAdapter => _adapter;
 
         internal override IAdapter RawAdapter => null;
 
@@ -408,8 +390,6 @@ namespace Android.Widget
             Dirty = true;
             RequestLayout();
         }
-
-        public void SetSelection(int position, bool animate) => SetSelection(position);
 
         /// <summary>A tap opens the drop-down list; the host then picks an item with Choose.</summary>
         public override bool PerformClick()

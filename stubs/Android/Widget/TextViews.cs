@@ -25,14 +25,6 @@ namespace Android.Widget
         {
         }
 
-        public TextView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs)
-        {
-        }
-
-        protected TextView(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
-        {
-        }
-
         /// <summary>Setting the text raises TextChanged, as Android's text watchers see every setText.</summary>
         public string Text
         {
@@ -74,8 +66,6 @@ namespace Android.Widget
 
         public void SetText(string text, BufferType type) => Text = text;
 
-        public void SetText(int resid) => Text = Resources.GetString(resid);
-
         public void SetTextColor(Color color) => CurrentTextColor = color;
 
         public void SetTypeface(Typeface typeface, TypefaceStyle style)
@@ -92,8 +82,6 @@ namespace Android.Widget
             {
             }
 
-            public static BufferType Normal { get; } = new BufferType();
-            public static BufferType Spannable { get; } = new BufferType();
             public static BufferType Editable { get; } = new BufferType();
         }
     }
@@ -107,14 +95,6 @@ namespace Android.Widget
         public EditText(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-
-        public EditText(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs)
-        {
-        }
-
-        public int SelectionStart { get; private set; }
-
-        public void SetSelection(int index) => SelectionStart = index;
     }
 
     public class Button : TextView
@@ -124,14 +104,6 @@ namespace Android.Widget
         }
 
         public Button(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public Button(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs)
-        {
-        }
-
-        protected Button(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
     }
@@ -195,17 +167,6 @@ namespace Android.Widget
         }
     }
 
-    public class CheckBox : CompoundButton
-    {
-        public CheckBox(Context context) : base(context)
-        {
-        }
-
-        public CheckBox(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-    }
-
     public partial class ImageView : View
     {
         public ImageView(Context context) : base(context)
@@ -213,14 +174,6 @@ namespace Android.Widget
         }
 
         public ImageView(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public ImageView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs)
-        {
-        }
-
-        protected ImageView(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
 
@@ -237,10 +190,6 @@ namespace Android.Widget
         }
 
         public ImageButton(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        protected ImageButton(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
     }
@@ -282,8 +231,6 @@ namespace Android.Widget
         public int MinValue { get; set; }
 
         public int MaxValue { get; set; }
-
-        public bool WrapSelectorWheel { get; set; } = true;
 
         /// <summary>Setting the value in code raises no ValueChanged (as on Android); the host's choice does.</summary>
         public int Value
@@ -341,10 +288,6 @@ namespace Android.Widget
         public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text, duration);
 
         public static Toast MakeText(Context context, int resId, ToastLength duration) => new Toast(context.Resources.GetString(resId), duration);
-
-        public static Toast MakeText(Context context, Java.Lang.ICharSequence text, ToastLength duration) => new Toast(text?.ToString(), duration);
-
-        public void SetText(string text) => Text = text;
 
         public void Show() => AndroidStub.Recorded.Add(AndroidStub.Recorded.Toasts, Text);
 

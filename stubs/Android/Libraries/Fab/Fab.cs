@@ -24,8 +24,6 @@ namespace Clans.Fab
 
         public bool IsOpened { get; private set; }
 
-        public void Open(bool animate) => IsOpened = true;
-
         public void Close(bool animate) => IsOpened = false;
 
         public void Toggle(bool animate) => IsOpened = !IsOpened;
