@@ -1,5 +1,5 @@
 // Stand-in for Android (Xamarin.Android's notifications and PendingIntent): notifications are recorded for the host
-// (AndroidStub.Notifications); a pending intent sends its intent when the host taps the notification.
+// (AndroidStub.Notifications); a pending intent keeps its intent.
 using System.Collections.Generic;
 using System.Linq;
 using Android.Content;
@@ -102,34 +102,17 @@ namespace Android.App
     public sealed class PendingIntent : Java.Lang.Object
     {
         readonly Intent _intent;
-        readonly bool _broadcast;
 
-        PendingIntent(Intent intent, bool broadcast)
+        PendingIntent(Intent intent)
         {
             _intent = new Intent(intent);
-            _broadcast = broadcast;
         }
 
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, int flags) => new PendingIntent(intent, false);
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, int flags) => new PendingIntent(intent);
 
-        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, int flags) => new PendingIntent(intent, true);
+        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, int flags) => new PendingIntent(intent);
 
         public Intent Intent => _intent;
-
-        /// <summary>Sends the intent as the system would: starts the activity or delivers the broadcast.</summary>
-        public void Send() => Send(null, 0, null);
-
-        /// <summary>Sends the intent with the extras of fillInIntent added (as the system does for a USB permission answer).</summary>
-        public void Send(Context context, int code, Intent fillInIntent)
-        {
-            var intent = new Intent(_intent);
-            if (fillInIntent != null)
-                intent.PutExtras(fillInIntent);
-            if (_broadcast)
-                AndroidStub.Broadcasts.Send(intent);
-            else
-                AndroidStub.ActivityManager.Send(intent);
-        }
     }
 }
 
@@ -168,13 +151,5 @@ namespace AndroidStub
                 _shown.RemoveAll(s => s.Foreground == service);
         }
 
-        /// <summary>Taps the notification: sends its content intent.</summary>
-        public static void Tap(int id)
-        {
-            Android.App.Notification notification;
-            lock (_shown)
-                notification = _shown.FirstOrDefault(s => s.Id == id).Notification;
-            notification?.ContentIntent?.Send();
-        }
     }
 }

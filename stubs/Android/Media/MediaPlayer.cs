@@ -1,5 +1,5 @@
-// Stand-in for Android (Xamarin.Android's Android.Media.MediaPlayer): playing a raw resource records its name for
-// the host (AndroidStub.SoundHost) and completes shortly after on the main thread; a new start restarts it.
+// Stand-in for Android (Xamarin.Android's Android.Media.MediaPlayer): playing a raw resource plays nothing and
+// completes shortly after on the main thread; a new start restarts it.
 using System;
 using Android.Content;
 
@@ -9,25 +9,18 @@ namespace Android.Media
     {
         const int PlaybackMs = 100;
 
-        readonly string _name;
         int _playback;
         bool _released;
 
-        MediaPlayer(string name)
-        {
-            _name = name;
-        }
-
         public event EventHandler Completion;
 
-        public static MediaPlayer Create(Context context, int resid) => new MediaPlayer(AndroidStub.ResourceTable.NameOf(resid, "raw"));
+        public static MediaPlayer Create(Context context, int resid) => new MediaPlayer();
 
         public void Start()
         {
             if (_released)
                 throw new Java.Lang.IllegalStateException("MediaPlayer released");
             int playback = ++_playback;
-            AndroidStub.SoundHost.Play(_name);
             AndroidStub.MainThread.Post(() =>
             {
                 if (playback == _playback && !_released)
