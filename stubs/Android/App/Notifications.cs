@@ -10,10 +10,6 @@ namespace Android.App
     {
         public string Title { get; internal set; }
         public string Text { get; internal set; }
-        public string Ticker { get; internal set; }
-        public int SmallIcon { get; internal set; }
-        public string ChannelId { get; internal set; }
-        public PendingIntent ContentIntent { get; internal set; }
 
         public override string ToString() => Title + (string.IsNullOrEmpty(Text) ? "" : ": " + Text);
 
@@ -27,7 +23,6 @@ namespace Android.App
 
             public Builder(Context context, string channelId)
             {
-                _notification.ChannelId = channelId;
             }
 
             public Builder SetContentTitle(string title)
@@ -42,23 +37,12 @@ namespace Android.App
                 return this;
             }
 
-            public Builder SetTicker(string ticker)
-            {
-                _notification.Ticker = ticker;
-                return this;
-            }
+            // The ticker, the icon and the content intent are not shown by the host.
+            public Builder SetTicker(string ticker) => this;
 
-            public Builder SetSmallIcon(int icon)
-            {
-                _notification.SmallIcon = icon;
-                return this;
-            }
+            public Builder SetSmallIcon(int icon) => this;
 
-            public Builder SetContentIntent(PendingIntent intent)
-            {
-                _notification.ContentIntent = intent;
-                return this;
-            }
+            public Builder SetContentIntent(PendingIntent intent) => this;
 
             public Notification Build() => _notification;
         }
