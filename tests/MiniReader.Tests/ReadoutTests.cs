@@ -79,7 +79,7 @@ namespace MiniReader.Tests
 			Assert.Equal(ResultStatus.MissingPunch, EventSteps.Entry("760002").ResultStatus);
 			Phone.Phone.Execute("card 760003 start 10:02:00 31@10:07:00 32@10:10:00 33@10:16:00");
 			Assert.Equal(ResultStatus.DidNotFinish, EventSteps.Entry("760003").ResultStatus);
-			Assert.Contains("Cia Falk | H21 | Did not finish", Host.Screen());
+			Assert.Contains("Cia Falk | H21 | DNF", Host.Screen());
 
 			Phone.Phone.Execute("card 760001 start 10:00:00 31@10:05:00 32@10:09:00 33@10:14:00 finish 10:20:00");
 			Assert.Equal(Host.Application.Resources.GetString(Resource.String.toast_cardAlreadyRead), Recorded.Toasts.Last());
@@ -149,7 +149,7 @@ namespace MiniReader.Tests
 			Host.Menu("menuConfirm");
 			bo = EventSteps.Entry("780001");
 			Assert.Equal((ResultStatus.Disqualified, TimeSpan.FromMinutes(32)), (bo.ResultStatus, bo.ResultData.RunTime));
-			Assert.Contains("Bo Dahl | H21 | Disqualified", Host.Screen());
+			Assert.Contains("Bo Dahl | H21 | DSQ", Host.Screen());
 		}
 
 		[Fact]
