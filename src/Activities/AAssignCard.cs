@@ -139,15 +139,15 @@ namespace MiniReader.Activities
 		{
 			// A touch near the right edge clears the search text. Anywhere else, the soft keyboard
 			// is forced open.
-			if (e.Event.RawX >= (_et_search.Right - _et_search.GetCompoundDrawables().Length))
+			var rightIcon = _et_search.GetCompoundDrawables()[2];
+			if (rightIcon != null && e.Event.GetX() >= (_et_search.Width - _et_search.PaddingRight - rightIcon.Bounds.Width()))
 			{
 				_et_search.Text = "";
 			}
-			else
+			else if (e.Event.Action == MotionEventActions.Up)
 			{
 				InputMethodManager imm = (InputMethodManager)GetSystemService(Context.InputMethodService);
 				imm.ShowSoftInput(_et_search, ShowFlags.Forced);
-				imm.ToggleSoftInput(ShowFlags.Forced, HideSoftInputFlags.ImplicitOnly);
 			}
 		}
 

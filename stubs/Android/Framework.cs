@@ -114,6 +114,8 @@ namespace Android.Graphics
         public int Right;
         public int Bottom;
 
+        public int Width() => Right - Left;
+
         public bool Contains(int x, int y) => Left < Right && Top < Bottom && x >= Left && x < Right && y >= Top && y < Bottom;
     }
 
@@ -134,5 +136,6 @@ namespace Android.Graphics.Drawables
 {
     public class Drawable : Java.Lang.Object
     {
+        public Android.Graphics.Rect Bounds { get; } = new Android.Graphics.Rect();
     }
 }

@@ -66,6 +66,7 @@ namespace Android.Views
         public int Right => Width;
         public int Bottom => 0;
         public int Width => Resources.DisplayMetrics.WidthPixels;
+        public int PaddingRight => 0;
 
         public bool IsShown
         {
@@ -302,6 +303,9 @@ namespace Android.Views
         public MotionEventActions Action { get; }
 
         public float RawX { get; }
+
+        /// <summary>Every view sits at the screen's left edge, so the view's own x is the screen's.</summary>
+        public float GetX() => RawX;
 
         public float RawY { get; }
     }
