@@ -9,6 +9,7 @@ using MiniReader.Application;
 using MiniReader.Entities.Center;
 using System;
 using System.Globalization;
+using System.Threading.Tasks;
 
 namespace MiniReader.Activities
 {
@@ -50,9 +51,9 @@ namespace MiniReader.Activities
         {
             base.OnResume();
 
-            // Runs on every resume, so returning to this screen resets all three fields to today's
-            // defaults and discards edits.
-            InitializeUi();
+            // Runs only on the first resume, so returning to this screen keeps the user's edits.
+            if (_et_eventName == null)
+                InitializeUi();
         }
 
         protected override void OnPause()
@@ -107,7 +108,7 @@ namespace MiniReader.Activities
         /// Parses both dates, sends the event with the local time zone, and finishes with the
         /// result only when the service returns an event.
         /// </summary>
-        void CreateEvent()
+        async void CreateEvent()
         {
             // TryParse uses the current culture, so prefilled text like 2024-05-01 parses, but
             // free input follows the locale rules; on failure the field gets an error and focus.
@@ -123,11 +124,12 @@ namespace MiniReader.Activities
                 _et_eventEndDate.RequestFocus();
                 return;
             }
-            // The call runs on the UI thread and blocks it until the service answers.
-            EventGetResponseInfo info = SportidentCenter.Event.CreateEvent(_et_eventName.Text,
+            // The call runs on a background thread; the result is handled back on the UI thread.
+            string eventName = _et_eventName.Text;
+            EventGetResponseInfo info = await Task.Run(() => SportidentCenter.Event.CreateEvent(eventName,
                                                                                         startDate, 
                                                                                         endDate,
-                                                                                        TimeZoneInfo.Local.ToString());
+                                                                                        TimeZoneInfo.Local.ToString()));
             // A null response is the only failure signal here; the screen stays open so the user
             // can retry.
             if (info != null)
