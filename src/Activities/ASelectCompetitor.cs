@@ -102,14 +102,17 @@ namespace MiniReader.Activities
 
         private void _editText_OnTouch(object sender, View.TouchEventArgs e)
         {
-            if (e.Event.RawX >= (_et_searchInDatabase.Right - _et_searchInDatabase.GetCompoundDrawables().Length))
+            var rightIcon = _et_searchInDatabase.GetCompoundDrawables()[2];
+            if (rightIcon != null && e.Event.GetX() >= (_et_searchInDatabase.Width - _et_searchInDatabase.PaddingRight - rightIcon.Bounds.Width()))
             {
                 _et_searchInDatabase.Text = "";
                 return;
             }
-            InputMethodManager imm = GetSystemService(Android.Content.Context.InputMethodService) as InputMethodManager;
-            imm.ShowSoftInput(_et_searchInDatabase, ShowFlags.Forced);
-            imm.ToggleSoftInput(ShowFlags.Forced, HideSoftInputFlags.ImplicitOnly);
+            if (e.Event.Action == MotionEventActions.Up)
+            {
+                InputMethodManager imm = GetSystemService(Android.Content.Context.InputMethodService) as InputMethodManager;
+                imm.ShowSoftInput(_et_searchInDatabase, ShowFlags.Forced);
+            }
         }
 
 #region Controller-Events

@@ -150,10 +150,6 @@ namespace Android.Views.InputMethods
         public bool HideSoftInputFromWindow(Android.OS.IBinder windowToken, HideSoftInputFlags flags) => true;
 
         public bool ShowSoftInput(View view, ShowFlags flags) => true;
-
-        public void ToggleSoftInput(ShowFlags showFlags, HideSoftInputFlags hideFlags)
-        {
-        }
     }
 
     [Flags]
