@@ -167,7 +167,7 @@ namespace MiniReader.Activities
                 }
                 else
                 {
-                    _checkForNewEventsTimer_Tick(null);
+                    _checkForNewEventsTimer.Change(CHECK_FOR_NEW_EVENTS_TIMER_INITIAL_DELAY_MS, Timeout.Infinite);
                 }
             }
         }
