@@ -88,9 +88,17 @@ namespace MiniReader.Activities.Event {
 
 
         /// <summary>
-        /// Unsubscribed in OnStop while subscription happens only in OnCreate, so a stopped and
-        /// restarted activity receives no download updates until recreated.
+        /// Unsubscribed in OnStop and subscribed again in OnRestart, so a restarted activity
+        /// receives download updates again.
         /// </summary>
+        protected override void OnRestart () {
+            base.OnRestart ();
+
+            SubscribeToEvents ();
+            this.RefreshUI ();
+        }
+
+
         protected override void OnStop () {
             UnsubscribeFromEvents ();
 
