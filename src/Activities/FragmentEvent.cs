@@ -675,11 +675,13 @@ namespace MiniReader.Activities {
             // created online.
             SetEventName();
             if (SportidentCenter.CurrentUser.SignedIn) {
+                _btn_linkWithCenter.Enabled = false;
                 new Thread(() => { TryToLinkWithCenter(); }).Start();
             }
             else {
                 // The link attempt starts only after a successful login, through this callback.
                 Parent?.ShowLoginDialog(Resources.GetString(Resource.String.LoginToLink), () => {
+                    _btn_linkWithCenter.Enabled = false;
                     new Thread(() => { TryToLinkWithCenter(); }).Start();
                 });
             }

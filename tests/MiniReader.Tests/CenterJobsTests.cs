@@ -34,6 +34,8 @@ namespace MiniReader.Tests
 				Host.Type("m_username", "runner");
 				Host.Type("m_password", "runner-58-secret");
 				Host.Tap("m_loginAccept");
+				// While the link runs, a second tap cannot create the event on the Center again.
+				Assert.False(Host.Find("btn_linkWithCenter").Enabled);
 				PhoneFixture.Until(() => EventManager.EventRecord.EventSettings.IsLinkedWithCenter);
 
 				var settings = EventDatabase.GetEventRecord(EventManager.EventId).EventSettings;
