@@ -107,8 +107,8 @@ namespace MiniReader.Activities
             DisplayAllEntriesWithCardData();
 
 
-            // This subscription is static and is never removed in OnDestroyParent, so the handler
-            // stays on the event after the view is gone.
+            // This subscription is static and is removed in OnDestroyParent, so the handler
+            // does not stay on the event after the fragment is gone.
             EventDatabase.DatabaseEntryRecordChanged -= EventDatabase_DatabaseEntryRecordChanged;
             EventDatabase.DatabaseEntryRecordChanged += EventDatabase_DatabaseEntryRecordChanged;
 
@@ -493,7 +493,8 @@ namespace MiniReader.Activities
 
         protected override void OnDestroyParent()
         {
-
+            EventDatabase.DatabaseEntryRecordChanged -= EventDatabase_DatabaseEntryRecordChanged;
+            EventManager.PrintingStateChanged -= Printer_PrintingStateChanged;
         }
 
         private static int SAVE_COMPETITOR_REQUEST = 1;
