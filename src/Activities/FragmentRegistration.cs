@@ -240,6 +240,7 @@ namespace MiniReader.Activities
 
 		protected override void OnDestroyParent()
 		{
+			EventDatabase.DatabaseEntryRecordChanged -= EventDatabase_DatabaseEntryRecordChanged;
 		}
 
 		public override bool UserVisibleHint
