@@ -114,6 +114,7 @@ namespace MiniReader.Activities
             // the event database would keep referencing this fragment and calling it after its
             // views are destroyed.
             Application.Event.EventDatabase.DatabaseEventRecordChanged -= EventDatabase_DatabaseEventRecordChanged;
+            Application.Center.OcadFileManager.DownloadTaskCompleted -= OcadFileManager_DownloadCompleted;
         }
 
         // ################################################################################
