@@ -85,6 +85,17 @@ namespace MiniReader.Activities.MobileReader
             WaitUntilUploadExtensionAvailable();
         }
 
+        public override void OnPause()
+        {
+            // The activity outlives this fragment, so the wait started in OnResume is dropped
+            // here and started again on the next resume.
+            if (Parent != null)
+            {
+                Parent.UploadExtensionAvailable -= Parent_UploadExtensionAvailable;
+            }
+            base.OnPause();
+        }
+
         private void InitialiseProgressButton(View fragment)
         {
             _progbutton_text = fragment.FindViewById<TextView>(Resource.Id.tv_progButtonText);
