@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.Net;
@@ -286,7 +287,7 @@ namespace MiniReader.Activities.MobileReader
                 foreach (var displayEvent in _displayEventList)
                 {
                     _eventList.Add(displayEvent.Label);
-                    if (displayEvent.EventId == EventManager.EventRecord.EventSettings.CenterEventId)
+                    if (displayEvent.EventId != 0 && displayEvent.EventId == EventManager.EventRecord.EventSettings.CenterEventId)
                     {
                         // _eventList carries the hint row in front, so each index here is one more
                         // than the matching index in _displayEventList.
@@ -400,7 +401,7 @@ namespace MiniReader.Activities.MobileReader
         #region SoapInteractor
         private void TestSoapConnection()
         {
-            // The connection test sends two requests, each with a 5000 ms timeout, so the calling
+            // The connection test sends two requests, each with a 5000 ms timeout, so the worker
             // thread can wait up to about ten seconds.
             SoapInteractor.SoapProperties soapProperties = new SoapInteractor.SoapProperties()
             {
@@ -408,15 +409,23 @@ namespace MiniReader.Activities.MobileReader
                 EventId = EventManager.EventRecord.EventSettings.CenterEventId.ToString(),
             };
             var soapInteractor = new SoapInteractor();
-            var getEventResponse = soapInteractor.GetEventName(soapProperties, 5000);
-            var getStampsResponse = soapInteractor.GetStampsCountInEvent(soapProperties, 5000);
+            Task.Run(() =>
+            {
+                var getEventResponse = soapInteractor.GetEventName(soapProperties, 5000);
+                var getStampsResponse = soapInteractor.GetStampsCountInEvent(soapProperties, 5000);
 
-            string eventResponseMsg = getEventResponse.HasSoapResult ? string.Format(Resources.GetString(Resource.String.FragmentSessionSetup_EventNameTestOK), getEventResponse.SoapResult) : getEventResponse.SoapOrNormalErrorMessage;
-            string stampResponseMsg = getStampsResponse.HasSoapResult ? string.Format(Resources.GetString(Resource.String.FragmentSessionSetup_StampsCountTestOK), getStampsResponse.SoapResult) : getStampsResponse.SoapOrNormalErrorMessage;
+                TryToRunOnUiThread(() =>
+                {
+                    if (Parent == null || !IsAdded) return;
 
-            // If both checks return the same text, for example the same error, it is shown only
-            // once.
-            Parent?.ShowInfoDialog(eventResponseMsg == stampResponseMsg ? eventResponseMsg : eventResponseMsg + "\n\n" + stampResponseMsg);
+                    string eventResponseMsg = getEventResponse.HasSoapResult ? string.Format(Resources.GetString(Resource.String.FragmentSessionSetup_EventNameTestOK), getEventResponse.SoapResult) : getEventResponse.SoapOrNormalErrorMessage;
+                    string stampResponseMsg = getStampsResponse.HasSoapResult ? string.Format(Resources.GetString(Resource.String.FragmentSessionSetup_StampsCountTestOK), getStampsResponse.SoapResult) : getStampsResponse.SoapOrNormalErrorMessage;
+
+                    // If both checks return the same text, for example the same error, it is shown only
+                    // once.
+                    Parent?.ShowInfoDialog(eventResponseMsg == stampResponseMsg ? eventResponseMsg : eventResponseMsg + "\n\n" + stampResponseMsg);
+                });
+            });
         }
 
         /// <summary>
