@@ -82,18 +82,17 @@ namespace MiniReader.Adapters
                 if (device.SportidentDevice.Product.ProductFamily == SPORTident.Communication.ProductFamily.SIM)
                 {
                     labelCodeNumber = "Protocol";
-                    deviceMode = SportidentHelper.GetSrrProtocolName(device.SportidentDevice.SimSrrUseModD3Protocol);
+                    deviceCode = SportidentHelper.GetSrrProtocolName(device.SportidentDevice.SimSrrUseModD3Protocol);
                     labelFirmware = "Radio channel";
-                    deviceCode = SportidentHelper.GetChannelName(device.SportidentDevice.SimSrrChannel);
+                    deviceFirmware = SportidentHelper.GetChannelName(device.SportidentDevice.SimSrrChannel);
                 }
                 else
                 {
                     deviceMode = device.SportidentDevice.OperatingMode.ToString() +
                                  (device.SportidentDevice.AutoSendMode ? " (Autosend)" : "");
                     deviceCode = device.SportidentDevice.CodeNumber.ToString();
+                    deviceFirmware = device.SportidentDevice.FirmwareVersion;
                 }
-
-                deviceFirmware = device.SportidentDevice.FirmwareVersion;
             }
             else if (device.UsbDevice != null)
             {
@@ -127,6 +126,7 @@ namespace MiniReader.Adapters
 
             tv_serialNumber.Text = serialNumber;
             tv_labelCodeNumber.Text = labelCodeNumber;
+            tv_labelFirmware.Text = labelFirmware;
 
             tv_deviceCode.Text = deviceCode;
             tv_firmware.Text = deviceFirmware;
