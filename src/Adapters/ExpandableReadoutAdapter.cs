@@ -415,7 +415,7 @@ namespace MiniReader.Adapters
         {
             get
             {
-                return true;
+                return false;
             }
         }
         #endregion
@@ -442,12 +442,19 @@ namespace MiniReader.Adapters
             if (item == null)
                 return;
 
-            // Only DataList is changed; the item appears in the view only while SearchList is the
-            // same instance.
+            // The item is added to DataList, and to SearchList too when it is a separate instance.
             if (addAtTop)
                 DataList.Insert(0, item);
             else
                 DataList.Add(item);
+
+            if (!ReferenceEquals(SearchList, DataList))
+            {
+                if (addAtTop)
+                    SearchList.Insert(0, item);
+                else
+                    SearchList.Add(item);
+            }
 
             NotifyDataSetChanged();
             }
@@ -466,6 +473,7 @@ namespace MiniReader.Adapters
         public void RemoveAll()
         {
             DataList = new List<ReadoutListItem>();
+            SearchList = DataList;
 
             NotifyDataSetChanged();
         }
