@@ -266,7 +266,7 @@ namespace MiniReader.Adapters
         /// Ids are positions, not the items' Guids, so they move whenever the list is re-sorted or
         /// filtered.
         /// </summary>
-        public override bool HasStableIds => true;
+        public override bool HasStableIds => false;
 
         public void AddAll(List<RegistrationListItem> dataList)
         {
@@ -283,8 +283,8 @@ namespace MiniReader.Adapters
         }
 
         /// <summary>
-        /// The item is placed only in DataList and is not re-sorted; it shows in the view only
-        /// while SearchList is the same instance as DataList.
+        /// The item is placed in DataList and, when SearchList is a separate list, in SearchList
+        /// too; it is not re-sorted.
         /// </summary>
         public void Add(RegistrationListItem item, bool addAtTop = true)
         {
@@ -295,10 +295,18 @@ namespace MiniReader.Adapters
             if (addAtTop)
             {
                 DataList.Insert(0, item);
+                if (!ReferenceEquals(SearchList, DataList))
+                {
+                    SearchList.Insert(0, item);
+                }
             }
             else
             {
                 DataList.Add(item);
+                if (!ReferenceEquals(SearchList, DataList))
+                {
+                    SearchList.Add(item);
+                }
             }
             NotifyDataSetChanged();
         }
@@ -316,12 +324,12 @@ namespace MiniReader.Adapters
         }
 
         /// <summary>
-        /// Only DataList is replaced; SearchList keeps its old items until a reset or filter is
-        /// applied.
+        /// DataList is replaced with an empty list and SearchList is set to the same instance.
         /// </summary>
         public void RemoveAll()
         {
             DataList = new List<RegistrationListItem>();
+            SearchList = DataList;
             NotifyDataSetChanged();
         }
 
