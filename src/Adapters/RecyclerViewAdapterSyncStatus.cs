@@ -55,6 +55,13 @@ namespace MiniReader.Adapters
             var viewGroup = ViewGroupsStatus[Keys[position]];
             // Hands the recycled holder to the entry; its property getters read and write through
             // this holder from now on.
+            foreach (var other in ViewGroupsStatus.Values)
+            {
+                if (other.ViewHolder == itemHolder)
+                {
+                    other.ViewHolder = null;
+                }
+            }
             viewGroup.ViewHolder = itemHolder;
 
             // Subscribers receive the key, look up the entry and fill its views.
