@@ -222,7 +222,7 @@ namespace MiniReader.Application.Event
             // Corner positions come from extension elements matched by local name. Other
             // extensions are ignored, and a later element with the same name overwrites an earlier
             // one.
-            XmlElement[] extensions = map.Extensions.Any;
+            XmlElement[] extensions = map.Extensions?.Any ?? Array.Empty<XmlElement>();
             foreach (var extension in extensions)
             {
                 switch (extension.LocalName)
