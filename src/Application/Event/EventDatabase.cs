@@ -1139,6 +1139,10 @@ namespace MiniReader.Application.Event
 
             if (_cachedCardDataRecordsList == null)
             {
+                if (e.ChangeType == ChangeType.Inserted && _cachedCardDataRecordsCount != -1)
+                {
+                    _cachedCardDataRecordsCount++;
+                }
                 return;
             }
 
@@ -1148,11 +1152,14 @@ namespace MiniReader.Application.Event
                     UpdateCachedCardDataRecordsListAfterInsert(e.Record);
                     // The count is incremented even if the insert also dropped the list for
                     // exceeding the max count. The count and the list are tracked separately.
-                    _cachedCardDataRecordsCount++;
-                    // Compares the running count with a fresh database count after each insert and
-                    // logs an error on mismatch. Because the count is read back through the cache
-                    // first, it may only compare the cache with itself.
-                    DetectCacheFailures(e.Record.EventId);
+                    if (_cachedCardDataRecordsCount != -1)
+                    {
+                        _cachedCardDataRecordsCount++;
+                        // Compares the running count with a fresh database count after each insert and
+                        // logs an error on mismatch. Because the count is read back through the cache
+                        // first, it may only compare the cache with itself.
+                        DetectCacheFailures(e.Record.EventId);
+                    }
                     break;
                 case ChangeType.Updated:
                     int i = _cachedCardDataRecordsList.FindIndex(x => x.Id.Equals(e.Record.Id));
