@@ -133,8 +133,8 @@ namespace MiniReader.Application.Event
                 EventRecord.EventSettings.HasPublishedResults != response.hasPublishedResults ||
                 EventRecord.EventSettings.HasPublishedCourses != response.hasPublishedCourses ||
                 EventRecord.EventSettings.ResultsPublicUrl != response.shortUrl ||
-                EventRecord.EventSettings.OwnerId != response.info.owner.id ||
-                EventRecord.EventSettings.OwnerLoginName != response.info.owner.login)
+                EventRecord.EventSettings.OwnerId != (response.info?.owner?.id ?? 0) ||
+                EventRecord.EventSettings.OwnerLoginName != response.info?.owner?.login)
             {
                 UpdateEventRecordWithDataFromCenter(EventRecord, response);
                 EventDatabase.UpdateEventRecord(EventRecord, EventDatabase.EventRecordUpdateType.FullRecord);
@@ -1405,6 +1405,10 @@ namespace MiniReader.Application.Event
                     foreach (Class cls in EventRecord.ClassCourseData.Classes.Values)
                     {
                         UpdateResultListWithoutInvokingOnChangedEvent(cls);
+                        if (!ResultLists.ContainsKey(cls.Id))
+                        {
+                            continue;
+                        }
                         if (insertedClassResultLists.Contains(cls.Id))
                         {
                             var type = ResultListChangedEventArgs.ChangeType.Inserted;
@@ -1456,6 +1460,10 @@ namespace MiniReader.Application.Event
                     type = ResultListChangedEventArgs.ChangeType.Inserted;
                 }
                 UpdateResultListWithoutInvokingOnChangedEvent(cls);
+                if (!ResultLists.ContainsKey(cls.Id))
+                {
+                    return;
+                }
                 OnResultListChanged(type, ResultLists[cls.Id]);
                 UpdateCounts();
             }
