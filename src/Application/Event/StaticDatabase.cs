@@ -209,7 +209,12 @@ namespace MiniReader.Application.Event
                     Logger.Error(TAG, nameof(UpdateCompetitorDatabaseRecord), "Failed to load CompetitorDatabaseRecord.");
                     return;
                 }
-                UpdateCompetitorDatabaseRecord(competitorList);
+                if (UpdateCompetitorDatabaseRecord(competitorList) && _cachedCompetitorDatabaseRecordsList != null)
+                {
+                    var cachedRecord = _cachedCompetitorDatabaseRecordsList.Find(x => x.Id.Equals(id));
+                    if (cachedRecord != null)
+                        cachedRecord.LastModification = competitorList.LastModification;
+                }
             }
         }
 
