@@ -209,15 +209,19 @@ namespace MiniReader.Helpers
 		/// <returns>True if supported by current Android and registered</returns>
 		public static bool RegisterPowerSaveReceiver(Context context, BroadcastReceiver receiver)
 		{
-			// ActionDeviceIdleModeChanged exists only from API 23, so registration is skipped
-			// below that. The caller gets false and should not unregister the receiver.
-			if ((int) Build.VERSION.SdkInt < 23)
+			// Registration is skipped below API 21, and ActionDeviceIdleModeChanged is added only
+			// from API 23. The caller gets false and should not unregister the receiver.
+			if ((int) Build.VERSION.SdkInt < 21)
 			{
 				return false;
 			}
 			var intentFilter = new IntentFilter();
 			// Power save registration is only supported on API21+, so no need to check this presupposition
-			intentFilter.AddAction(PowerManager.ActionDeviceIdleModeChanged);
+			intentFilter.AddAction(PowerManager.ActionPowerSaveModeChanged);
+			if ((int) Build.VERSION.SdkInt >= 23)
+			{
+				intentFilter.AddAction(PowerManager.ActionDeviceIdleModeChanged);
+			}
 			// The receiver stays registered on this context until the caller unregisters it.
 			context.RegisterReceiver(receiver, intentFilter);
 			return true;

@@ -77,6 +77,7 @@ namespace Android.OS
     public class PowerManager : Java.Lang.Object
     {
         public const string ActionDeviceIdleModeChanged = "android.os.action.DEVICE_IDLE_MODE_CHANGED";
+        public const string ActionPowerSaveModeChanged = "android.os.action.POWER_SAVE_MODE_CHANGED";
 
         public bool IsDeviceIdleMode => false;
 
