@@ -18,8 +18,13 @@ namespace MiniReader.Helpers
 			}
 			catch (IOException ex)
 			{
-				// Only IOException becomes false, including a rejected entry path; other
+				// Only I/O exceptions (.NET or Java) become false, including a rejected entry path; other
 				// exceptions propagate to the caller.
+				Logger.Warn(TAG, nameof(TryToUnpackZipFile), ex);
+				return false;
+			}
+			catch (Java.IO.IOException ex)
+			{
 				Logger.Warn(TAG, nameof(TryToUnpackZipFile), ex);
 				return false;
 			}
