@@ -14,7 +14,7 @@ using System;
 
 namespace MiniReader.Services.Background
 {
-	[Service]
+	[Service(Exported = false)]
 	[IntentFilter(new[] { "com.sportident.apps.mobilereader.BackgroundService" })]
 
 	public class BackgroundService : Service
