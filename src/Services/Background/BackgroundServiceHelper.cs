@@ -138,9 +138,10 @@ namespace MiniReader.Services.Background
             {
                 _activity.UnbindService(this);
             }
-            // IsBound is cleared here because no disconnect callback arrives after an explicit
-            // unbind.
+            // IsBound and IsWaitingForBinding are cleared here because no disconnect callback
+            // arrives after an explicit unbind.
             IsBound = false;
+            IsWaitingForBinding = false;
         }
 
 
