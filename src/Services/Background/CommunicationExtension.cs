@@ -395,15 +395,15 @@ namespace MiniReader.Services.Background
 
                         commWrapper = new CommunicationWrapper(_usbManager, usbDevice);
                         // Subscribing before PrepareConnection makes sure the state changes raised
-                        // while connecting are caught. The wrapper is added to the list only after
+                        // while connecting are caught. The wrapper is added to the list before
                         // the connection attempt.
                         SubscribeToCommunicationWrapperEvents(commWrapper);
-
-                        PrepareConnection(commWrapper);
                         // The wrapper is added even when permission is still pending or the
-                        // connection failed. The permission callback looks it up here by device
+                        // connection fails. The permission callback looks it up here by device
                         // name.
                         _commWrappers.Add(commWrapper);
+
+                        PrepareConnection(commWrapper);
                     }
                     else
                     {
@@ -476,6 +476,7 @@ namespace MiniReader.Services.Background
 
         private const string ACTION_USB_PERMISSION = "com.sportident.apps.minireader.USB_PERMISSION_RECEIVER";
         private UsbPermissionReceiver _usbPermissionReceiver;
+        private int _pendingPermissionRequests;
 
         private void RequestPermission(UsbDevice dev)
         {
@@ -492,7 +493,10 @@ namespace MiniReader.Services.Background
             // One receiver is reused across requests. The handler is removed and then added so it
             // is attached at most once.
             _usbPermissionReceiver = _usbPermissionReceiver ?? new UsbPermissionReceiver();
-            _service.RegisterReceiver(_usbPermissionReceiver, filter);
+            if (_pendingPermissionRequests++ == 0)
+            {
+                _service.RegisterReceiver(_usbPermissionReceiver, filter);
+            }
             _usbPermissionReceiver.OnReceiveEvent -= _usbPermissionReceiver_OnReceiveEvent;
             _usbPermissionReceiver.OnReceiveEvent += _usbPermissionReceiver_OnReceiveEvent;
             // If ConnectNewDevices has not set the manager yet, the receiver is registered but no
@@ -507,10 +511,11 @@ namespace MiniReader.Services.Background
         private void _usbPermissionReceiver_OnReceiveEvent(object sender, Intent e)
         {
             Logger.Debug(TAG, nameof(_usbPermissionReceiver_OnReceiveEvent), "Begin", null);
-            if (_usbPermissionReceiver != null)
+            if (_usbPermissionReceiver != null && --_pendingPermissionRequests <= 0)
             {
-                // The receiver is unregistered after the first broadcast, so each
-                // RequestPermission call handles exactly one reply.
+                // The receiver is unregistered after the last pending request has been
+                // answered, so each RequestPermission call handles exactly one reply.
+                _pendingPermissionRequests = 0;
                 _usbPermissionReceiver.OnReceiveEvent -= _usbPermissionReceiver_OnReceiveEvent;
                 _service.UnregisterReceiver(_usbPermissionReceiver);
             }
