@@ -18,6 +18,7 @@ namespace MiniReader.Services.Background
         public event EventHandler<CollectionCompletedEventArgs> CollectionCompleted;
 
         private readonly List<CardPunchData> _punches = new List<CardPunchData>();
+        private readonly object _lock = new object();
         /// <summary>
         /// System.Timers.Timer raises Elapsed on a thread-pool thread, so CollectionCompleted can
         /// fire off the caller's thread.
@@ -35,37 +36,43 @@ namespace MiniReader.Services.Background
 
         private void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            HandleCollectionCompleted();
+            lock (_lock)
+            {
+                HandleCollectionCompleted();
+            }
         }
 
         public void AddPunch(CardPunchData punch)
         {
-            // A collection holds only one card: its first punch's Siid decides which card it
-            // belongs to.
-            if (_punches.Count > 0)
+            lock (_lock)
             {
-                if (punch.Siid != _punches[0].Siid)
+                // A collection holds only one card: its first punch's Siid decides which card it
+                // belongs to.
+                if (_punches.Count > 0)
                 {
-                    HandleCollectionCompleted();
-                    StartNewCollection(punch);
+                    if (punch.Siid != _punches[0].Siid)
+                    {
+                        HandleCollectionCompleted();
+                        StartNewCollection(punch);
+                    }
+                    else
+                    {
+                        _punches.Add(punch);
+                        ResetTimer();
+                    }
                 }
                 else
                 {
-                    _punches.Add(punch);
-                    ResetTimer();
+                    StartNewCollection(punch);
                 }
-            }
-            else
-            {
-                StartNewCollection(punch);
-            }
 
-            // Past MAX_COUNT the batch is flushed. The current punch is then added again and
-            // starts the next batch.
-            if (_punches.Count > MAX_COUNT)
-            {
-                HandleCollectionCompleted();
-                AddPunch(punch);
+                // Past MAX_COUNT the batch is flushed. The current punch is then added again and
+                // starts the next batch.
+                if (_punches.Count > MAX_COUNT)
+                {
+                    HandleCollectionCompleted();
+                    AddPunch(punch);
+                }
             }
         }
 
