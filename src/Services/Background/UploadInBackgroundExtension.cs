@@ -81,8 +81,11 @@ namespace MiniReader.Services.Background
 			{
 				return;
 			}
-			_guidsQueue.Clear();
-			_abortFlag = true;
+			lock (_lock)
+			{
+				_guidsQueue.Clear();
+				_abortFlag = true;
+			}
 			OnQueueCountChanged();
 			ResetFailedUploadAttemptsCounter();
 			ResetUploadAttemptsCounter();
@@ -148,8 +151,8 @@ namespace MiniReader.Services.Background
 					App.Logger.Debug(TAG, "EnqueueAndStartThreadIfNeeded", $"Enterd semaphore ({Thread.CurrentThread.ManagedThreadId})");
 					try
 					{
-						// Cleared only when a new thread is started, so a CancelUpload during a
-						// running loop stops that loop after its current item.
+						// Cleared when a new thread is started or items reach a running loop, so a
+						// CancelUpload during a running loop stops that loop after its current item.
 						_abortFlag = false;
 						_uploadLoop = new Thread(() => Loop());
 						_uploadLoop.Start();
@@ -165,6 +168,7 @@ namespace MiniReader.Services.Background
 				else
 				{
 					App.Logger.Debug(TAG, "EnqueueAndStartThreadIfNeeded", $"Semaphore was blocked ({Thread.CurrentThread.ManagedThreadId})");
+					_abortFlag = false;
 				}
 			}
 		}
@@ -250,7 +254,10 @@ namespace MiniReader.Services.Background
 			{
 				// Dequeue throws on an empty queue, for example after CancelUpload cleared it;
 				// that case only logs and returns.
-				guid = _currentlyDequeuedItem = _guidsQueue.Dequeue();
+				lock (_lock)
+				{
+					guid = _currentlyDequeuedItem = _guidsQueue.Dequeue();
+				}
 				App.Logger.Debug(TAG, "DequeueEnqueueUpload", $"Dequeued item ({Thread.CurrentThread.ManagedThreadId})");
 			}
 			catch (Exception exception)
@@ -298,7 +305,10 @@ namespace MiniReader.Services.Background
 			{
 				// Only network-type failures are retried; the item goes to the back, so other
 				// items are tried before it again.
-				_guidsQueue.Enqueue(guid);
+				lock (_lock)
+				{
+					_guidsQueue.Enqueue(guid);
+				}
 				App.Logger.Debug(TAG, "DequeueEnqueueUpload", $"Enqueued item ({Thread.CurrentThread.ManagedThreadId})");
 				longerSleepTimeSuggested = true;
 			}
