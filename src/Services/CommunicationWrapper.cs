@@ -181,6 +181,7 @@ namespace MiniReader.Services
                 throw new FailedToGetPortForDeviceException();
             }
 
+            TryToStopDeviceInteractor();
             var port = DeviceManager.TryToGetPortForDevice(UsbDevice);
             if (port == null)
             {
