@@ -48,6 +48,7 @@ namespace MiniReader.Services
         private readonly ISerialConnectionSettings _connectionSettings;
 
         private bool _cancelCommunicationLoop;
+        private volatile int _communicationLoopGeneration;
 
         private int _portReadFailedCounter;
 
@@ -103,6 +104,7 @@ namespace MiniReader.Services
             OpenPort();
 
             _cancelCommunicationLoop = false;
+            _communicationLoopGeneration++;
             RunCommunicationsTask();
         }
 
@@ -222,6 +224,8 @@ namespace MiniReader.Services
                 return;
             }
 
+            var generation = _communicationLoopGeneration;
+
             // ReSharper disable once ObjectCreationAsStatement
             new Thread(() =>
             {
@@ -241,7 +245,7 @@ namespace MiniReader.Services
 
                     Thread.Sleep(TASK_DELAY_AFTER_READ_OPERATION_MS);
 
-                } while (!_cancelCommunicationLoop);
+                } while (!_cancelCommunicationLoop && generation == _communicationLoopGeneration);
             }).Start();
         }
 
