@@ -223,7 +223,8 @@ namespace MiniReader.Services
             // nested items.
             int endIndex = siResult.LastIndexOf($"</{tagX}>");
             //with unnecessary item0 tags
-            siResult = siResult.Substring(startIndex, endIndex - startIndex);
+            if (endIndex >= startIndex)
+                siResult = siResult.Substring(startIndex, endIndex - startIndex);
             // Pulls the items out one by one until none is left. Each call shortens siResult, so
             // the loop ends.
             while (true)
