@@ -329,6 +329,8 @@ namespace MiniReader.Activities
 
         protected override void OnDestroyParent()
         {
+            EventManager.Results.ResultListChanged -= Results_ResultListChanged;
+            EventManager.PrintingStateChanged -= Printer_PrintingStateChanged;
         }
 
         /// <summary>
