@@ -201,16 +201,16 @@ namespace MiniReader.Activities {
                 _competitorDatabaseAdapter.Add(record.Name);
             }
             _sp_selectCompetitorDatabase.Adapter = _competitorDatabaseAdapter;
-            int record_id = _competitorDatabaseRecordsList.FindIndex(item => item.Id == EventManager.EventRecord.EventSettings.CompetitorDatabaseId);
+            int recordIndex = _competitorDatabaseRecordsList.FindIndex(item => item.Id == EventManager.EventRecord.EventSettings.CompetitorDatabaseId);
             // No matching record, which includes an empty id, selects the "none" entry at position
             // 1.
-            if (record_id == -1) {
+            if (recordIndex == -1) {
                 _sp_selectCompetitorDatabase.SetSelection(1);
             }
             else {
                 // This is the inverse of the offset used in the selection handler: list index 0 is
                 // shown at spinner position 2.
-                _sp_selectCompetitorDatabase.SetSelection(record_id + 2);
+                _sp_selectCompetitorDatabase.SetSelection(recordIndex + 2);
             }
         }
 

@@ -177,14 +177,14 @@ namespace MiniReader.Activities
         private void SortCompetitors(string sortOption)
         {
             string sortAsReadout = Context.Resources.GetString(Resource.String.sortAsReadout);
-            string sortAsTime = Context.Resources.GetString(Resource.String.sortAsAlphabetical);
+            string sortAsAlphabetical = Context.Resources.GetString(Resource.String.sortAsAlphabetical);
             string sortAsFamily = Context.Resources.GetString(Resource.String.sortAsFamily);
 
             if (sortOption == sortAsReadout)
             {
                 _listAdapter.SortByReadoutTime();
             }
-            else if (sortOption == sortAsTime)
+            else if (sortOption == sortAsAlphabetical)
             {
                 _listAdapter.SortByFirstName();
             }

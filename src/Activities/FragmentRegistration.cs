@@ -335,19 +335,19 @@ namespace MiniReader.Activities
 		RegistrationListItem CreateRegistration(EntryRecord entryRecord)
 		{
 			var id = entryRecord.Id;
-			var firstName = entryRecord.FullName;
+			var fullName = entryRecord.FullName;
 			var className = EventManager.Classes.GetClassName(entryRecord.ClassId);
-			string startTime = string.Format(AppManager.BaseContext.GetString(Resource.String.StartTime), entryRecord.CardNumber);
-			string readoutTime = string.Format(AppManager.BaseContext.GetString(Resource.String.ReadoutTime), entryRecord.PersonalData.Organisation);
+			string cardNumber = string.Format(AppManager.BaseContext.GetString(Resource.String.StartTime), entryRecord.CardNumber);
+			string club = string.Format(AppManager.BaseContext.GetString(Resource.String.ReadoutTime), entryRecord.PersonalData.Organisation);
 
 			// Entries without a name are listed under the no-information text with an empty family
 			// name.
-			if (string.IsNullOrWhiteSpace(firstName))
+			if (string.IsNullOrWhiteSpace(fullName))
 			{
-				firstName = AppManager.BaseContext.GetString(Resource.String.NoInformation);
-				return ExpandableRegistrationAdapter.CreateRegistration(id, firstName, "", className, entryRecord.EntryTimeUnix, entryRecord.ReadoutTime, startTime, readoutTime);
+				fullName = AppManager.BaseContext.GetString(Resource.String.NoInformation);
+				return ExpandableRegistrationAdapter.CreateRegistration(id, fullName, "", className, entryRecord.EntryTimeUnix, entryRecord.ReadoutTime, cardNumber, club);
 			}
-			return ExpandableRegistrationAdapter.CreateRegistration(id, entryRecord.FirstName, entryRecord.FamilyName, className, entryRecord.EntryTimeUnix, entryRecord.ReadoutTime, startTime, readoutTime);
+			return ExpandableRegistrationAdapter.CreateRegistration(id, entryRecord.FirstName, entryRecord.FamilyName, className, entryRecord.EntryTimeUnix, entryRecord.ReadoutTime, cardNumber, club);
 		}
 
 		/// <summary>

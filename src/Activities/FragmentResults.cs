@@ -611,7 +611,7 @@ namespace MiniReader.Activities
             {
                 if (enabled)
                 {
-                    bool infoBoxExists = false;
+                    bool realClassExists = false;
 
                     // Printing all is possible only when at least one real class exists, because
                     // PrintAllResults skips the unassigned class.
@@ -619,11 +619,11 @@ namespace MiniReader.Activities
                     {
                         if (resultList.ClassId != Class.UNASSIGNED_CLASS_ID)
                         {
-                            infoBoxExists = true;
+                            realClassExists = true;
                         }
                     }
 
-                    _fab_printAll.Enabled = infoBoxExists;
+                    _fab_printAll.Enabled = realClassExists;
                 }
                 else
                 {

@@ -483,15 +483,13 @@ namespace MiniReader.Adapters
             if (newItem == null)
                 return;
 
-            // The names are swapped: searchposition indexes DataList and dataposition indexes
-            // SearchList.
-            int searchposition = DataList.FindIndex(x => x.Id == id);
-            int dataposition = SearchList.FindIndex(x => x.Id == id);
-            if (searchposition >= 0)
+            int datalistIndex = DataList.FindIndex(x => x.Id == id);
+            int searchlistIndex = SearchList.FindIndex(x => x.Id == id);
+            if (datalistIndex >= 0)
             {
-                DataList[searchposition] = newItem;
-                if (dataposition >= 0)
-                    SearchList[dataposition] = newItem;
+                DataList[datalistIndex] = newItem;
+                if (searchlistIndex >= 0)
+                    SearchList[searchlistIndex] = newItem;
                 // Re-sorting keeps the order right when the changed field is the sort key.
                 SearchList = SortByOption(SearchList, _sortOption);
 
@@ -504,14 +502,14 @@ namespace MiniReader.Adapters
             if (newItem == null)
                 return;
 
-            int searchposition = DataList.FindIndex(x => x.Id == id);
-            int dataposition = SearchList.FindIndex(x => x.Id == id);
+            int datalistIndex = DataList.FindIndex(x => x.Id == id);
+            int searchlistIndex = SearchList.FindIndex(x => x.Id == id);
             // The existing position is kept, with no re-sort.
-            if (searchposition >= 0)
+            if (datalistIndex >= 0)
             {
-                DataList[searchposition] = newItem;
-                if (dataposition >= 0)
-                    SearchList[dataposition] = newItem;
+                DataList[datalistIndex] = newItem;
+                if (searchlistIndex >= 0)
+                    SearchList[searchlistIndex] = newItem;
 
                 NotifyDataSetChanged();
             }

@@ -220,13 +220,13 @@ namespace MiniReader.Adapters
                         sportidentCard.PersonalData.LastName);
                 // The count covers every entry in ControlPunchList, including missing or empty
                 // punches that the expanded view skips.
-                var ids = sportidentCard.ControlPunchList.Count;
+                var punchCount = sportidentCard.ControlPunchList.Count;
 
                 var info = convertView.FindViewById<TextView>(Resource.Id.cid_info);
                 info.Text = parentInfo;
 
                 var cnt = convertView.FindViewById<TextView>(Resource.Id.cid_controlcount);
-                cnt.Text = ids.ToString();
+                cnt.Text = punchCount.ToString();
             }
             else
             {
@@ -643,12 +643,12 @@ namespace MiniReader.Adapters
             {
                 onNumberedControls++;
 
-                var mute = TimeHelper.GetDateTimeFromPunch(sportidentCard.CheckPunch);
+                var checkPunchTime = TimeHelper.GetDateTimeFromPunch(sportidentCard.CheckPunch);
 
                 var cardSeriesLabel = MiniReader.Application.AppManager.BaseContext.Resources.GetString(Resource.String.check);
                 var controlCode = "";
 
-                var punchTimeString = TimeHelper.GetTimeString(mute, MiniReader.Application.AppManager.UseDeciseconds);
+                var punchTimeString = TimeHelper.GetTimeString(checkPunchTime, MiniReader.Application.AppManager.UseDeciseconds);
                 var splitTimeString = "";                
 
                 returnValue.Add(GetDefaultPunchSubItemData(cardSeriesLabel, controlCode, punchTimeString, splitTimeString));

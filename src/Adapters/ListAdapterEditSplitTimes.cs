@@ -66,7 +66,7 @@ namespace MiniReader.Adapters
             var editControlImageView = view.FindViewById<ImageView>(Resource.Id.editControlImageView);
 
             // Any resolution finer than whole seconds shows tenths.
-            bool showTimeInSeconds =  EventManager.EventRecord.RaceData.TimeResolution != TimeResolution.Seconds;
+            bool showDeciseconds =  EventManager.EventRecord.RaceData.TimeResolution != TimeResolution.Seconds;
 
             // Set the default color
             controlNumberTextView.SetTextColor(Color.Black);
@@ -121,7 +121,7 @@ namespace MiniReader.Adapters
             {
                 deleteControlImageView.Visibility = ViewStates.Visible;
 
-                timeTextView.Text = TimeHelper.GetTimeString(SplitTimes[position].ClockTime, showTimeInSeconds);
+                timeTextView.Text = TimeHelper.GetTimeString(SplitTimes[position].ClockTime, showDeciseconds);
                 weekDayTextView.Text = TimeHelper.GetAbbreviatedDayName(SplitTimes[position].ClockTime, AppManager.LanguageCode);
             }
 

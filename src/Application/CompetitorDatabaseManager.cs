@@ -262,8 +262,8 @@ namespace MiniReader.Application
 
             // A zero Unix upload time gets one second added before the query, so the query
             // boundary moves past that stored time.
-            DateTime lastUploadMilliseconds = competitorDatabaseRecord.LastUploadUnix == 0 ? competitorDatabaseRecord.LastUpload.AddSeconds(1) : competitorDatabaseRecord.LastUpload;
-            List<CompetitorRecord> competitorRecordsWithChanges = StaticDatabase.GetCompetitorRecordsThatAreOutOfSyncWithCenter(competitorDatabaseRecord.Id, lastUploadMilliseconds);
+            DateTime lastUpload = competitorDatabaseRecord.LastUploadUnix == 0 ? competitorDatabaseRecord.LastUpload.AddSeconds(1) : competitorDatabaseRecord.LastUpload;
+            List<CompetitorRecord> competitorRecordsWithChanges = StaticDatabase.GetCompetitorRecordsThatAreOutOfSyncWithCenter(competitorDatabaseRecord.Id, lastUpload);
             int competitorRecordsCount = StaticDatabase.GetCompetitorRecordsCount(competitorDatabaseRecord.Id);
             // Returns null when the count failed (-1) or nothing changed, so the caller skips the
             // post entirely.

@@ -201,7 +201,7 @@ namespace MiniReader.Helpers
 			InputStream s = new FileInputStream(sourceFile);
 			try
 			{
-				OutputStream memory = new FileOutputStream(targetFile);
+				OutputStream output = new FileOutputStream(targetFile);
 				try
 				{
 					var data = new byte[1024];
@@ -209,12 +209,12 @@ namespace MiniReader.Helpers
 					// A read returning 0 or -1 ends the copy.
 					while ((length = s.Read(data)) > 0)
 					{
-						memory.Write(data, 0, length);
+						output.Write(data, 0, length);
 					}
 				}
 				finally
 				{
-					memory.Close();
+					output.Close();
 				}
 			}
 			finally

@@ -83,7 +83,7 @@ namespace MiniReader.Services
             get
             {
                 if (this.SoapErrorCode != -1)
-                    return ErrorCodeTextEncrypt(this.SoapErrorCode);
+                    return ErrorCodeText(this.SoapErrorCode);
                 else
                     return this.ErrorMessage;
             }
@@ -262,7 +262,7 @@ namespace MiniReader.Services
             List<string> errorMessages = new List<string>();
             foreach (int errorCode in errorCodes)
             {
-                errorMessages.Add(ErrorCodeTextEncrypt(errorCode));
+                errorMessages.Add(ErrorCodeText(errorCode));
             }
             return errorMessages;
         }
@@ -351,7 +351,7 @@ namespace MiniReader.Services
 
         }
         // Identifly a possoble error
-        public static String ErrorCodeTextEncrypt(int errorCode)
+        public static String ErrorCodeText(int errorCode)
         {
             switch (errorCode)
             {

@@ -323,7 +323,7 @@ namespace MiniReader.Testing
         private static EntryRecord CreateRandomEntry()
         {
             // Select random class
-            Guid classId = SelectRandomClassName();
+            Guid classId = SelectRandomClassId();
 
             Guid courseId = EventManager.EventRecord.ClassCourseData.Classes[classId].CourseId;
 
@@ -541,7 +541,7 @@ namespace MiniReader.Testing
             return entryRecord.Id;
         }
 
-        private static Guid SelectRandomClassName()
+        private static Guid SelectRandomClassId()
         {
             // Do not return the Unassigned class if other classes have been defined as well
             if (EventManager.EventRecord.ClassCourseData.Classes.Count == 0) return Class.UNASSIGNED_CLASS_ID;

@@ -195,8 +195,8 @@ namespace MiniReader.Application.Center
         public static bool IsNewLocalCourseDataAvailable()
         {
             var latestCoursesRevisionId = GetLocalLatestCoursesRevisionId();
-            var importedIndexRevisionId = EventRecord.ClassCourseData.ImportedCoursesRevisionId;
-            return latestCoursesRevisionId != null && latestCoursesRevisionId != importedIndexRevisionId;
+            var importedCoursesRevisionId = EventRecord.ClassCourseData.ImportedCoursesRevisionId;
+            return latestCoursesRevisionId != null && latestCoursesRevisionId != importedCoursesRevisionId;
         }
 
         public static string GetMapFilename()

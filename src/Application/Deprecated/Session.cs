@@ -59,9 +59,9 @@ namespace MiniReader.Application.Deprecated
                 return new CardListNormalItem(title, subtitle, time, record.Id, children, isAutosendData);
             }
 
-            // DateTime.MaxValue marks "not set yet"; minn holds the previous punch time used for
-            // each split.
-            DateTime minn = DateTime.MaxValue;
+            // DateTime.MaxValue marks "not set yet"; previousPunchTime is the time each split is
+            // taken from.
+            DateTime previousPunchTime = DateTime.MaxValue;
             DateTime firstControlDt = DateTime.MaxValue;
             DateTime lastPunchDt = DateTime.MaxValue;
 
@@ -93,9 +93,9 @@ namespace MiniReader.Application.Deprecated
                 string type = "STA";
                 string value = "";
                 string dtStr = TimeHelper.GetTimeString(dt, AppManager.UseDeciseconds);
-                // Start is the first timed punch, so minn is still MaxValue here; this split is
-                // never shown because the start row passes an empty fourth text.
-                string diffStr = TimeHelper.GetTimeSpanString(minn, dt, AppManager.UseDeciseconds);
+                // Start is the first timed punch, so previousPunchTime is still MaxValue here; this
+                // split is never shown because the start row passes an empty fourth text.
+                string diffStr = TimeHelper.GetTimeSpanString(previousPunchTime, dt, AppManager.UseDeciseconds);
                 if (isAutosendData)
                 {
                     autoSendReadTime = dtStr;
@@ -106,7 +106,7 @@ namespace MiniReader.Application.Deprecated
                 printToast.Add(new string[] { type, value, "", dtStr });
                 CardListNormalItemExpand expItem = new CardListNormalItemExpand(type, value, dtStr, "");
                 children.Add(expItem);
-                minn = dt;
+                previousPunchTime = dt;
                 // A start punch seeds firstControlDt, so the total runs from start; without a
                 // start it runs from the first control.
                 firstControlDt = dt;
@@ -127,7 +127,7 @@ namespace MiniReader.Application.Deprecated
                     string type = "" + (numberOfControlPunches);
                     string value = "CN " + o.CodeNumber;
                     string dtStr = TimeHelper.GetTimeString(dt, AppManager.UseDeciseconds);
-                    string diffStr = TimeHelper.GetTimeSpanString(minn, dt, AppManager.UseDeciseconds);
+                    string diffStr = TimeHelper.GetTimeSpanString(previousPunchTime, dt, AppManager.UseDeciseconds);
                     // Autosend data shows no splits; each punch overwrites autoSendReadTime, so
                     // the last present punch supplies the read time.
                     if (isAutosendData)
@@ -143,7 +143,7 @@ namespace MiniReader.Application.Deprecated
                     // Only the first control sets this, and only when no start punch did.
                     if (firstControlDt == DateTime.MaxValue)
                         firstControlDt = dt;
-                    minn = dt;
+                    previousPunchTime = dt;
                     lastPunchDt = dt;
                 }
             }
@@ -156,9 +156,9 @@ namespace MiniReader.Application.Deprecated
                 string type = "FIN";
                 string value = "";
                 string dtStr = TimeHelper.GetTimeString(dt, AppManager.UseDeciseconds);
-                // With no start or controls minn is still MaxValue, so this split is taken from
-                // MaxValue to the finish time.
-                string diffStr = TimeHelper.GetTimeSpanString(minn, dt, AppManager.UseDeciseconds);
+                // With no start or controls previousPunchTime is still MaxValue, so this split is
+                // taken from MaxValue to the finish time.
+                string diffStr = TimeHelper.GetTimeSpanString(previousPunchTime, dt, AppManager.UseDeciseconds);
                 if (isAutosendData)
                 {
                     autoSendReadTime = dtStr;

@@ -433,8 +433,8 @@ namespace MiniReader.Application.Event
             {
                 using (SQLiteConnection db = GetDatabaseConnection())
                 {
-                    int numberOfInsertedRecords = db.Delete(record);
-                    if (numberOfInsertedRecords == 1)
+                    int numberOfDeletedRows = db.Delete(record);
+                    if (numberOfDeletedRows == 1)
                     {
                         OnDatabaseEntryRecordChanged(new RecordChangedEventArgs<EntryRecord>(ChangeType.Removed, record));
                         return true;
@@ -767,8 +767,8 @@ namespace MiniReader.Application.Event
             {
                 using (SQLiteConnection db = GetDatabaseConnection())
                 {
-                    int numberOfInsertedRecords = db.Delete(record);
-                    if (numberOfInsertedRecords == 1)
+                    int numberOfDeletedRows = db.Delete(record);
+                    if (numberOfDeletedRows == 1)
                     {
                         OnDatabaseCardDataRecordChanged(new RecordChangedEventArgs<CardDataRecord>(ChangeType.Removed, record));
                         return true;

@@ -257,17 +257,17 @@ namespace MiniReader.Application.Event
                     var lastUpdateTimes = from r in connection.Table<CompetitorDatabaseRecord>()
                                             select r.LastUploadUnix;
 
-                    var rr = lastUpdateTimes.Max();
-                    var q = lastDownloadTimes.Max();
+                    var latestUploadUnix = lastUpdateTimes.Max();
+                    var latestDownloadUnix = lastDownloadTimes.Max();
                     // Unix times are whole numbers, so they compare directly; the later one is
                     // returned.
-                    if (q > rr)
+                    if (latestDownloadUnix > latestUploadUnix)
                     {
-                        return TimeHelper.GetUtcDateTimeFromUnixTime(q);
+                        return TimeHelper.GetUtcDateTimeFromUnixTime(latestDownloadUnix);
                     }
                     else
                     {
-                        return TimeHelper.GetUtcDateTimeFromUnixTime(rr);
+                        return TimeHelper.GetUtcDateTimeFromUnixTime(latestUploadUnix);
                     }
                 }
                 catch (Exception e)

@@ -413,13 +413,13 @@ namespace MiniReader.Application.Printing
         /// <returns></returns>
         public string PadLeftText(string text, int width)
         {
-            // This holds the current width, not the padding; padding is width minus this, e.g.
-            // width 10 and text width 7 give 3 spaces.
-            int paddingSize = GetTextWidth(text);
+            // The padding is width minus the text width, e.g. width 10 and text width 7 give 3
+            // spaces.
+            int textWidth = GetTextWidth(text);
 
-            if (paddingSize < width)
+            if (textWidth < width)
             {
-                text = new string(' ', width - paddingSize) + text;
+                text = new string(' ', width - textWidth) + text;
             }
 
             return text;
@@ -433,11 +433,11 @@ namespace MiniReader.Application.Printing
         /// <returns></returns>
         public string PadRightText(string text, int width)
         {
-            int paddingSize = GetTextWidth(text);
+            int textWidth = GetTextWidth(text);
 
-            if (paddingSize < width)
+            if (textWidth < width)
             {
-                text += new string(' ', width - paddingSize);
+                text += new string(' ', width - textWidth);
             }
 
             return text;

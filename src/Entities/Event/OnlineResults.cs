@@ -142,28 +142,28 @@ namespace MiniReader.Entities.Event
         {
             if (_eventRecord.ClassCourseData.Controls == null) return;
 
-            foreach (var performanceAsControl in _eventRecord.ClassCourseData.Controls)
+            foreach (var control in _eventRecord.ClassCourseData.Controls)
             {
                 center.ControlDefinition controlDefinition = new center.ControlDefinition
                 {
-                    coordinates = GetCoordinates(performanceAsControl.Value.Coordinates)
+                    coordinates = GetCoordinates(control.Value.Coordinates)
                 };
 
                 uint controlKey;
 
                 // A numeric control code is its own key and internal code number; any other code,
                 // such as a named start or finish, draws the next special key from 1000000 up.
-                if (uint.TryParse(performanceAsControl.Key, out var pac))
+                if (uint.TryParse(control.Key, out var numericCode))
                 {
-                    controlKey = pac;
-                    controlDefinition.internalCodeNumbers = new uint[] { pac };
+                    controlKey = numericCode;
+                    controlDefinition.internalCodeNumbers = new uint[] { numericCode };
                 }
                 else
                 {
                     controlKey = _nextSpecialControlKey++;
                 }
 
-                AddControlDefinition(performanceAsControl.Key, controlKey, controlDefinition);
+                AddControlDefinition(control.Key, controlKey, controlDefinition);
             }
         }
 
