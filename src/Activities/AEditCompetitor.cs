@@ -425,7 +425,7 @@ namespace MiniReader.Activities
 					this.UpdateResultUiElements();
 					break;
 				case AEditCompetitor.SELECT_COMPETITOR_REQUEST_CODE:
-					byte[] idByteArray = (byte[])resultIntent.GetByteArrayExtra("CompetitorRecord.Id");
+					byte[] idByteArray = resultIntent.GetByteArrayExtra("CompetitorRecord.Id");
 					Guid competitorRecordId = Record.DeserializeObjectFromByteArray<Guid>(idByteArray);
 					CompetitorRecord competitorRecord = StaticDatabase.GetCompetitorRecord(competitorRecordId);
 					if (competitorRecord != null)

@@ -683,13 +683,11 @@ namespace MiniReader.Activities
 			{
 				try
 				{
-					var readExternalStoragePermissionStatus = await CrossPermissions.Current.CheckPermissionStatusAsync<StoragePermission>();
-					var storagePermissionStatus = readExternalStoragePermissionStatus;
+					var storagePermissionStatus = await CrossPermissions.Current.CheckPermissionStatusAsync<StoragePermission>();
 					if (storagePermissionStatus != Plugin.Permissions.Abstractions.PermissionStatus.Granted)
 					{
 						var shouldShowRequestPermissionRationale = await CrossPermissions.Current.ShouldShowRequestPermissionRationaleAsync(Plugin.Permissions.Abstractions.Permission.Storage);
-						var requestPermissionResult = await CrossPermissions.Current.RequestPermissionAsync<StoragePermission>();
-						storagePermissionStatus = requestPermissionResult;
+						storagePermissionStatus = await CrossPermissions.Current.RequestPermissionAsync<StoragePermission>();
 					}
 
 					// The callback is stored only when the picker is really started; when

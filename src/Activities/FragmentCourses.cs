@@ -350,7 +350,7 @@ namespace MiniReader.Activities
                             () => { _importCourseDataSnackbar = null; }));
                     // The snackbar text is forced white so it stays readable on the snackbar
                     // background.
-                    TextView textView = (TextView)_importCourseDataSnackbar.View.FindViewById<TextView>(Resource.Id.snackbar_text);
+                    TextView textView = _importCourseDataSnackbar.View.FindViewById<TextView>(Resource.Id.snackbar_text);
                     textView.SetTextColor(Color.White);
                     _importCourseDataSnackbar.Show();
                 });

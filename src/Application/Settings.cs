@@ -277,7 +277,7 @@ namespace MiniReader.Application
                 {
                     _printerAddress = LoadValue(nameof(PrinterAddress), string.Empty);
                 }
-                return (string) _printerAddress;
+                return _printerAddress;
             }
             set
             {
@@ -294,7 +294,7 @@ namespace MiniReader.Application
                 {
                     _printerLabel = LoadValue(nameof(PrinterLabel), string.Empty);
                 }
-                return (string) _printerLabel;
+                return _printerLabel;
             }
             set
             {

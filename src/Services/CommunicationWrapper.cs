@@ -220,10 +220,9 @@ namespace MiniReader.Services
         /// </summary>
         public bool CheckIfDeviceStillResponding()
         {
-            var commandForCheckAwake = COMMAND_FOR_CHECK_AWAKE;
             try
             {
-                SendDataToDevice(commandForCheckAwake);
+                SendDataToDevice(COMMAND_FOR_CHECK_AWAKE);
             }
             catch (Exception)
             {

@@ -354,7 +354,7 @@ namespace MiniReader.Activities.Event {
 
                 string overlayFilename = overlayFilenames [e.Which];
                 // Example: picking the second entry gives the overlay path for "all".
-                _overlayFilePath = string.IsNullOrEmpty (overlayFilename) ? null : MiniReader.Application.Center.OcadFileManager.GetImportedCourseOverlayPath ($"{overlayFilename}");
+                _overlayFilePath = string.IsNullOrEmpty (overlayFilename) ? null : MiniReader.Application.Center.OcadFileManager.GetImportedCourseOverlayPath (overlayFilename);
 
                 this.LoadMap ();
 

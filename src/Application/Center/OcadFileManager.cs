@@ -201,8 +201,7 @@ namespace MiniReader.Application.Center
 
         public static string GetMapFilename()
         {
-            var localMapFile = GetLocalImportedPath(MAP_FILENAME);
-            return localMapFile;
+            return GetLocalImportedPath(MAP_FILENAME);
         }
 
         public static string GetImportedCourseOverlayPath(string courseId)

@@ -208,10 +208,10 @@ namespace MiniReader.Application.Event
                 map.MapPositionTopLeft.unit == MapPositionUnit.mm &&
                 map.MapPositionBottomRight.unit == MapPositionUnit.mm)
             {
-                double left = (double)map.MapPositionTopLeft.x;
-                double right = (double)map.MapPositionBottomRight.x;
-                double top = (double)map.MapPositionTopLeft.y;
-                double bottom = (double)map.MapPositionBottomRight.y;
+                double left = map.MapPositionTopLeft.x;
+                double right = map.MapPositionBottomRight.x;
+                double top = map.MapPositionTopLeft.y;
+                double bottom = map.MapPositionBottomRight.y;
 
                 // Abs makes the corner order irrelevant. For example, x values 10 and 310 give a
                 // width of 300 mm.

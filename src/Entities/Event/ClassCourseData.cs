@@ -39,7 +39,7 @@ namespace MiniReader.Entities.Event
             {
                 // Always converts a DateTime, so MinValue yields whatever the helper returns for
                 // that value.
-                return Helpers.TimeHelper.GetUtcUnixTimeFromDateTime((DateTime)LastImport);
+                return Helpers.TimeHelper.GetUtcUnixTimeFromDateTime(LastImport);
             }
             private set
             {
@@ -55,7 +55,7 @@ namespace MiniReader.Entities.Event
         {
             get
             {
-                return Helpers.TimeHelper.GetUtcUnixTimeFromDateTime((DateTime)ImportedCoursesLastModification);
+                return Helpers.TimeHelper.GetUtcUnixTimeFromDateTime(ImportedCoursesLastModification);
             }
             private set
             {

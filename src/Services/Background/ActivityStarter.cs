@@ -83,7 +83,7 @@ namespace MiniReader.Services.Background
 		{
 			if (_backgroundServiceHelper == null)
 			{
-				_backgroundServiceHelper = new BackgroundServiceHelper(this as Context);
+				_backgroundServiceHelper = new BackgroundServiceHelper(this);
 			}
 
 			_backgroundServiceHelper.ExecuteOrBindAndExecuteIfNessesary(() => ActionAfterBound(), this);

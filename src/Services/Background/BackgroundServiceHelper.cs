@@ -27,7 +27,7 @@ namespace MiniReader.Services.Background
 
         public BackgroundServiceHelper(Context activity)
         {
-            App.Logger.LocalDebug(TAG, TAG, "Activity = " + ((Java.Lang.Object)activity).GetType().ToString());
+            App.Logger.LocalDebug(TAG, TAG, "Activity = " + activity.GetType().ToString());
             _activity = activity;
         }
         
@@ -152,7 +152,7 @@ namespace MiniReader.Services.Background
                 intent.PutExtras(extras);
                 try
                 {
-                    App.Logger.LocalDebug(TAG, nameof(StartService), "Activity = " + ((Java.Lang.Object)activity).GetType().ToString());
+                    App.Logger.LocalDebug(TAG, nameof(StartService), "Activity = " + activity.GetType().ToString());
                     activity.StartService(intent);
                 }
                 catch (Exception exception)
