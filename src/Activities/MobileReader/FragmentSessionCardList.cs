@@ -65,7 +65,7 @@ namespace MiniReader.Activities.MobileReader
             _mainListAdapter.UploadButtonClick += _mainListAdapter_UploadButtonClick;
 
             // Page size 50 gives a cache of 100 records, which is two pages.
-            EventDatabase.SetCachedCardDataRecordsListMaxCount(CalculateCachedCardDataRecordsListMaxCount(50));
+            EventDatabase.SetCachedCardDataRecordsListMaxCount(CalculateCachedCardDataRecordsListMaxCount(ExpandableSessionCardListAdapter.PAGESIZE));
 
             _iv_first = fragment.FindViewById<ImageView>(Resource.Id.imageViewSessionCardListFirstPage);
             _iv_first.Click += _iv_first_Click;
@@ -232,7 +232,7 @@ namespace MiniReader.Activities.MobileReader
             var totalCardDataRecordCount = EventDatabase.GetCardDataRecordsCount(EventManager.EventId);
             // Shows a 1-based range. For example, offset 50 with 50 rows shows "51 ... 100 of N".
             _tv_pageInfo.Text = $"{_mainListAdapter.CardDataRecordOffset + 1} ... {_mainListAdapter.CardDataRecordOffset + _mainListAdapter.CurrentPageSize} of {totalCardDataRecordCount}";
-            if(totalCardDataRecordCount > 50)
+            if(totalCardDataRecordCount > ExpandableSessionCardListAdapter.PAGESIZE)
             {
                 _view_bottomPageLayout.Visibility = ViewStates.Visible;
             }

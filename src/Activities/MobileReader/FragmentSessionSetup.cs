@@ -411,8 +411,8 @@ namespace MiniReader.Activities.MobileReader
             var soapInteractor = new SoapInteractor();
             Task.Run(() =>
             {
-                var getEventResponse = soapInteractor.GetEventName(soapProperties, 5000);
-                var getStampsResponse = soapInteractor.GetStampsCountInEvent(soapProperties, 5000);
+                var getEventResponse = soapInteractor.GetEventName(soapProperties, SoapInteractor.DEFAULT_TIMEOUT_MS);
+                var getStampsResponse = soapInteractor.GetStampsCountInEvent(soapProperties, SoapInteractor.DEFAULT_TIMEOUT_MS);
 
                 TryToRunOnUiThread(() =>
                 {

@@ -1373,7 +1373,7 @@ namespace MiniReader.Application.Event
                         }
                         else
                         {
-                            InsertMigrationRecord(2);
+                            InsertMigrationRecord(CURRENT_DATA_FORMAT_VERSION);
                         }
                     }
                     // CreateTable also runs on databases that already exist, so it has to come

@@ -1360,9 +1360,9 @@ namespace MiniReader.Application.Event
             public static long Timestamp { get; private set; }
 
             // To avoid sending results too often
-            private static System.Timers.Timer _resultsUploadTimer = new System.Timers.Timer(3 * 1000) { };
+            private static System.Timers.Timer _resultsUploadTimer = new System.Timers.Timer(UPLOAD_DELAY_MS) { };
             /// <summary>
-            /// This constant matches the 3 s interval used in the timer above.
+            /// The interval of the results upload timer above.
             /// </summary>
             private const int UPLOAD_DELAY_MS = 3000;
 

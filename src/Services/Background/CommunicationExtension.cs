@@ -925,7 +925,7 @@ namespace MiniReader.Services.Background
             {
                 // The duplicate buffer is set to 10000 and then cleared on every start, so punches
                 // left over from an earlier session are not treated as duplicates.
-                commWrapper.Comm.TriggerPunchDuplicateBuffer = 10000;
+                commWrapper.Comm.TriggerPunchDuplicateBuffer = Application.AppManager.TRIGGER_PUNCH_DUPLICATE_BUFFER;
                 commWrapper.Comm.ResetDuplicateBuffer();
 
                 // SRR dongles get the handler that discards check punches, and every other station

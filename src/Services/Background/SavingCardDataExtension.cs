@@ -91,7 +91,7 @@ namespace MiniReader.Services.Background
             {
                 if (AppManager.Settings.EnableAcousticFeedbackForReadoutInBackground)
                 {
-                    int soundResourceId = 2131623937;
+                    int soundResourceId = Resource.Raw.error;
                     AndroidHelper.PlaySound(AppManager.BaseContext, soundResourceId);
                 }
                 return;
@@ -99,7 +99,7 @@ namespace MiniReader.Services.Background
 
             if (AppManager.Settings.EnableAcousticFeedbackForReadoutInBackground)
             {
-                int soundResourceId = 2131623936;
+                int soundResourceId = Resource.Raw.notification;
                 AndroidHelper.PlaySound(AppManager.BaseContext, soundResourceId);
             }
 

@@ -231,12 +231,12 @@ namespace MiniReader.Services.Background
 			{
 				// A full card readout takes precedence; a single punch is uploaded only when no
 				// card is set. Both use a 15000 timeout.
-				return soapInteractor.UploadCardListDirect(new List<SPORTident.SportidentCard>() { cardDataRecord.RawCardData.SportidentCard }, soapProps, 15000, true);
+				return soapInteractor.UploadCardListDirect(new List<SPORTident.SportidentCard>() { cardDataRecord.RawCardData.SportidentCard }, soapProps, App.AppManager.TIMEOUT_AUTOMATIC_UPLOAD_MS, true);
 			}
 			
 			if (cardDataRecord.RawCardData.SinglePunch != null)
 			{
-				return soapInteractor.UploadPunchListDirect(new List<SPORTident.CardPunchData>() { cardDataRecord.RawCardData.SinglePunch }, soapProps, 15000, true);
+				return soapInteractor.UploadPunchListDirect(new List<SPORTident.CardPunchData>() { cardDataRecord.RawCardData.SinglePunch }, soapProps, App.AppManager.TIMEOUT_AUTOMATIC_UPLOAD_MS, true);
 			}
 
 			App.Logger.Warn(TAG, nameof(UploadCard), "Neither SportidentCard nor SinglePunch are defined.");
