@@ -222,7 +222,7 @@ namespace MiniReader.Activities
             if (!IsAdded)
             {
                 Logger.Warn(TAG, nameof(DisplayAllResults),
-                    "probably fixed #95, #91");
+                    "Fragment not added.");
                 return;
             }
 

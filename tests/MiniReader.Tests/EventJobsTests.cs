@@ -9,7 +9,7 @@ using Xunit;
 namespace MiniReader.Tests
 {
 	/// <summary>
-	/// The event jobs (J5, J6, J8, J9, J12, J13): each made through the screens, checked on the screen and in events.db.
+	/// The event jobs: each made through the screens, checked on the screen and in events.db.
 	/// </summary>
 	[Collection(PhoneCollection.NAME)]
 	public class EventJobsTests

@@ -121,7 +121,7 @@ namespace MiniReader.Tests
 				Assert.Equal(url, DecodeQrCode(GraphicsHost.ImageOf((Android.Widget.ImageView)Host.Find("iv_qrcode"))));
 				Host.Back();
 
-				// The split-time receipt of a published event carries the results link (J24).
+				// The split-time receipt of a published event carries the results link.
 				Host.Tab(1);
 				Host.Row("ListViewCompetitor", 0);
 				int jobs = PrinterHost.Jobs.Count;

@@ -9,7 +9,7 @@ using Xunit;
 namespace MiniReader.Tests
 {
 	/// <summary>
-	/// Readout after the run (J20), unknown cards (J21), corrections (J22), and the rules they rest on:
+	/// Readout after the run, unknown cards, corrections, and the rules they rest on:
 	/// class and course from a card, card reuse and the detection of a card read twice.
 	/// </summary>
 	[Collection(PhoneCollection.NAME)]

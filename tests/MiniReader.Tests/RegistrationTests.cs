@@ -10,7 +10,7 @@ using Xunit;
 namespace MiniReader.Tests
 {
 	/// <summary>
-	/// Registration before the start (J16, J17, J19) and the field checks of AEditCompetitor.
+	/// Registration before the start and the field checks of AEditCompetitor.
 	/// </summary>
 	[Collection(PhoneCollection.NAME)]
 	public class RegistrationTests

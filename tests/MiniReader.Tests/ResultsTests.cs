@@ -7,7 +7,7 @@ using Xunit;
 namespace MiniReader.Tests
 {
 	/// <summary>
-	/// Results and missing runners (J23): the class list ranked with ties, and who has no result yet.
+	/// Results and missing runners: the class list ranked with ties, and who has no result yet.
 	/// </summary>
 	[Collection(PhoneCollection.NAME)]
 	public class ResultsTests

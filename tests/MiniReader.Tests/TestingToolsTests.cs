@@ -7,7 +7,7 @@ using Xunit;
 namespace MiniReader.Tests
 {
 	/// <summary>
-	/// The testing tools (J34): "set testing=1" typed as the user name, then the Service tab's test data.
+	/// The testing tools: "set testing=1" typed as the user name, then the Service tab's test data.
 	/// </summary>
 	[Collection(PhoneCollection.NAME)]
 	public class TestingToolsTests
