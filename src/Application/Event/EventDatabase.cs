@@ -1137,12 +1137,15 @@ namespace MiniReader.Application.Event
             eventRecord.LastModifiedDate = DateTime.Now;
             UpdateEventRecord(eventRecord, EventRecordUpdateType.LastModifiedDate);
 
+            // The count and the list are tracked separately: a known count follows each insert,
+            // whether the list is cached or not.
+            if (e.ChangeType == ChangeType.Inserted && _cachedCardDataRecordsCount != -1)
+            {
+                _cachedCardDataRecordsCount++;
+            }
+
             if (_cachedCardDataRecordsList == null)
             {
-                if (e.ChangeType == ChangeType.Inserted && _cachedCardDataRecordsCount != -1)
-                {
-                    _cachedCardDataRecordsCount++;
-                }
                 return;
             }
 
@@ -1150,11 +1153,8 @@ namespace MiniReader.Application.Event
             {
                 case ChangeType.Inserted:
                     UpdateCachedCardDataRecordsListAfterInsert(e.Record);
-                    // The count is incremented even if the insert also dropped the list for
-                    // exceeding the max count. The count and the list are tracked separately.
                     if (_cachedCardDataRecordsCount != -1)
                     {
-                        _cachedCardDataRecordsCount++;
                         // Compares the running count with a fresh database count after each insert and
                         // logs an error on mismatch. Because the count is read back through the cache
                         // first, it may only compare the cache with itself.
