@@ -416,7 +416,7 @@ namespace MiniReader.Activities.MobileReader
 
                 TryToRunOnUiThread(() =>
                 {
-                    if (Parent == null || !IsAdded) return;
+                    if (!IsAdded) return;
 
                     string eventResponseMsg = getEventResponse.HasSoapResult ? string.Format(Resources.GetString(Resource.String.FragmentSessionSetup_EventNameTestOK), getEventResponse.SoapResult) : getEventResponse.SoapOrNormalErrorMessage;
                     string stampResponseMsg = getStampsResponse.HasSoapResult ? string.Format(Resources.GetString(Resource.String.FragmentSessionSetup_StampsCountTestOK), getStampsResponse.SoapResult) : getStampsResponse.SoapOrNormalErrorMessage;
